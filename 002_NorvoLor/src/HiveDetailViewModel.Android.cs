@@ -1,18 +1,11 @@
 using System;
 
 using Xamarin.Forms;
-using ToastDroid;
 using Acr.UserDialogs;
 
-using NorvoLor.Shared;
-using NorvoLor.Shared.Helpers;
-using NorvoLor.Shared.Library;
-using NorvoLor.Shared.RealTimeBluetooth;
-using Com.Akjava.Lib.Common;
 
 using System.Timers;
 
-using AudioPlayer;
 
 
 namespace NorvoLor

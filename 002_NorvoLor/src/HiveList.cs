@@ -8,10 +8,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Reactive.Linq;
 
-using NorvoLor.Converters;
-using NorvoLor.ViewModels;
 using NorvoLor.Views;
-using NorvoLor.Models;
 
 using OxyPlot;
 using OxyPlot.Axes;
@@ -273,7 +270,7 @@ namespace NorvoLor
                             System.Console.WriteLine("add " + e.Device.UUID);
                             App.MostRecentBroodToothDevices.Add(e.Device);
                         }
-                        NorvoLor.Models.NorvoLorReading tempReading = new NorvoLorReading();
+                        NorvoLor.NorvoLorReading tempReading = new NorvoLorReading();
                         // Add it to the list to display.
                         tempReading = CreateNewNorvoLorReadingForDisplay(e.Device);
                         if (App.writeToFoundNorvoLorReadingsQueue1)
@@ -936,7 +933,7 @@ namespace NorvoLor
                     System.Console.WriteLine("add " + e.Device.UUID);
                     App.MostRecentBroodToothDevices.Add(e.Device);
                 }
-                NorvoLor.Models.NorvoLorReading tempReading = new NorvoLorReading();
+                NorvoLor.NorvoLorReading tempReading = new NorvoLorReading();
                 // Add it to the list to display.
                 tempReading = CreateNewNorvoLorReadingForDisplay(e.Device);
                 if (App.writeToFoundNorvoLorReadingsQueue1)

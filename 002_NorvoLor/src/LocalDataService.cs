@@ -6,8 +6,8 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Plugin.Settings.Abstractions;
-using SQLite.Net;
-using SQLite.Net.Async;
+using SQLite;
+using System.Reactive.Linq;
 using Xamarin.Forms;
 using Plugin.Settings;
 using Newtonsoft.Json;
@@ -313,13 +313,9 @@ namespace NorvoLor
                 var dataPlatform = DependencyService.Get<IPlatform>();
 
 
-                // The connection is built from a factory around a locked connection. Each
-                // re-initialisation, including after App.DatabaseWasReplaced is set, opens a fresh
-                // connection to the current DatabasePath.
-                _sqliteConn = new SQLiteAsyncConnection(() =>
-                   new SQLiteConnectionWithLock(
-                       dataPlatform.OSPlatform,
-                       new SQLiteConnectionString(dataPlatform.DatabasePath, true)));
+                // Each re-initialisation, including after App.DatabaseWasReplaced is set, opens a
+                // fresh connection to the current DatabasePath, DateTimes kept as ticks.
+                _sqliteConn = new SQLiteAsyncConnection(dataPlatform.DatabasePath, true);
 
 
                 // Both tables are created before any query runs. Every public method reaches this

@@ -1,4 +1,4 @@
-using SQLite.Net.Attributes;       //this is used to define how the NorvoLorReading fields work in the database
+using SQLite;       //this is used to define how the NorvoLorReading fields work in the database
 using Xamarin.Forms;
 
 

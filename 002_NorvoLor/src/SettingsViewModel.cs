@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Tasks;
 using Xamarin.Forms;
-using SQLite.Net;
+using SQLite;
 using Plugin.CurrentActivity;
 using Plugin.Settings;
 using Plugin.Permissions;

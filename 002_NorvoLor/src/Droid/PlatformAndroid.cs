@@ -1,0 +1,23 @@
+using System;
+using System.IO;
+
+[assembly: Xamarin.Forms.Dependency(typeof(NorvoLor.Droid.PlatformAndroid))]
+namespace NorvoLor.Droid
+{
+    /// <summary>
+    /// The database lives in the app's private data folder, apart from the documents folder whose
+    /// shared files the import clears.
+    /// </summary>
+    public class PlatformAndroid : IPlatform
+    {
+        public string DatabasePath
+        {
+            get
+            {
+                string folder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                Directory.CreateDirectory(folder);
+                return Path.Combine(folder, "NorvoLor.db3");
+            }
+        }
+    }
+}
