@@ -1135,7 +1135,7 @@ namespace NorvoLor
             public int BeginContiguous { get; private set; }
             public int EndContiguous { get; private set; }
         }
-        async Task FullBioSync()
+        public async Task FullBioSync(string address = null)
         {
 
             if (!await Acr.UserDialogs.UserDialogs.Instance.ConfirmAsync("Do you want to fill in data missing in MyNorvoLor.com?\nBETA NOTE: You can run the process and not change the data in BIO.\n           You will be given the choice after processing to update or not.\n\nThis may take several minutes for large datasets\n\nNOTE: We suggest that you \n\"Rebuild Graph Data\" \nfirst to correct any database issues.", "Full MyNorvoLor.com Sync", "Yes", "No"))
@@ -1153,7 +1153,7 @@ namespace NorvoLor
 
             string Bio_DestinationApiary = "";
             string Bio_DestinationHive = "";
-            string Bio_DestinationDevice = App.currentDeviceBeingReviewed.Address;
+            string Bio_DestinationDevice = address ?? App.currentDeviceBeingReviewed.Address;
             string Bio_DestinationApiaryUuid = "";
             string Bio_DestinationHiveUuid = ""; ;
             string Bio_DestinationDeviceUuid = "";
@@ -1532,7 +1532,7 @@ namespace NorvoLor
                     {
                         dialog.PercentComplete = 2;
                         System.Console.Error.WriteLine("// Let's see if the device exists and who owns it. /////////////////////////////////////////////////////////");
-                        string dataList = await App.BIOManager.GetBIODeviceAsync(App.currentDeviceBeingReviewed.Address);
+                        string dataList = await App.BIOManager.GetBIODeviceAsync(Bio_DestinationDevice);
 
                         if (parseVariable(dataList, "code").Contains("200"))
                         {
@@ -1662,8 +1662,9 @@ namespace NorvoLor
             allLogOutputString.AppendLine();
             int diffRecord = 0;
             NorvoLorRebuildLog2.Clear();
-            // The first-record date in the summary comes from the first downloaded server record.
-            DateTime minTime = TimeConverters.ConvertUnix2DateTime(NorvoLorRebuildLogBIO[0].Unix_Time).ToLocalTime();
+            // The first-record date in the summary comes from the first downloaded server record,
+            // or from the first local record when the server holds none yet (the first upload).
+            DateTime minTime = TimeConverters.ConvertUnix2DateTime(NorvoLorRebuildLogBIO.Concat(NorvoLorRebuildLogBRM).Select(r => r.Unix_Time).FirstOrDefault()).ToLocalTime();
             // find all the minder data not in BIO.
             for (int iTemp = 0; iTemp < NorvoLorRebuildLogBRM.Count; iTemp++)
 

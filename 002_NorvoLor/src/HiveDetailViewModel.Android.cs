@@ -87,7 +87,7 @@ namespace NorvoLor
 								searchTimeout = true;
 								_BLETimer.Stop();
 
-								messageUser = "Starting search again";
+								MessageUser = "Starting search again";
 
 								SyncNorvoLor();
 							}
@@ -204,9 +204,9 @@ namespace NorvoLor
 				case 11:// BLE_NORVOLOR_DISCONNECTED
 
 						// Up to five reconnects are tried in place before the sync starts over.
-						// Nothing in this method increments androidConnectionAttempts.
 						if (androidConnectionAttempts < 5)
 						{
+							androidConnectionAttempts++;
 							PasteMessageToTop("Android try again " + androidConnectionAttempts.ToString() + "\n");
 
                                 App.Scanner.connectNorvoLorDevice(localDevice, true);
@@ -536,6 +536,7 @@ namespace NorvoLor
 							// only the log messages are guarded by the entry check.
 							BLESequence = 0;
 							_BLETimer.Stop();
+							SyncRequestsUnderway = 0;
 
 							
 
@@ -638,6 +639,7 @@ namespace NorvoLor
 						}
 					}
 
+					RealTimeRetry = true;
 					RealTime();
                 }
 
@@ -720,6 +722,7 @@ namespace NorvoLor
 							if (verboseBLE == true) PasteMessageToTop("\nLet's try again\n");
 								
 							
+									RealTimeRetry = true;
 									RealTime();
 
 									

@@ -119,7 +119,7 @@ namespace NorvoLor
             set
             {
                 upperPlot = value;
-                OnPropertyChanged("TemperaturePlot");
+                OnPropertyChanged(nameof(UpperPlot));
             }
         }
         public PlotModel LowerPlot
@@ -129,7 +129,7 @@ namespace NorvoLor
             set
             {
                 lowerPlot = value;
-                OnPropertyChanged("RHPlot");
+                OnPropertyChanged(nameof(LowerPlot));
             }
         }
         readonly ContentPage _page;
@@ -422,9 +422,8 @@ AbsoluteMaximum = DateTimeAxis.ToDouble(DateTime.Now.ToLocalTime()),
 
         public async Task SyncNorvoLor()
 		{
-            // Each tap adds one to this counter, but nothing shown here lowers it except the two
-            // restart branches. After a sync that ends normally, a later tap can reach the
-            // "multiple sync request" branch instead of connecting.
+            // Each tap adds one to this counter. The restart branches step it back, and it goes
+            // back to zero when the sync ends: finished, handed to the cloud or abandoned.
             SyncRequestsUnderway++;
 
             // A tap during a search counts as giving up. The scan is stopped and the device
@@ -482,7 +481,11 @@ AbsoluteMaximum = DateTimeAxis.ToDouble(DateTime.Now.ToLocalTime()),
                     }
                     else Console.WriteLine("ERROR MULTIPLE SYNC REQUEST ***********************************************************************");
                 }
-                else await UserDialogs.Instance.AlertAsync("Bluetooth is OFF", "Bluetooth must be turned on to see NorvoLors", "cancel");
+                else
+                {
+                    SyncRequestsUnderway = 0;
+                    await UserDialogs.Instance.AlertAsync("Bluetooth is OFF", "Bluetooth must be turned on to see NorvoLors", "cancel");
+                }
             }
             else
             {
@@ -493,6 +496,7 @@ AbsoluteMaximum = DateTimeAxis.ToDouble(DateTime.Now.ToLocalTime()),
 		            // Bluetooth search.
 		            if (await UserDialogs.Instance.ConfirmAsync(AppResources.AppResources.SYNC_SEARCH_MESSAGE, AppResources.AppResources.SYNC_SEARCH_TITLE, AppResources.AppResources.SYNC_SEARCH_CANCEL , AppResources.AppResources.SYNC_SEARCH_CONFIRM) ) 
                     {
+                        SyncRequestsUnderway = 0;
                         if (Settings.Cloud2 != "Never") { 
                             Device.BeginInvokeOnMainThread(() =>
                             {
@@ -513,7 +517,11 @@ AbsoluteMaximum = DateTimeAxis.ToDouble(DateTime.Now.ToLocalTime()),
                             // skip the dialog and go straight to searching.
                             DeviceSearchApproved = true;
                         }
-                        else await UserDialogs.Instance.AlertAsync("Bluetooth is OFF", "Bluetooth must be turned on to see NorvoLors", "cancel");
+                        else
+                        {
+                            SyncRequestsUnderway = 0;
+                            await UserDialogs.Instance.AlertAsync("Bluetooth is OFF", "Bluetooth must be turned on to see NorvoLors", "cancel");
+                        }
                     }
                 }
                 else
@@ -647,6 +655,7 @@ else if (CurrentReading.Model.Contains("49") || CurrentReading.Model.Contains("5
             {
                 StateOfBLE = 11;
                 BLESequence = SEQ_IDLE;
+                SyncRequestsUnderway = 0;
                 App.Scanner.disconnectNorvoLorDevice();
             }
         }
@@ -726,6 +735,9 @@ else if (CurrentReading.Model.Contains("49") || CurrentReading.Model.Contains("5
             }
             await SyncMBM(localAddress);
         }
+
+        // The cloud sync after a Bluetooth sync is the full sync of Device Settings, for this address.
+        Task SyncMBM(string address) => new DeviceSettingsViewModel().FullBioSync(address);
    
         public async Task RealTime()
         {

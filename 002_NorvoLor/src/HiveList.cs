@@ -392,6 +392,7 @@ namespace NorvoLor
                             // Overwrites the live database in place. ListNeedsUpdating makes the
                             // next timer tick reload the list from it.
                             fNew.CopyTo(platform.DatabasePath, true);
+                            App.DatabaseWasReplaced = true;
                             App.ListNeedsUpdating = true;
                             System.Console.WriteLine("We did it!");
 
@@ -1041,6 +1042,7 @@ namespace NorvoLor
                         await BlobCache.LocalMachine.InvalidateAll();
                         FileInfo fNew = new FileInfo(newFileToDecompress);
                         fNew.CopyTo(platform.DatabasePath, true);
+                        App.DatabaseWasReplaced = true;
                         App.ListNeedsUpdating = true;
                         System.Console.WriteLine("We did it!");
 

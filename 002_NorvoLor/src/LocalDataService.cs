@@ -14,6 +14,8 @@ using Newtonsoft.Json;
 using Acr.UserDialogs;
 using System.Runtime.CompilerServices;
 
+// One shared instance serves every DependencyService.Get<IDataService>() call.
+[assembly: Xamarin.Forms.Dependency(typeof(NorvoLor.LocalDataService))]
 namespace NorvoLor
 {
         /// <summary>

@@ -15,7 +15,7 @@ namespace NorvoLor
         HttpClient client;
         public List<BIOItem> Items { get; private set; }
 
-        const string apiAddress = "https://app.beekeeping.io/api_v2/";
+        string apiAddress => Environment.GetEnvironmentVariable("NORVOLOR_API") ?? "https://app.beekeeping.io/api_v2/";
 
 
         public RestService()
@@ -29,7 +29,7 @@ namespace NorvoLor
         {
             string content = "";
 
-            Uri uri = new Uri(string.Format("https://app.beekeeping.io/api_v2/devices?api_id=" + Uri.EscapeDataString(UUID ?? ""), string.Empty));
+            Uri uri = new Uri(string.Format(apiAddress + "devices?api_id=" + Uri.EscapeDataString(UUID ?? ""), string.Empty));
             try
             {
                 HttpResponseMessage response = await client.GetAsync(uri);
@@ -51,7 +51,7 @@ namespace NorvoLor
         {
             string content = "";
             StringBuilder sb = new StringBuilder();
-            sb.Append(@"https://app.beekeeping.io/api_v2/device_inputs?device_uuid=" + Uri.EscapeDataString(Bio_DestinationDeviceUuid ?? ""));
+            sb.Append(apiAddress + @"device_inputs?device_uuid=" + Uri.EscapeDataString(Bio_DestinationDeviceUuid ?? ""));
             sb.Append(@"&min_timestamp=" + Start_Unix_TOD.ToString());
             sb.Append(@"&max_timestamp=" + End_Unix_TOD.ToString());
             Uri uri = new Uri(string.Format(sb.ToString(), string.Empty));
@@ -82,7 +82,7 @@ namespace NorvoLor
         {
             string content = "";
             StringBuilder sb = new StringBuilder();
-            sb.Append(@"https://app.beekeeping.io/api_v2/device_inputs?device_uuid=" + Uri.EscapeDataString(Bio_DestinationDeviceUuid ?? ""));
+            sb.Append(apiAddress + @"device_inputs?device_uuid=" + Uri.EscapeDataString(Bio_DestinationDeviceUuid ?? ""));
             sb.Append(@"&min_timestamp=" + Start_Unix_TOD.ToString());
             sb.Append(@"&max_timestamp=" + End_Unix_TOD.ToString());
             sb.Append(@"&offset=" + Start_Record.ToString());
@@ -110,7 +110,7 @@ namespace NorvoLor
             string content = "";
 
 
-            Uri uri = new Uri(string.Format("https://app.beekeeping.io/api_v2/apiaries?username=" + Uri.EscapeDataString(UserEmail ?? ""), string.Empty));
+            Uri uri = new Uri(string.Format(apiAddress + "apiaries?username=" + Uri.EscapeDataString(UserEmail ?? ""), string.Empty));
             try
             {
                 HttpResponseMessage response = await client.GetAsync(uri);
@@ -131,7 +131,7 @@ namespace NorvoLor
         public async Task<string> GetBIOHiveAsync(string UserEmail)
         {
             string content = "";
-            Uri uri = new Uri(string.Format("https://app.beekeeping.io/api_v2/hives?username=" + Uri.EscapeDataString(UserEmail ?? ""), string.Empty));
+            Uri uri = new Uri(string.Format(apiAddress + "hives?username=" + Uri.EscapeDataString(UserEmail ?? ""), string.Empty));
             List<string> HiveArray = new List<string>();
 
             try
@@ -222,7 +222,7 @@ namespace NorvoLor
                         if (First) { sb.AppendLine("  {"); First = false; }
                         else { sb.AppendLine(","); sb.AppendLine("  {"); }
 
-                        sb.AppendLine("     \"device_id\":\"" + item.UUID + "\",");
+                        sb.AppendLine("     \"device_id\":\"" + deviceName + "\",");
                         sb.AppendLine("     \"timestamp\":\"" + item.Unix_Time.ToString("00") + "\",");
                         sb.AppendLine("     \"model\":\"" + item.Model + "\",");
                         sb.AppendLine("     \"vendor\":\"NorvoLor\",");
@@ -334,7 +334,7 @@ namespace NorvoLor
 
             responseOut = "Could not POST to MyNorvoLor.com";
             HttpContent dataContent = new StringContent(sb.ToString(), Encoding.UTF8, "application/json");
-            Uri uri = new Uri(string.Format("https://app.beekeeping.io/api_v2/devices", string.Empty));
+            Uri uri = new Uri(string.Format(apiAddress + "devices", string.Empty));
             try
             {
                 HttpResponseMessage response = await client.PostAsync(uri, dataContent);
@@ -421,7 +421,7 @@ namespace NorvoLor
 
 			Response = "Could not POST to MyNorvoLor.com";
 
-			Uri uri = new Uri(string.Format("https://app.beekeeping.io/api_v2/users", string.Empty));
+			Uri uri = new Uri(string.Format(apiAddress + "users", string.Empty));
 
 			List<KeyValuePair<string, string>> pairList = values;
 			HttpContent dataContent = new FormUrlEncodedContent(pairList);
@@ -468,7 +468,7 @@ namespace NorvoLor
 
 			Response = "Could not POST to MyNorvoLor.com";
 
-			Uri uri = new Uri(string.Format("https://app.beekeeping.io/api_v2/apiaries", string.Empty));
+			Uri uri = new Uri(string.Format(apiAddress + "apiaries", string.Empty));
 
 			List<KeyValuePair<string, string>> pairList = values;
 			HttpContent dataContent = new FormUrlEncodedContent(pairList);
@@ -514,7 +514,7 @@ namespace NorvoLor
 
 			Response = "Could not POST to MyNorvoLor.com";
 
-			Uri uri = new Uri(string.Format("https://app.beekeeping.io/api_v2/hives", string.Empty));
+			Uri uri = new Uri(string.Format(apiAddress + "hives", string.Empty));
 
 			List<KeyValuePair<string, string>> pairList = values;
 			HttpContent dataContent = new FormUrlEncodedContent(pairList);
@@ -572,7 +572,7 @@ namespace NorvoLor
 
 			Response = "Could not POST to MyNorvoLor.com";
 
-			Uri uri = new Uri(string.Format("https://app.beekeeping.io/api_v2/devices", string.Empty));
+			Uri uri = new Uri(string.Format(apiAddress + "devices", string.Empty));
 
 			List<KeyValuePair<string, string>> pairList = values;
 			HttpContent dataContent = new FormUrlEncodedContent(pairList);
@@ -624,7 +624,7 @@ namespace NorvoLor
 			};
 			Response = "Could not Put to MyNorvoLor.com";
 
-			Uri uri = new Uri(string.Format("https://app.beekeeping.io/api_v2/devices", string.Empty));
+			Uri uri = new Uri(string.Format(apiAddress + "devices", string.Empty));
 
 			List<KeyValuePair<string, string>> pairList = values;
 			HttpContent dataContent = new FormUrlEncodedContent(pairList);
@@ -668,7 +668,7 @@ namespace NorvoLor
 
 			Response = "Could not POST to MyNorvoLor.com";
 
-			Uri uri = new Uri(string.Format("https://app.beekeeping.io/api_v2/apiaries", string.Empty));
+			Uri uri = new Uri(string.Format(apiAddress + "apiaries", string.Empty));
 			
 			try
 			{
@@ -705,7 +705,7 @@ namespace NorvoLor
 
 			Response = "Could not POST to MyNorvoLor.com";
 
-			Uri uri = new Uri(string.Format("https://app.beekeeping.io/api_v2/apiaries", string.Empty));
+			Uri uri = new Uri(string.Format(apiAddress + "apiaries", string.Empty));
 
 			try
 			{
@@ -741,7 +741,7 @@ namespace NorvoLor
 
 			Response = "Could not POST to MyNorvoLor.com";
 
-			Uri uri = new Uri(string.Format("https://app.beekeeping.io/api_v2/device", string.Empty));
+			Uri uri = new Uri(string.Format(apiAddress + "device", string.Empty));
 
 			try
 			{
@@ -777,7 +777,7 @@ namespace NorvoLor
 						
 			Response = "Could not POST to MyNorvoLor.com";
 
-			Uri uri = new Uri(string.Format("https://app.beekeeping.io/api_v2/logs/mobile_app_diagnostic", string.Empty));
+			Uri uri = new Uri(string.Format(apiAddress + "logs/mobile_app_diagnostic", string.Empty));
 
 			try
 			{
@@ -823,7 +823,7 @@ namespace NorvoLor
 			StringBuilder sb = new StringBuilder();
 			
 			Response = "Could not POST to MyNorvoLor.com";
-			Uri uri = new Uri(string.Format("https://app.beekeeping.io/api_v2/devices/notes", string.Empty));
+			Uri uri = new Uri(string.Format(apiAddress + "devices/notes", string.Empty));
 			sb.AppendLine("{");
 			sb.AppendLine("  \"username\" : \"" + UserName + "\",");
 			sb.AppendLine("  \"device_id\": \"" + DeviceID + "\",");

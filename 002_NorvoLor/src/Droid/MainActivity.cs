@@ -94,9 +94,7 @@ namespace NorvoLor.Droid
 						IncomingFile incFile = new IncomingFile();
 						incFile.Name = filenameInit;
 						incFile.ImportFilePath = filename;
-						// MemoryStream.ToString gives the type name, not the bytes; the data is
-						// read from ImportFilePath.
-						incFile.Content = response.ToString();
+						incFile.Content = System.Text.Encoding.UTF8.GetString(response.ToArray());
 						app.IncomingFile = incFile;
 					}
 

@@ -14,8 +14,7 @@ namespace NorvoLor.Droid
         {
             get
             {
-                string folder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                Directory.CreateDirectory(folder);
+                string folder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
                 return Path.Combine(folder, "NorvoLor.db3");
             }
         }

@@ -1,0 +1,142 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Android.Bluetooth;
+using NorvoLor.Droid;
+using OxyPlot.Series;
+using StandIns;
+using Xamarin.Forms;
+using Xunit;
+
+namespace NorvoLor.Tests
+{
+    /// <summary>
+    /// The sample sensors of stubs/sensors.json heard, synced and watched through the app's hive list
+    /// and graph page, with DroidTooth over the simulated sensors. Syncs wait on the app's 3-second
+    /// Bluetooth timer.
+    /// </summary>
+    public class BluetoothTests
+    {
+        static readonly string home = Directory.CreateTempSubdirectory("norvolor-bluetooth").FullName;
+        readonly List<string> asked = new List<string>();
+
+        static double Fahrenheit(double c) => c * 9 / 5 + 32;
+
+        static double[] Column(SimulatedSensor sensor, string name)
+        {
+            int i = Array.IndexOf(sensor.Columns, name);
+            return sensor.Readings.Select(r => i < 0 ? 0 : r[i]).ToArray();
+        }
+
+        static string Uuid(SimulatedSensor sensor) => sensor.Address.Substring(sensor.Address.Length - 8);
+
+        /// <summary>Starts the app as Android does and shows the hive list; a dialog is cancelled, a real-time note prompt answered.</summary>
+        HiveList Launch()
+        {
+            App.MostRecentBroodToothDevices.Clear();
+            var list = TestApp.Launch(home, asked, text => text.Contains("log note") ? "hive check" : "");
+            Settings.Cloud2 = "Never";
+            return list;
+        }
+
+        /// <summary>
+        /// Waits until the hive list has heard the sensors (their rows turn green), then leaves it for
+        /// a graph page, as a tap on a row does (the list stops scanning); returns each sensor's row.
+        /// </summary>
+        static NorvoLorReading[] Heard(HiveList list, params SimulatedSensor[] sensors)
+        {
+            var model = (HiveListViewModel)list.BindingContext;
+            NorvoLorReading Row(SimulatedSensor s) => model.Readings.FirstOrDefault(r => r.Address == Uuid(s) && r.HiveNameColor == Color.FromHex("208020")
+                && App.MostRecentBroodToothDevices.Any(d => d.UUID == r.Address));
+            Assert.True(MainThread.RunUntil(() => sensors.All(s => Row(s) != null), TimeSpan.FromSeconds(30)));
+            var rows = sensors.Select(Row).ToArray();
+            list.SendDisappearing();
+            return rows;
+        }
+
+        static HiveDetailViewModel Graph(NorvoLorReading row, out GraphPage page)
+        {
+            page = new GraphPage(row);
+            page.SendAppearing();
+            return (HiveDetailViewModel)page.BindingContext;
+        }
+
+        [Fact]
+        public void DiscoveryListsTheSampleSensorsWithTheirConditions()
+        {
+            var list = Launch();
+            string Expected(SimulatedSensor s)
+            {
+                var r = s.Readings.Length - 1;
+                int temperature = (int)Math.Round(Math.Round(Fahrenheit(Column(s, "tempC")[r]), 1), 0);
+                double weight = s.Model == 43 ? 2 * (Column(s, "left")[r] + Column(s, "right")[r])
+                    : Column(s, "left")[r] + Column(s, "right")[r] + Column(s, "left2")[r] + Column(s, "right2")[r];
+                return s.Model == 42 ? $"{temperature}°  {Column(s, "humidity")[r]}%RH" : $"{temperature}°  {weight:0.0}lb";
+            }
+
+            var rows = Heard(list, SimulatedSensors.All.ToArray());
+            Assert.Equal(SimulatedSensors.All.Select(Expected), rows.Select(r => r.CurrentConditions));
+            Assert.Contains(rows, r => r.Address == "1E:42:07" && r.CurrentConditions == "94°  63%RH");
+        }
+
+        [Fact]
+        public void SyncStoresAndPlotsEachSensorsLog()
+        {
+            var rows = Heard(Launch(), SimulatedSensors.All.ToArray());
+            var data = DependencyService.Get<IDataService>();
+            for (int n = 0; n < rows.Length; n++)
+            {
+                var sensor = SimulatedSensors.All[n];
+                var viewModel = Graph(rows[n], out var page);
+                viewModel.syncNorvoLorCommand.Execute(null);
+                List<NorvoLorLogReading> Stored() => data.GetAllLogReadingsUUID(Uuid(sensor)).Result
+                    .Where(r => r.RecordType == "Logged_Data").OrderBy(r => r.Sample).ToList();
+                Assert.True(MainThread.RunUntil(() => Stored().Count == sensor.Readings.Length, TimeSpan.FromSeconds(45)));
+                page.SendDisappearing();
+
+                double[] temperatures = Column(sensor, "tempC").Select(Fahrenheit).ToArray();
+                double[] lower = sensor.Model == 42 ? Column(sensor, "humidity")
+                    : Enumerable.Range(0, sensor.Readings.Length).Select(i => (sensor.Model == 43 ? 2 : 1)
+                        * (Column(sensor, "left")[i] + Column(sensor, "right")[i] + Column(sensor, "left2")[i] + Column(sensor, "right2")[i])).ToArray();
+                Assert.Equal(temperatures, Stored().Select(r => r.Temperature), (a, b) => Math.Abs(a - b) < 0.01);
+                Assert.Equal(temperatures, ((LineSeries)viewModel.UpperPlot.Series[0]).Points.Select(p => p.Y), (a, b) => Math.Abs(a - b) < 0.01);
+                Assert.Equal(lower, ((LineSeries)viewModel.LowerPlot.Series[0]).Points.Select(p => p.Y), (a, b) => Math.Abs(a - b) < 0.001);
+            }
+        }
+
+        [Fact]
+        public void RealTimeShowsALiveLine()
+        {
+            var sensor = SimulatedSensors.All.First(s => s.Model == 42);
+            var viewModel = Graph(Heard(Launch(), sensor)[0], out var page);
+            int r = sensor.Readings.Length - 1;
+            string line = $"B:{sensor.Battery:00} T:{Fahrenheit(Column(sensor, "tempC")[r]):00} H:{Column(sensor, "humidity")[r]:00}";
+
+            viewModel.RealTimeCommand.Execute(null);
+            Assert.True(MainThread.RunUntil(() => viewModel.MessageUser.Contains("#:") && viewModel.MessageUser.Contains(line), TimeSpan.FromSeconds(40)));
+            viewModel.RealTimeCommand.Execute(null);
+            Assert.True(MainThread.RunUntil(() => viewModel.MessageUser.StartsWith("Sample time set to"), TimeSpan.FromSeconds(10)));
+            page.SendDisappearing();
+        }
+
+        [Fact]
+        public void SyncWithBluetoothOffShowsTheAlert()
+        {
+            var viewModel = Graph(Heard(Launch(), SimulatedSensors.All[0])[0], out var page);
+            BluetoothAdapter.DefaultAdapter.Disable();
+            try
+            {
+                asked.Clear();
+                viewModel.syncNorvoLorCommand.Execute(null);
+                Assert.True(MainThread.RunUntil(() => asked.Any(a => a.Contains("Bluetooth is OFF")), TimeSpan.FromSeconds(5)));
+            }
+            finally
+            {
+                BluetoothAdapter.DefaultAdapter.Enable();
+                page.SendDisappearing();
+            }
+        }
+    }
+}

@@ -1,0 +1,117 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Builder;
+using StandIns;
+using Xamarin.Forms;
+using Xunit;
+
+namespace NorvoLor.Tests
+{
+    /// <summary>
+    /// The app against the local online service (stubs/OnlineService), started for each test on a
+    /// free loopback port with its sample seed; NORVOLOR_API points the app at it (and, after the
+    /// test, at a closed port). Each test is a new install: its own home and database.
+    /// </summary>
+    public class OnlineServiceTests : IDisposable
+    {
+        readonly string home = Directory.CreateTempSubdirectory("norvolor-online").FullName;
+        readonly WebApplication server = OnlineService.Program.Start(Path.Combine(AppContext.BaseDirectory, "online-seed.json"), "http://127.0.0.1:0");
+        readonly List<string> asked = new List<string>();
+
+        public void Dispose() => server.StopAsync().GetAwaiter().GetResult();
+
+        bool Asked(string text) { lock (asked) return asked.Any(a => a.Contains(text)); }
+
+        string Dialogs() { lock (asked) return string.Join("\n--\n", asked); }
+
+        /// <summary>What the app asked, then the hive list's rows.</summary>
+        string Shown(HiveListViewModel model) => Dialogs() + "\n-- rows: " + string.Join(", ", model.Readings.ToArray().Select(r => r.Address + " " + r.Model));
+
+        /// <summary>Starts the app as Android does and shows the hive list; answer() answers its dialogs.</summary>
+        HiveList Launch(string email, string password, Func<string, string> answer)
+        {
+            Environment.SetEnvironmentVariable("NORVOLOR_API", server.Urls.First() + "/api_v2/");
+            // The shared data service opens this home's database, and no sensor has been heard yet.
+            App.DatabaseWasReplaced = true;
+            App.MostRecentBroodToothDevices.Clear();
+            var list = TestApp.Launch(home, asked, answer);
+            Settings.Cloud2 = "Ask";
+            Settings.DefaultEmail = email;
+            Settings.BioPassword = password;
+            return list;
+        }
+
+        /// <summary>
+        /// Waits until the hive list has heard the sample sensor over Bluetooth: its row turns green
+        /// once the list scans and takes in new readings. Returns the list's model.
+        /// </summary>
+        HiveListViewModel Heard(HiveList list, string address = "1E:42:07")
+        {
+            var model = (HiveListViewModel)list.BindingContext;
+            Assert.True(MainThread.RunUntil(() => model.Readings.ToArray().Any(r => r.Address == address && r.HiveNameColor == Color.FromHex("208020")), TimeSpan.FromSeconds(30)), Shown(model));
+            return model;
+        }
+
+        /// <summary>The graph page of a sample sensor, once the hive list has heard it.</summary>
+        HiveDetailViewModel Graph(HiveList list, string address)
+        {
+            var model = Heard(list, address);
+            list.SendDisappearing();
+            var page = new GraphPage(model.Readings.First(r => r.Address == address));
+            page.SendAppearing();
+            return (HiveDetailViewModel)page.BindingContext;
+        }
+
+        [Fact]
+        public void AddDeviceByIdListsTheSeededDeviceAndRefusesAMalformedId()
+        {
+            var ids = new Queue<string>(new[] { "A1:B2:C3", "A1:B2-C3" });
+            var list = Launch("", "", text => text.Contains("if you know it's ID") ? ids.Dequeue() : text.Contains("We found") ? "Add" : "");
+            var plus = (IMenuItemController)list.ToolbarItems.Single(t => ((FileImageSource)t.IconImageSource).File == "plus4.png");
+            var model = Heard(list);
+
+            plus.Activate();
+            Assert.True(MainThread.RunUntil(() => model.Readings.ToArray().Any(r => r.Address == "A1:B2:C3" && r.Model == "42-2v05"), TimeSpan.FromSeconds(20)), Shown(model));
+            Assert.True(Asked("We found A1:B2:C3 in ZIP code 12345"), Shown(model));
+
+            plus.Activate();
+            Assert.True(MainThread.RunUntil(() => Asked("ID error"), TimeSpan.FromSeconds(5)), Shown(model));
+            list.SendDisappearing();
+        }
+
+        /// <summary>
+        /// A Bluetooth sync of a sample sensor, then the cloud sync it leads to: the account is created
+        /// and the log uploaded; the graph page's Cloud button then finds nothing missing.
+        /// </summary>
+        [Fact]
+        public void CloudSyncAfterBluetoothSyncCreatesTheAccountUploadsAndThenFindsNothingMissing()
+        {
+            string[] yes = { "We will now sync with the cloud", "Do you want to fill in data missing", "Creating a new MyNorvoLor.com account", "Ready to upload" };
+            var viewModel = Graph(Launch("new@example.com", "pollen", text => yes.Any(text.Contains) ? "1" : ""), "1E:42:07");
+
+            viewModel.syncNorvoLorCommand.Execute(null);
+            Assert.True(MainThread.RunUntil(() => Asked("The device was synchronized to MyNorvoLor.com") || Asked("Error"), TimeSpan.FromSeconds(60)), Dialogs());
+            Assert.True(Asked("new user does exist") && Asked("The device was synchronized to MyNorvoLor.com"), Dialogs());
+            string uploaded = Regex.Match(Dialogs(), @"Ready to upload (\d+) samples").Groups[1].Value;
+
+            lock (asked)
+                asked.Clear();
+            viewModel.syncNorvoLorCommand3.Execute(null);
+            Assert.True(MainThread.RunUntil(() => Asked("No new samples to transfer"), TimeSpan.FromSeconds(20)), Dialogs());
+            Assert.True(Asked($"Data before sync:{uploaded} records"), Dialogs());
+        }
+
+        [Fact]
+        public void CloudSyncRefusesAWrongPassword()
+        {
+            var viewModel = Graph(Launch("keeper@example.com", "wasp", text => text.Contains("Do you want to fill in data missing") ? "1" : ""), "1E:42:07");
+
+            viewModel.syncNorvoLorCommand3.Execute(null);
+            Assert.True(MainThread.RunUntil(() => Asked("That is not the correct password for this user."), TimeSpan.FromSeconds(10)), Dialogs());
+            Assert.Equal("", Settings.BioPassword);
+        }
+    }
+}

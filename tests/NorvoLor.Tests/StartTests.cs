@@ -1,0 +1,38 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using DroidHost;
+using StandIns;
+using Xunit;
+
+namespace NorvoLor.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void LauncherStartsTheHiveListShowingTheSampleSensors()
+        {
+            string home = Environment.GetEnvironmentVariable("HOME");
+            Func<string, Task<string>> ask = Terminal.Ask;
+            Environment.SetEnvironmentVariable("NORVOLOR_HOME", Path.Combine(Path.GetTempPath(), "norvolor-start-" + Guid.NewGuid().ToString("N")));
+            Terminal.Ask = text => Task.FromResult("");
+            MainThread.Clear();
+            try
+            {
+                Launcher.Launch(new string[0]);
+                Assert.IsType<HiveList>(Launcher.OnScreen());
+                string[] sensors = { "1E:42:07", "2B:43:11", "3C:49:25" };
+                Assert.True(MainThread.RunUntil(() => sensors.All(new Screen(Launcher.OnScreen()).Text.Contains), TimeSpan.FromSeconds(40)),
+                    new Screen(Launcher.OnScreen()).Text);
+            }
+            finally
+            {
+                Launcher.Sleep();
+                Terminal.Ask = ask;
+                Environment.SetEnvironmentVariable("NORVOLOR_HOME", null);
+                Environment.SetEnvironmentVariable("HOME", home);
+            }
+        }
+    }
+}
