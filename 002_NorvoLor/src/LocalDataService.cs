@@ -315,8 +315,8 @@ namespace NorvoLor
                 var dataPlatform = DependencyService.Get<IPlatform>();
 
 
-                // Each re-initialisation, including after App.DatabaseWasReplaced is set, opens a
-                // fresh connection to the current DatabasePath, DateTimes kept as ticks.
+                // Each re-initialisation, including after App.DatabaseWasReplaced is set, connects
+                // to the current DatabasePath, DateTimes kept as ticks.
                 _sqliteConn = new SQLiteAsyncConnection(dataPlatform.DatabasePath, true);
 
 

@@ -32,6 +32,7 @@ namespace StandIns
     public static class MainThread
     {
         static readonly List<(DateTime due, Action work)> queue = new List<(DateTime, Action)>();
+        static readonly SynchronizationContext context = new MainThreadContext();
         [ThreadStatic] static bool pumping;
 
         public static bool IsMainThread => pumping;
@@ -50,7 +51,10 @@ namespace StandIns
         {
             int ran = 0;
             bool was = pumping;
+            var previous = SynchronizationContext.Current;
             pumping = true;
+            // As on Android, an await begun on the UI thread goes on there.
+            SynchronizationContext.SetSynchronizationContext(context);
             try
             {
                 while (true)
@@ -71,6 +75,7 @@ namespace StandIns
             finally
             {
                 pumping = was;
+                SynchronizationContext.SetSynchronizationContext(previous);
             }
             return ran;
         }
@@ -99,6 +104,12 @@ namespace StandIns
             {
                 queue.Clear();
             }
+        }
+
+        sealed class MainThreadContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state) => MainThread.Post(() => d(state));
+            public override SynchronizationContext CreateCopy() => this;
         }
     }
 }

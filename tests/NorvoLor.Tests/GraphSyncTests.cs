@@ -82,7 +82,7 @@ namespace NorvoLor.Tests
             BluetoothAdapter.DefaultAdapter.Disable();
 
             Assert.True(MainThread.RunUntil(() => Shown("Restarting search process"), TimeSpan.FromSeconds(40)), string.Join("\n", messages));
-            Assert.True(Asked("Bluetooth is OFF"));
+            Assert.True(MainThread.RunUntil(() => Asked("Bluetooth is OFF"), TimeSpan.FromSeconds(5)));
         }
 
         [Fact]
@@ -118,12 +118,22 @@ namespace NorvoLor.Tests
             // The page's first load draws into the models it started with.
             MainThread.RunUntil(() => false, TimeSpan.FromSeconds(2));
 
-            viewModel.UpperPlot = new PlotModel { Title = "upper" };
-            viewModel.LowerPlot = new PlotModel { Title = "lower" };
-            MainThread.Pump();
+            PlotModel upper = viewModel.UpperPlot, lower = viewModel.LowerPlot;
+            try
+            {
+                viewModel.UpperPlot = new PlotModel { Title = "upper" };
+                viewModel.LowerPlot = new PlotModel { Title = "lower" };
+                MainThread.Pump();
 
-            Assert.Same(viewModel.UpperPlot, plots[0].Model);
-            Assert.Same(viewModel.LowerPlot, plots[1].Model);
+                Assert.Same(viewModel.UpperPlot, plots[0].Model);
+                Assert.Same(viewModel.LowerPlot, plots[1].Model);
+            }
+            finally
+            {
+                // The page stays subscribed to "RefreshPlot", which draws into the models' axes.
+                viewModel.UpperPlot = upper;
+                viewModel.LowerPlot = lower;
+            }
         }
     }
 }

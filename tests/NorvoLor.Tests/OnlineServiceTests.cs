@@ -20,8 +20,14 @@ namespace NorvoLor.Tests
         readonly string home = Directory.CreateTempSubdirectory("norvolor-online").FullName;
         readonly WebApplication server = OnlineService.Program.Start(Path.Combine(AppContext.BaseDirectory, "online-seed.json"), "http://127.0.0.1:0");
         readonly List<string> asked = new List<string>();
+        GraphPage page;
 
-        public void Dispose() => server.StopAsync().GetAwaiter().GetResult();
+        /// <summary>The graph page is left, so its timers and handlers stop before the next test.</summary>
+        public void Dispose()
+        {
+            page?.SendDisappearing();
+            server.StopAsync().GetAwaiter().GetResult();
+        }
 
         bool Asked(string text) { lock (asked) return asked.Any(a => a.Contains(text)); }
 
@@ -60,7 +66,7 @@ namespace NorvoLor.Tests
         {
             var model = Heard(list, address);
             list.SendDisappearing();
-            var page = new GraphPage(model.Readings.First(r => r.Address == address));
+            page = new GraphPage(model.Readings.ToArray().First(r => r.Address == address));
             page.SendAppearing();
             return (HiveDetailViewModel)page.BindingContext;
         }

@@ -73,7 +73,9 @@ namespace NorvoLor.Tests
             Launcher.Sleep();
 
             Launcher.Launch(new[] { "--share", gz });
-            Assert.True(MainThread.RunUntil(() => !App.ImportUnderway, TimeSpan.FromSeconds(10)));
+            // The import ends with the list reloading from the restored database.
+            Assert.True(MainThread.RunUntil(() => !App.ImportUnderway && !App.ListNeedsUpdating, TimeSpan.FromSeconds(10)));
+            MainThread.RunUntil(() => false, TimeSpan.FromSeconds(1));
 
             // The store is reopened on the restored file, brought up to the app's tables, and keeps
             // what the app saves next.
