@@ -7,7 +7,7 @@ namespace NorvoLor
 {
     /// <summary>
     /// Reads CSV text: the first record is the header, the rest are the rows. A quoted field may
-    /// hold the separator, line breaks and doubled quotes.
+    /// hold the separator, line breaks and doubled quotes, and keeps its spaces.
     /// </summary>
     public static class CsvParser
     {
@@ -38,6 +38,7 @@ namespace NorvoLor
             var fields = new List<string>();
             var field = new StringBuilder();
             bool quoted = false;
+            int spaces = 0;
             int i = 0;
             while (true)
             {
@@ -65,15 +66,25 @@ namespace NorvoLor
                     else
                         quoted = false;
                 }
-                else if (c == quote)
-                    quoted = true;
                 else if (c == separator)
                 {
                     fields.Add(field.ToString());
                     field.Clear();
+                    spaces = 0;
                 }
+                else if (c == ' ')
+                    spaces++;
                 else
-                    field.Append(c);
+                {
+                    // Spaces around an unquoted field (the app writes ", " between fields) are not
+                    // part of it; spaces between its characters are.
+                    field.Append(' ', field.Length > 0 ? spaces : 0);
+                    spaces = 0;
+                    if (c == quote)
+                        quoted = true;
+                    else
+                        field.Append(c);
+                }
             }
         }
     }

@@ -102,6 +102,8 @@ namespace NorvoLor
                 {
                     _reading.Note = _reading.Note + "Device changed to shown. ";
                 }
+                // Stamped now, so the change is the device's newest reading.
+                _reading.ReadDate = DateTime.Now;
                 await _dataService.SaveReading(_reading);
             }
         }
@@ -1173,6 +1175,45 @@ namespace NorvoLor
 
 
 
+                //Validate BIO account for this user
+
+              
+
+                if (!(Settings.DefaultEmail.Contains("@")) || Settings.BioPassword == "")
+                {
+
+                    var result = await UserDialogs.Instance.LoginAsync(new LoginConfig
+                    {
+                        Title = "MyNorvoLor.com credentials",
+                        Message = "If an account does not exist we will create one for you.",
+
+                        LoginValue = Settings.DefaultEmail,
+                        LoginPlaceholder = "e-mail address"
+
+
+                    });
+                    if (result.Ok)
+                    {
+                        if (result.LoginText.Contains("@") && result.Password != "")
+                        {
+                            Settings.DefaultEmail = result.LoginText;
+                            Settings.BioPassword = result.Password;
+                        }
+                        else
+                        {
+                            await UserDialogs.Instance.AlertAsync("Please enter both user e-mail and password", "Error");
+                            return;
+                        }
+                    }
+                    else
+                    {
+                        await UserDialogs.Instance.AlertAsync("Upload to MyNorvoLor.com cancelled", "Cancelled");
+                        return;
+                    }
+
+
+                }
+
             using (UserDialogs.Instance.Loading("Retrieving device information", null, null, true, null))
             {
             await _dataService.BuyTime();
@@ -1484,44 +1525,6 @@ namespace NorvoLor
             {
 
                 
-                //Validate BIO account for this user
-
-              
-
-                if (!(Settings.DefaultEmail.Contains("@")) || Settings.BioPassword == "")
-                {
-
-                    var result = await UserDialogs.Instance.LoginAsync(new LoginConfig
-                    {
-                        Title = "MyNorvoLor.com credentials",
-                        Message = "If an account does not exist we will create one for you.",
-
-                        LoginValue = Settings.DefaultEmail,
-                        LoginPlaceholder = "e-mail address"
-
-
-                    });
-                    if (result.Ok)
-                    {
-                        if (result.LoginText.Contains("@") && result.Password != "")
-                        {
-                            Settings.DefaultEmail = result.LoginText;
-                            Settings.BioPassword = result.Password;
-                        }
-                        else
-                        {
-                            await UserDialogs.Instance.AlertAsync("Please enter both user e-mail and password", "Error");
-                            return;
-                        }
-                    }
-                    else
-                    {
-                        await UserDialogs.Instance.AlertAsync("Upload to MyNorvoLor.com cancelled", "Cancelled");
-                        return;
-                    }
-
-
-                }
 
                 //BIO download device data
 

@@ -210,7 +210,7 @@ namespace NorvoLor
 			App.currentDeviceBeingReviewed.Retrieved = NorvoLorLog[NorvoLorLog.Count - 1].Unix_Time;
 			App.currentDeviceBeingReviewed.Battery = NorvoLorLog[NorvoLorLog.Count - 1].Battery;
 			App.currentDeviceBeingReviewed.Elapsed = NorvoLorLog[NorvoLorLog.Count - 1].Sample;
-			App.currentDeviceBeingReviewed.Temperature = (int)NorvoLorLog[NorvoLorLog.Count - 1].Temperature;
+			App.currentDeviceBeingReviewed.Temperature = (int)Math.Round(NorvoLorLog[NorvoLorLog.Count - 1].Temperature, 0);
 			App.currentDeviceBeingReviewed.Humidity = NorvoLorLog[NorvoLorLog.Count - 1].Humidity;
 			App.currentDeviceBeingReviewed.Weight = NorvoLorLog[NorvoLorLog.Count - 1].Weight;
 			App.currentDeviceBeingReviewed.WeightScaleFactor = NorvoLorLog[NorvoLorLog.Count - 1].WeightScaleFactor;

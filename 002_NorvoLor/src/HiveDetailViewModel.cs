@@ -15,6 +15,7 @@ using OxyPlot.Xamarin.Forms;
 using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
 using System.Linq;
+using Newtonsoft.Json;
 
 namespace NorvoLor
 {
@@ -736,8 +737,43 @@ else if (CurrentReading.Model.Contains("49") || CurrentReading.Model.Contains("5
             await SyncMBM(localAddress);
         }
 
-        // The cloud sync after a Bluetooth sync is the full sync of Device Settings, for this address.
-        Task SyncMBM(string address) => new DeviceSettingsViewModel().FullBioSync(address);
+        // The cloud sync first stores the device's MyNorvoLor.com inputs that the phone does not hold
+        // yet, marked "retrieved_BIO", and redraws the graph; then it runs the full sync of Device
+        // Settings for this address, which leaves those records out of its upload.
+        async Task SyncMBM(string address)
+        {
+            string deviceJson = await App.BIOManager.GetBIODeviceAsync(address);
+            if (parseVariable(deviceJson, "code").Contains("200"))
+            {
+                DeviceJason BIODevice = JsonConvert.DeserializeObject<DeviceJason>(deviceJson);
+                string inputsJson = await App.BIOManager.GetBIODeviceDataAsync(BIODevice.payload.uuid, 0, int.MaxValue);
+                if (parseVariable(inputsJson, "code").Contains("200"))
+                {
+                    var held = (await _dataService.GetAllLogReadingsUUID(_reading.Address)).Select(r => r.Unix_Time).ToList();
+                    var retrieved = JsonConvert.DeserializeObject<DeviceInputsJason>(inputsJson).payload.device_data.Where(d => !held.Contains(d.timestamp)).Select(d => new NorvoLorLogReading
+                    {
+                        UUID = _reading.Address,
+                        Model = BIODevice.payload.model,
+                        RecordType = "Logged_Data",
+                        Sample = Convert.ToInt32(d.sample),
+                        Unix_Time = d.timestamp,
+                        Excel_Time = d.timestamp / 86400.0 + 25569.0,
+                        TimeStamp = TimeConverters.ConvertUnix2DateTime(d.timestamp).ToLocalTime().ToString("MM/dd/yy HH:mm:ss"),
+                        DownloadTimeStamp = TimeConverters.ConvertDateTime2Unix(DateTime.Now),
+                        Battery = (int)Convert.ToDouble(d.battery_charge),
+                        Temperature = Convert.ToDouble(d.temperature),
+                        Humidity = (int)Convert.ToDouble(d.humidity),
+                        Weight = Convert.ToDouble(d.weight),
+                        WeightLRaw = Convert.ToDouble(d.weightlraw),
+                        WeightRRaw = Convert.ToDouble(d.weightrraw),
+                        Notes = "retrieved_BIO"
+                    }).ToList();
+                    await _dataService.SaveMultipleLogReadings(retrieved);
+                    await LoadLogData(_reading.Address);
+                }
+            }
+            await new DeviceSettingsViewModel().FullBioSync(address);
+        }
    
         public async Task RealTime()
         {

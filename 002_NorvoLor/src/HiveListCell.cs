@@ -35,18 +35,21 @@ namespace NorvoLor
             var idTap = new TapGestureRecognizer();
             idTap.Tapped += async (sender, e) =>
             {
+                // Taken before the dialog, as the list refilling while it is open can unbind the cell.
+                string address = (string)GetValue(HiveAddressProperty);
                 PromptResult result = await UserDialogs.Instance.PromptAsync("Enter a name for this hive", "Hive name", "OK", "Cancel", heading.Text, InputType.Default);
                 if (result.Ok)
-                    await DependencyService.Get<IDataService>().UpdateDevice((string)GetValue(HiveAddressProperty), result.Text);
+                    await DependencyService.Get<IDataService>().UpdateDevice(address, result.Text);
             };
             id.GestureRecognizers.Add(idTap);
 
             var deleteItem = new MenuItem { Text = "Delete", IsDestructive = true };
             deleteItem.Clicked += async (sender, e) =>
             {
+                string address = (string)GetValue(HiveAddressProperty);
                 if (await UserDialogs.Instance.ConfirmAsync("Delete " + heading.Text + " and all of its data?", "Delete device", "Delete", "Cancel"))
                 {
-                    await DependencyService.Get<IDataService>().DeleteSomeLogDataAndSomeDevice(new NorvoLorReading { Address = (string)GetValue(HiveAddressProperty) });
+                    await DependencyService.Get<IDataService>().DeleteSomeLogDataAndSomeDevice(new NorvoLorReading { Address = address });
                     App.ListNeedsUpdating = true;
                 }
             };

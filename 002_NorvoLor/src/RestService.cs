@@ -668,7 +668,7 @@ namespace NorvoLor
 
 			Response = "Could not POST to MyNorvoLor.com";
 
-			Uri uri = new Uri(string.Format(apiAddress + "apiaries", string.Empty));
+			Uri uri = new Uri(string.Format(apiAddress + "apiaries?uuid=" + Uri.EscapeDataString(Apiary ?? ""), string.Empty));
 			
 			try
 			{
@@ -705,7 +705,7 @@ namespace NorvoLor
 
 			Response = "Could not POST to MyNorvoLor.com";
 
-			Uri uri = new Uri(string.Format(apiAddress + "apiaries", string.Empty));
+			Uri uri = new Uri(string.Format(apiAddress + "hives?uuid=" + Uri.EscapeDataString(Hive ?? ""), string.Empty));
 
 			try
 			{
@@ -741,7 +741,7 @@ namespace NorvoLor
 
 			Response = "Could not POST to MyNorvoLor.com";
 
-			Uri uri = new Uri(string.Format(apiAddress + "device", string.Empty));
+			Uri uri = new Uri(string.Format(apiAddress + "device?uuid=" + Uri.EscapeDataString(Device ?? ""), string.Empty));
 
 			try
 			{

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using Android.Bluetooth;
 using NorvoLor.Droid;
@@ -13,14 +15,35 @@ using Xunit;
 namespace NorvoLor.Tests
 {
     /// <summary>
-    /// The sample sensors of stubs/sensors.json heard, synced and watched through the app's hive list
-    /// and graph page, with DroidTooth over the simulated sensors. Syncs wait on the app's 3-second
-    /// Bluetooth timer.
+    /// The sample sensors of stubs/sensors.json (and a test's own) heard, synced and watched through
+    /// the app's hive list and graph page, with DroidTooth over the simulated sensors. Syncs wait on
+    /// the app's 3-second Bluetooth timer.
     /// </summary>
-    public class BluetoothTests
+    public class BluetoothTests : IDisposable
     {
         static readonly string home = Directory.CreateTempSubdirectory("norvolor-bluetooth").FullName;
         readonly List<string> asked = new List<string>();
+        readonly List<SimulatedSensor> added = new List<SimulatedSensor>();
+
+        public void Dispose() => OnRadio(() => ((List<SimulatedSensor>)SimulatedSensors.All).RemoveAll(added.Contains));
+
+        /// <summary>Changes the sensors heard on the Bluetooth thread, where they advertise.</summary>
+        static void OnRadio(Action change)
+        {
+            var done = new ManualResetEventSlim();
+            Radio.Post(() => { change(); done.Set(); });
+            done.Wait();
+        }
+
+        /// <summary>A sensor of the test's own, heard beside the sample ones until the test ends.</summary>
+        SimulatedSensor Added(string address, int model, string firmware, double[][] readings)
+        {
+            var sensor = new SimulatedSensor { Address = address, Model = model, Firmware = firmware, Rssi = -60, Battery = 80, Period = 3600, AdvertisingRate = 8000, Columns = new[] { "tempC", "humidity" }, Readings = readings };
+            typeof(SimulatedSensor).GetMethod("Start", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(sensor, new object[] { DateTimeOffset.UtcNow.ToUnixTimeSeconds() });
+            added.Add(sensor);
+            OnRadio(() => ((List<SimulatedSensor>)SimulatedSensors.All).Add(sensor));
+            return sensor;
+        }
 
         static double Fahrenheit(double c) => c * 9 / 5 + 32;
 
@@ -32,11 +55,11 @@ namespace NorvoLor.Tests
 
         static string Uuid(SimulatedSensor sensor) => sensor.Address.Substring(sensor.Address.Length - 8);
 
-        /// <summary>Starts the app as Android does and shows the hive list; a dialog is cancelled, a real-time note prompt answered.</summary>
-        HiveList Launch()
+        /// <summary>Starts the app as Android does and shows the hive list; a dialog is cancelled (or answered by answer), a real-time note prompt answered.</summary>
+        HiveList Launch(Func<string, string> answer = null)
         {
             App.MostRecentBroodToothDevices.Clear();
-            var list = TestApp.Launch(home, asked, text => text.Contains("log note") ? "hive check" : "");
+            var list = TestApp.Launch(home, asked, answer ?? (text => text.Contains("log note") ? "hive check" : ""));
             Settings.Cloud2 = "Never";
             return list;
         }
@@ -137,6 +160,56 @@ namespace NorvoLor.Tests
                 BluetoothAdapter.DefaultAdapter.Enable();
                 page.SendDisappearing();
             }
+        }
+
+        [Fact]
+        public void Model41AndFirmwareBelow2ShowTheirNewestTemperatureOnTheListAndGraph()
+        {
+            double[][] readings = { new[] { 28.5, 50 }, new[] { 30.0, 55 } };
+            var sensors = new[] { Added("D4:36:39:51:41:01", 41, "2.60", readings), Added("D4:36:39:4A:42:02", 42, "1.90", readings) };
+            var rows = Heard(Launch(), sensors);
+            Assert.Equal(new[] { "86°", "86°  55%RH" }, rows.Select(r => r.CurrentConditions));
+            foreach (var row in rows)
+            {
+                var viewModel = Graph(row, out var page);
+                viewModel.syncNorvoLorCommand.Execute(null);
+                Assert.True(MainThread.RunUntil(() => viewModel.MessageUser.StartsWith("Sample time set to"), TimeSpan.FromSeconds(45)));
+                page.SendDisappearing();
+                Assert.Equal(Fahrenheit(30.0), ((LineSeries)viewModel.UpperPlot.Series[0]).Points.Last().Y, 0.01);
+                Assert.StartsWith("86°", App.currentDeviceBeingReviewed.CurrentConditions);
+            }
+        }
+
+        [Fact]
+        public void SyncAfterClearingTheMemoryEndsAndKeepsTheGraph()
+        {
+            var sensor = Added("D4:36:39:4B:42:03", 42, "2.31", Enumerable.Range(0, 7000).Select(i => new[] { 33 + i % 10 * 0.2, 55 }).ToArray());
+            var row = Heard(Launch(text => text.Contains("Clear device memory") ? "Clear" : ""), sensor)[0];
+            var viewModel = Graph(row, out var page);
+            List<(double, double)> points = null;
+            for (int sync = 0; sync < 2; sync++)
+            {
+                viewModel.MessageUser = "";
+                viewModel.syncNorvoLorCommand.Execute(null);
+                Assert.True(MainThread.RunUntil(() => viewModel.MessageUser.StartsWith("Transfer Complete!") || viewModel.MessageUser.StartsWith("No new data"), TimeSpan.FromSeconds(45)));
+                var shown = ((LineSeries)viewModel.UpperPlot.Series[0]).Points.Select(p => (p.X, p.Y)).ToList();
+                Assert.Equal(points ?? shown, shown);
+                points = shown;
+            }
+            page.SendDisappearing();
+        }
+
+        [Fact]
+        public void ResetAndroidBluetoothInSettingsTurnsItOffAndOnAndScansAgain()
+        {
+            var sensor = SimulatedSensors.All[0];
+            Heard(Launch(text => text.StartsWith("Bluetooth\n") ? "Reset Android Bluetooth" : text.StartsWith("Reset BLE") ? "Reset" : ""), sensor);
+            App.MostRecentBroodToothDevices.Clear();
+
+            new SettingsViewModel().BluetoothConfigCommand.Execute(null);
+            Assert.True(MainThread.RunUntil(() => !BluetoothAdapter.DefaultAdapter.IsEnabled, TimeSpan.FromSeconds(5)));
+            Assert.True(MainThread.RunUntil(() => BluetoothAdapter.DefaultAdapter.IsEnabled && App.MostRecentBroodToothDevices.Any(d => d.UUID == Uuid(sensor)), TimeSpan.FromSeconds(15)));
+            App.Scanner.StopScan();
         }
     }
 }

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using OxyPlot.Series;
 using Microsoft.AspNetCore.Builder;
 using StandIns;
 using Xamarin.Forms;
@@ -89,18 +91,20 @@ namespace NorvoLor.Tests
         }
 
         /// <summary>
-        /// A Bluetooth sync of a sample sensor, then the cloud sync it leads to: the account is created
-        /// and the log uploaded; the graph page's Cloud button then finds nothing missing.
+        /// A Bluetooth sync of a sample sensor on a fresh install, then the cloud sync it leads to: the
+        /// credentials are asked first, the account is created with them and the log uploaded; the
+        /// graph page's Cloud button then logs in with them and finds nothing missing.
         /// </summary>
         [Fact]
         public void CloudSyncAfterBluetoothSyncCreatesTheAccountUploadsAndThenFindsNothingMissing()
         {
             string[] yes = { "We will now sync with the cloud", "Do you want to fill in data missing", "Creating a new MyNorvoLor.com account", "Ready to upload" };
-            var viewModel = Graph(Launch("new@example.com", "pollen", text => yes.Any(text.Contains) ? "1" : ""), "1E:42:07");
+            var viewModel = Graph(Launch("", "", text => yes.Any(text.Contains) ? "1" : text.Contains("MyNorvoLor.com credentials") ? "new@example.com" : text == "password:" ? "pollen" : ""), "1E:42:07");
 
             viewModel.syncNorvoLorCommand.Execute(null);
             Assert.True(MainThread.RunUntil(() => Asked("The device was synchronized to MyNorvoLor.com") || Asked("Error"), TimeSpan.FromSeconds(60)), Dialogs());
             Assert.True(Asked("new user does exist") && Asked("The device was synchronized to MyNorvoLor.com"), Dialogs());
+            Assert.Equal("pollen", Settings.BioPassword);
             string uploaded = Regex.Match(Dialogs(), @"Ready to upload (\d+) samples").Groups[1].Value;
 
             lock (asked)
@@ -108,6 +112,47 @@ namespace NorvoLor.Tests
             viewModel.syncNorvoLorCommand3.Execute(null);
             Assert.True(MainThread.RunUntil(() => Asked("No new samples to transfer"), TimeSpan.FromSeconds(20)), Dialogs());
             Assert.True(Asked($"Data before sync:{uploaded} records"), Dialogs());
+        }
+
+        /// <summary>
+        /// A device added by ID is not heard: Sync -> Cloud, and later the Cloud button, store its
+        /// cloud inputs once, as retrieved records the graph shows.
+        /// </summary>
+        [Fact]
+        public async Task CloudSyncRetrievesTheDevicesCloudInputsOnce()
+        {
+            Launch("", "", text => text.Contains(AppResources.AppResources.SYNC_SEARCH_TITLE) ? AppResources.AppResources.SYNC_SEARCH_CANCEL : text.Contains("We will now sync") ? "1" : "").SendDisappearing();
+            var reading = new NorvoLorReading { Address = "A1:B2:C3", Model = "42-2v05", FWVersion = 2.0, ReadDate = DateTime.Now, SamplePeriod = 3600, WeightScaleFactor = 2 };
+            await DependencyService.Get<IDataService>().SaveReading(reading);
+            page = new GraphPage(reading);
+            page.SendAppearing();
+            var viewModel = (HiveDetailViewModel)page.BindingContext;
+
+            foreach (var sync in new[] { viewModel.syncNorvoLorCommand, viewModel.syncNorvoLorCommand3 })
+            {
+                lock (asked)
+                    asked.Clear();
+                sync.Execute(null);
+                Assert.True(MainThread.RunUntil(() => Asked("Do you want to fill in data missing"), TimeSpan.FromSeconds(20)), Dialogs());
+                var stored = (await DependencyService.Get<IDataService>().GetAllLogReadingsUUID("A1:B2:C3")).Where(r => r.Notes == "retrieved_BIO");
+                Assert.Equal(new[] { 94.1, 94.55, 95.0, 93.65 }, stored.Select(r => r.Temperature));
+                // Readings older than two months are plotted one in four: the newest of the four.
+                Assert.Equal(93.65, ((LineSeries)viewModel.UpperPlot.Series[0]).Points.Single().Y);
+            }
+        }
+
+        [Fact]
+        public async Task DeleteCallsRemoveTheApiaryHiveAndDeviceTheyName()
+        {
+            Environment.SetEnvironmentVariable("NORVOLOR_API", server.Urls.First() + "/api_v2/");
+            var bio = new BIOItemManager(new RestService());
+            await bio.DeleteBioDevice("keeper@example.com", "honey", "5d0c3a6e-0004-4c1a-9a55-000000000001");
+            await bio.DeleteBioHive("keeper@example.com", "honey", "5d0c3a6e-0003-4c1a-9a55-000000000001");
+            Assert.DoesNotContain("A1:B2:C3", await bio.GetBIODeviceAsync("A1:B2:C3"));
+            Assert.DoesNotContain("Hive 1", await bio.GetBIOHiveAsync("keeper@example.com"));
+            Assert.Contains("Orchard", await bio.GetBIOApiaryAsync("keeper@example.com"));
+            await bio.DeleteBioApiary("keeper@example.com", "honey", "5d0c3a6e-0002-4c1a-9a55-000000000001");
+            Assert.DoesNotContain("Orchard", await bio.GetBIOApiaryAsync("keeper@example.com"));
         }
 
         [Fact]

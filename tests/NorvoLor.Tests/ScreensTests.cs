@@ -92,8 +92,11 @@ namespace NorvoLor.Tests
             var cell = new HiveListCell();
             cell.SetBinding(HiveListCell.HeadingTextProperty, "DisplayName");
             cell.SetBinding(HiveListCell.HiveAddressProperty, "Address");
-            cell.BindingContext = (await data.GetAllReadings()).First();
+            var reading = (await data.GetAllReadings()).First();
+            cell.BindingContext = reading;
             var id = (View)Views(cell.View).OfType<Label>().Single(l => l.Text == Address).Parent;
+            // The list refills while the dialog is open, and the cell loses its binding context.
+            Terminal.Ask = text => { cell.BindingContext = null; return Task.FromResult(answers.Dequeue()); };
 
             App.ListNeedsUpdating = false;
             answers.Enqueue("North hive");
@@ -101,12 +104,29 @@ namespace NorvoLor.Tests
             Assert.True(MainThread.RunUntil(() => App.ListNeedsUpdating, TimeSpan.FromSeconds(10)));
             Assert.All(await data.GetAllReadings(), r => Assert.Equal("North hive", r.HiveName));
 
+            cell.BindingContext = reading;
             App.ListNeedsUpdating = false;
             answers.Enqueue("Delete");
             ((IMenuItemController)cell.ContextActions.Single(a => a.Text == "Delete")).Activate();
             Assert.True(MainThread.RunUntil(() => App.ListNeedsUpdating, TimeSpan.FromSeconds(10)));
             Assert.Empty(await data.GetAllReadings());
             Assert.Empty(await data.GetAllLogReadingsUUID(Address));
+        }
+
+        [Fact]
+        public async Task HidingAndShowingADeviceIsStoredAsItsNewestReading()
+        {
+            await StoreSensor();
+            App.currentDeviceBeingReviewed = (await data.GetLatestReadings()).Single();
+            foreach (bool hide in new[] { true, false })
+            {
+                // The list saves a newer "Data Refresh" row for the device while its settings are open.
+                await data.SaveReading(new NorvoLorReading { Address = Address, Model = "41-2v10", ReadDate = DateTime.Now, Note = "Data Refresh" });
+                var settings = new DeviceSettingsViewModel();
+                App.desiredSettings.HideDevice = hide;
+                await settings.UpdateNorvoLorDevice(App.currentDeviceBeingReviewed);
+                Assert.Equal(hide, (await data.GetLatestReadings()).Single().HideDevice);
+            }
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Android.Bluetooth;
 using Android.Bluetooth.LE;
 using Java.Util;
@@ -22,7 +23,7 @@ namespace NorvoLor.Droid
         static readonly UUID DataUuid = UUID.FromString("6e766c02-7f1a-4c3e-9b21-5d0c7a3e1b00");
         static readonly UUID ClientConfigUuid = UUID.FromString("00002902-0000-1000-8000-00805f9b34fb");
 
-        const byte ReadStatus = 0x01, ReadCal = 0x02, ReadData = 0x03, SetSamplingDuration = 0x04, SetAdvertisingRate = 0x05, Erase = 0x06, TurnOff = 0x07, FlashLed = 0x08;
+        const byte ReadStatus = 0x01, ReadCal = 0x02, ReadData = 0x03, SetSamplingDuration = 0x04, SetAdvertisingRate = 0x05, Erase = 0x06, TurnOff = 0x07;
 
         public event EventHandler<BroodToothDeviceDiscoveredEventArgs> DeviceDiscovered;
         public event EventHandler<string> BLEMessage;
@@ -61,7 +62,9 @@ namespace NorvoLor.Droid
             {
                 if (gatt != null && ready && connectedAddress == device.FullUUID)
                 {
-                    BLEMessage?.Invoke(this, "B42_Ready");
+                    // Android answers a connect on a live link with a callback a moment later,
+                    // after the caller has marked itself as connecting, not inside the call.
+                    Task.Delay(100).ContinueWith(_ => BLEMessage?.Invoke(this, "B42_Ready"));
                     return;
                 }
                 gatt?.Disconnect();
@@ -87,7 +90,21 @@ namespace NorvoLor.Droid
         public void setAdvertisingRate(int rate) => Write(SetAdvertisingRate, rate);
         public void OTAErase1() => Write(Erase);
         public void turnOffT2() => Write(TurnOff);
-        public void flashLED() => Write(FlashLed);
+
+        /// <summary>
+        /// Resets the phone's Bluetooth (Settings' "Reset Android Bluetooth"): the adapter goes off,
+        /// which drops any link and ends the scan, comes on again, and scanning resumes.
+        /// </summary>
+        public void flashLED() => Task.Run(async () =>
+        {
+            adapter.Disable();
+            while (adapter.State != State.Off)
+                await Task.Delay(100);
+            adapter.Enable();
+            while (!adapter.IsEnabled)
+                await Task.Delay(100);
+            ScanForDevices(true);
+        });
 
         void Write(byte opcode, params int[] args)
         {

@@ -25,34 +25,47 @@ namespace Android.Bluetooth
 
     public enum GattStatus { Success = 0, Failure = 257 }
     public enum ProfileState { Disconnected = 0, Connected = 2 }
+    public enum State { Off = 10, TurningOn = 11, On = 12, TurningOff = 13 }
 
     public class BluetoothAdapter
     {
         static readonly BluetoothAdapter adapter = new BluetoothAdapter();
-        bool enabled = true;
 
         public static BluetoothAdapter DefaultAdapter => adapter;
 
-        public bool IsEnabled => enabled;
+        public State State { get; private set; } = State.On;
+
+        public bool IsEnabled => State == State.On;
 
         /// <summary>Null while Bluetooth is off, as on Android.</summary>
-        public LE.BluetoothLeScanner BluetoothLeScanner => enabled ? LE.BluetoothLeScanner.Instance : null;
+        public LE.BluetoothLeScanner BluetoothLeScanner => IsEnabled ? LE.BluetoothLeScanner.Instance : null;
 
         public BluetoothDevice GetRemoteDevice(string address) => new BluetoothDevice(address);
 
-        /// <summary>Turns the radio off: scans end and every link drops.</summary>
+        /// <summary>Turns the radio off, which takes a moment: scans end and every link drops.</summary>
         public bool Disable()
         {
-            enabled = false;
+            if (State == State.Off)
+                return true;
+            State = State.TurningOff;
             LE.BluetoothLeScanner.Instance.StopAll();
             foreach (var sensor in SimulatedSensors.All)
                 sensor.Link?.Drop();
+            System.Threading.Thread.Sleep(2000);
+            State = State.Off;
+            Terminal.Out.WriteLine("[bluetooth] off");
             return true;
         }
 
+        /// <summary>Turns the radio on, which takes a moment.</summary>
         public bool Enable()
         {
-            enabled = true;
+            if (State == State.On)
+                return true;
+            State = State.TurningOn;
+            System.Threading.Thread.Sleep(2000);
+            State = State.On;
+            Terminal.Out.WriteLine("[bluetooth] on");
             return true;
         }
     }

@@ -64,13 +64,14 @@ namespace StandIns
     /// <summary>
     /// One sensor. Readings are [column values] as Columns names them (tempC, humidity, left,
     /// right, left2, right2; weights in the sensor's unit), one each Period seconds, the last one a
-    /// period before the file is loaded. The log holds a period and time record, then one entry
-    /// per reading; entry n is sample n, and Elapsed is the newest sample's number.
+    /// period before the file is loaded. The log holds a period and time record (none on old
+    /// firmware), then one entry per reading; entry n is sample n, and Elapsed is the newest
+    /// sample's number.
     /// </summary>
     public class SimulatedSensor
     {
         // The firmware's command opcodes and GATT layout.
-        const byte ReadStatus = 0x01, ReadCal = 0x02, ReadLog = 0x03, SetSampling = 0x04, SetAdvertising = 0x05, EraseLog = 0x06, PowerOff = 0x07, FlashLed = 0x08;
+        const byte ReadStatus = 0x01, ReadCal = 0x02, ReadLog = 0x03, SetSampling = 0x04, SetAdvertising = 0x05, EraseLog = 0x06, PowerOff = 0x07;
         static readonly UUID Service = UUID.FromString("6e766c00-7f1a-4c3e-9b21-5d0c7a3e1b00");
         static readonly UUID Command = UUID.FromString("6e766c01-7f1a-4c3e-9b21-5d0c7a3e1b00");
         static readonly UUID Data = UUID.FromString("6e766c02-7f1a-4c3e-9b21-5d0c7a3e1b00");
@@ -114,12 +115,20 @@ namespace StandIns
             return i < 0 ? 0 : reading[i];
         }
 
-        /// <summary>Hundredths of a degree C plus 50 on the 47 family, the 0..65535 = -49..266 F scale on others.</summary>
+        /// <summary>Firmware below 2 outside the 47 family: status in the old layout, log entries without record type or battery.</summary>
+        bool Old => Major < 2 && !(Model == 47 || Model == 49 || Model == 52 || Model == 56 || Model == 57 || Model == 58);
+
+        /// <summary>
+        /// Hundredths of a degree C plus 50 on the 47 family, 0..65536 = -40..125 C on model 41 and
+        /// firmware below 2, the 0..65535 = -49..266 F scale on others.
+        /// </summary>
         int Temperature(double[] reading)
         {
             double c = Value(reading, "tempC");
             if (Model == 47 || Model == 49 || Model == 52 || Model == 56 || Model == 57 || Model == 58)
                 return (int)Math.Round((c + 50) * 100);
+            if (Model == 41 || Major < 2)
+                return (int)Math.Round((c + 40) * 65536 / 165);
             return (int)Math.Round((c * 9 / 5 + 32 + 49) * 65535 / 315);
         }
 
@@ -134,11 +143,13 @@ namespace StandIns
                 bytes[at + i] = (byte)(value >> (8 * i));
         }
 
-        internal void Start(long now)
+        /// <summary>A new log, at start and after an erase: its period and time records dated start (none on old firmware).</summary>
+        void NewLog(int start)
         {
-            int start = (int)(now - (long)Readings.Length * Period);
             var first = new byte[16];
-            if (FourChannels)
+            if (Old)
+                log = new List<byte[]>();
+            else if (FourChannels)
             {
                 first[0] = 0xFB;
                 BinaryPrimitives.WriteUInt16BigEndian(first.AsSpan(2), (ushort)Period);
@@ -155,6 +166,11 @@ namespace StandIns
                 BinaryPrimitives.WriteInt32BigEndian(time.AsSpan(1), start);
                 log = new List<byte[]> { first, time };
             }
+        }
+
+        internal void Start(long now)
+        {
+            NewLog((int)(now - (long)Readings.Length * Period));
             string[] channels = Model == 49 ? new[] { "right", "left", "right2", "left2" } : new[] { "left", "right", "left2", "right2" };
             foreach (var reading in Readings)
             {
@@ -164,7 +180,7 @@ namespace StandIns
                 entry[3] = (byte)Value(reading, "humidity");
                 for (int i = 0; i < 4; i++)
                     Put(entry, 4 + 2 * i, Weight(reading, channels[i]));
-                log.Add(entry);
+                log.Add(Old ? entry[1..] : entry);
             }
             live = new Timer(_ => Radio.Post(SendLive), null, 5000, 5000);
         }
@@ -212,9 +228,9 @@ namespace StandIns
                 case ReadStatus:
                     var status = new byte[20];
                     status[0] = 1;
-                    Encoding.ASCII.GetBytes($"v{Major}.{Minor:00}".PadRight(6), 0, 6, status, 7);
+                    Encoding.ASCII.GetBytes($"v{Major}.{Minor:00}".PadRight(6), 0, 6, status, Old ? 3 : 7);
                     Put(status, 14, Elapsed);
-                    Put(status, 18, Period);
+                    Put(status, Old ? 17 : 18, Period);
                     Send(status);
                     break;
                 case ReadCal:
@@ -240,26 +256,24 @@ namespace StandIns
                     AdvertisingRate = Arg(0);
                     break;
                 case EraseLog:
-                    log.Clear();
+                    NewLog((int)DateTimeOffset.UtcNow.ToUnixTimeSeconds());
                     break;
                 case PowerOff:
                     Powered = false;
                     Link?.Drop();
-                    break;
-                case FlashLed:
-                    Terminal.Out.WriteLine("NorvoLor " + Address + " flashes its LED");
                     break;
             }
         }
 
         /// <summary>
         /// Samples start to start + length (length 0: to the newest) in 20-byte packets: type 5, the
-        /// first sample's number in three bytes, then 16-byte entries (format 49) or 8-byte ones.
-        /// Format 49 sends its last entry as type 6; others end with a bare type 6.
+        /// first sample's number in three bytes, then 16-byte entries (format 49), 3-byte ones
+        /// (format 0) or 8-byte ones. Format 49 sends its last entry as type 6; others end with a
+        /// bare type 6.
         /// </summary>
         void SendLog(int start, int length, int format)
         {
-            int size = format == 49 ? 16 : 8, perPacket = 16 / size;
+            int size = format == 49 ? 16 : format == 0 ? 3 : 8, perPacket = 16 / size;
             int end = length == 0 ? log.Count : Math.Min(log.Count, start + length + 1);
             for (int i = start; i < end; i += perPacket)
             {
