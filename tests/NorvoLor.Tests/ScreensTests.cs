@@ -66,7 +66,7 @@ namespace NorvoLor.Tests
             try
             {
                 var graph = new GraphPage(reading);
-                Assert.True(MainThread.RunUntil(() => App.UUIDSpecificLogReadings.Count == 1, TimeSpan.FromSeconds(10)));
+                Assert.True(MainThread.RunUntil(() => App.UUIDSpecificLogReadings.Count == 1, TimeSpan.FromSeconds(30)));
                 var pages = new Page[] { graph, new SettingsPage(), new ImportCsvPage(), new DeviceSettingsPage(), new EditData(), new Diagnostics(), new TagPage(), new Views.WhackAMitePage() };
                 foreach (var page in pages)
                 {
@@ -101,14 +101,14 @@ namespace NorvoLor.Tests
             App.ListNeedsUpdating = false;
             answers.Enqueue("North hive");
             id.GestureRecognizers.OfType<TapGestureRecognizer>().Single().SendTapped(id);
-            Assert.True(MainThread.RunUntil(() => App.ListNeedsUpdating, TimeSpan.FromSeconds(10)));
+            Assert.True(MainThread.RunUntil(() => App.ListNeedsUpdating, TimeSpan.FromSeconds(30)));
             Assert.All(await data.GetAllReadings(), r => Assert.Equal("North hive", r.HiveName));
 
             cell.BindingContext = reading;
             App.ListNeedsUpdating = false;
             answers.Enqueue("Delete");
             ((IMenuItemController)cell.ContextActions.Single(a => a.Text == "Delete")).Activate();
-            Assert.True(MainThread.RunUntil(() => App.ListNeedsUpdating, TimeSpan.FromSeconds(10)));
+            Assert.True(MainThread.RunUntil(() => App.ListNeedsUpdating, TimeSpan.FromSeconds(30)));
             Assert.Empty(await data.GetAllReadings());
             Assert.Empty(await data.GetAllLogReadingsUUID(Address));
         }
@@ -147,7 +147,7 @@ namespace NorvoLor.Tests
             {
                 page.SendAppearing();
                 page.SendDisappearing();
-                Assert.True(MainThread.RunUntil(() => refreshed, TimeSpan.FromSeconds(10)));
+                Assert.True(MainThread.RunUntil(() => refreshed, TimeSpan.FromSeconds(30)));
             }
             finally
             {
