@@ -116,7 +116,10 @@ namespace StandIns
         }
 
         /// <summary>Firmware below 2 outside the 47 family: status in the old layout, log entries without record type or battery.</summary>
-        bool Old => Major < 2 && !(Model == 47 || Model == 49 || Model == 52 || Model == 56 || Model == 57 || Model == 58);
+        bool Old => Major < 2 && !Family47;
+
+        /// <summary>The 47 family, whose temperatures are hundredths of a degree C plus 50.</summary>
+        bool Family47 => Model == 47 || Model == 49 || Model == 52 || Model == 56 || Model == 57 || Model == 58;
 
         /// <summary>
         /// Hundredths of a degree C plus 50 on the 47 family, 0..65536 = -40..125 C on model 41 and
@@ -125,7 +128,7 @@ namespace StandIns
         int Temperature(double[] reading)
         {
             double c = Value(reading, "tempC");
-            if (Model == 47 || Model == 49 || Model == 52 || Model == 56 || Model == 57 || Model == 58)
+            if (Family47)
                 return (int)Math.Round((c + 50) * 100);
             if (Model == 41 || Major < 2)
                 return (int)Math.Round((c + 40) * 65536 / 165);
