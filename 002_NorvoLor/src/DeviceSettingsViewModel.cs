@@ -624,7 +624,7 @@ namespace NorvoLor
 
                     for (int i = 0; i < NorvoLorRebuildLog1.Count; i++)
                     {
-                        if (Math.Abs(Math.Round(NorvoLorRebuildLog1[i].Temperature, 1) - NorvoLorRebuildLogBRM[i].Temperature) < .001)
+                        if (Math.Abs(Math.Round(NorvoLorRebuildLog1[i].Temperature, 1) - NorvoLorRebuildLog1[i].Temperature) < .001)
                         {
                             fudge = .1;
                         }
@@ -838,7 +838,7 @@ namespace NorvoLor
                             // Each reset time the record was downloaded after adds another 100000,
                             // so samples stay unique across counter restarts. A record downloaded
                             // after both of two resets ends up with sample + 200000.
-                            NorvoLorRebuildLogBRM[i].Sample = temp + (100000 * (j + 1));
+                            NorvoLorRebuildLogBRM[i].Sample = temp + 100000;
                         }
                     }
                 }
@@ -1589,7 +1589,7 @@ namespace NorvoLor
                                                     // as in the rebuild.
                                                     _item.Excel_Time = (double)(dItem.timestamp / 86400.0 + 25569.0);
                                                     _item.TimeStamp = downloadTime.ToLocalTime().ToString("MM/dd/yy HH:mm:ss");
-                                                    _item.DownloadTimeStamp = TimeConverters.ConvertDateTime2Unix(DateTime.Now);
+                                                    _item.DownloadTimeStamp = TimeConverters.ConvertDateTime2Unix(DateTime.Now.ToUniversalTime());
                                                     _item.Signal = 0;
                                                     double _battery = Convert.ToDouble(dItem.battery_charge);
                                                     _item.Battery = Convert.ToInt16(_battery);
@@ -1630,7 +1630,7 @@ namespace NorvoLor
                                         offset = offset + xferSize;
                                         // Progress is the share of offset to total. Offset 2000 of
                                         // 5000 shows 40.
-                                        int tempPercent = offset * 100 / totalRecords;
+                                        int tempPercent = totalRecords > 0 ? offset * 100 / totalRecords : 100;
                                         dialog.PercentComplete = tempPercent;
                                     } while (offset < totalRecords);
 
@@ -1719,26 +1719,8 @@ namespace NorvoLor
                         string postResult;
                         string parsedPostResult;
 
-                        string tempPost = await App.BIOManager.PostBIOAsync(NorvoLorRebuildLog2, Bio_DestinationDeviceUuid, Bio_DestinationDevice);
-                        parsedPostResult = parseVariable(tempPost, "code");
+                        string tempPost;
 
-                        try
-                        {
-                            responseCode = Convert.ToInt16(parsedPostResult);
-                        }
-                        catch
-                        {
-                            responseCode = 999;
-                        }
-                        // Any code of 300 or more aborts, including 999 from an unparseable reply.
-                        if ((responseCode != 200) && (responseCode >= 300))
-                        {
-                            await UserDialogs.Instance.AlertAsync("The data could not be added", "Error");
-                            return;
-                        }
-
-
-                        
                         using (UserDialogs.Instance.Loading("Sending data to MyNorvoLor.com", null, null, true, null))
                         {
                             

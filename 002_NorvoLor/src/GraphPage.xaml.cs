@@ -47,7 +47,7 @@ namespace NorvoLor
                 GoingToDeviceSettings = true;
 
                 await Navigation.PushAsync(new TagPage(), true);
-            });
+            }, viewModel);
         }
 
         protected override async void OnAppearing()

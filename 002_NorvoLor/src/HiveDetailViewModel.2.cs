@@ -189,9 +189,8 @@ namespace NorvoLor
                     // 100%.
                     int el = xferLength/5;
                     int pct = 0;
-                    // A guard against an unknown length, so the percentage is never divided by
-                    // zero. el can still be 0 if xferLength is below its divisor, for example 3 /
-                    // 5.
+                    // A guard against an unknown length. el can still be 0 if xferLength is below
+                    // its divisor, for example 3 / 5, so it counts as at least 1.
                     if (xferLength > 0)
                     {
                         if (App.currentlyConnectedNorvoLor.FirmwareVersion >= 2 | (CurrentReading.Model.Contains("49-") | CurrentReading.Model.Contains("52-")
@@ -213,7 +212,7 @@ namespace NorvoLor
 
 
 
-                        pct = xferSoFar * 100 / el;
+                        pct = xferSoFar * 100 / Math.Max(el, 1);
                         // Progress is only reported when it grows and stays under 100%. "End of
                         // Log" reports completion, so the percentage never goes backwards or
                         // repeats.

@@ -125,7 +125,7 @@ namespace NorvoLor
                     if (NorvoLorLog[i].Unix_Time > lastDocumentedUnixTime) lastDocumentedUnixTime = NorvoLorLog[i].Unix_Time;
                 } else
                 {
-                    if (NorvoLorLog[i].Unix_Time < firstUnixTimeInDatabase) firstUnixTimeInDatabase = NorvoLorLog[i].Unix_Time;
+                    if (firstUnixTimeInDatabase == 0 || NorvoLorLog[i].Unix_Time < firstUnixTimeInDatabase) firstUnixTimeInDatabase = NorvoLorLog[i].Unix_Time;
                     if (NorvoLorLog[i].Unix_Time > lastDocumentedUnixTime) secondUnixTimeInDatabase = NorvoLorLog[i].Unix_Time;
                 }
                 if (consoleOutput) Console.WriteLine("Post Process Pass 1C " + i.ToString() + " : " + NorvoLorLog[i].Temperature.ToString("000.00") + " : " + NorvoLorLog[i].RecordType + "   Sample Period:" + NorvoLorLog[i].loggingPeriod.ToString() + " Timestamp:" + NorvoLorLog[i].Unix_Time.ToString());
@@ -354,10 +354,11 @@ namespace NorvoLor
                 // This counts every reading, including notes and thinned rows.
                 PointCount++;
             }
-            if (PointCount > 0)
+            if (wSeries.Points.Count > 0)
             {
-                // The average is rounded down to tens, then 10 is added. Example: 137.4 gives 140.
-                WeightAvg = (int)(WeightAvg / PointCount) / 10 * 10 + 10;
+                // The average of the plotted weights is rounded down to tens, then 10 is added.
+                // Example: 137.4 gives 140.
+                WeightAvg = (int)(WeightAvg / wSeries.Points.Count) / 10 * 10 + 10;
             }
             // With more than 168 readings, the average is taken from the corrected weights at list
             // positions PointCount-168 up to PointCount.
@@ -443,8 +444,7 @@ namespace NorvoLor
                 if (App.UUIDSpecificLogReadings[0].Model.Contains("56-")) DeviceModel = 0;
                 {
                     string st = App.UUIDSpecificLogReadings[0].Model;
-                    // A two-character model gets a hyphen so it matches patterns like "43-". Only
-                    // st is padded; the later branches test Model itself.
+                    // A two-character model gets a hyphen so it matches patterns like "43-".
                     if (App.UUIDSpecificLogReadings[0].Model.Length == 2) st += "-";
                     if (st.Contains("43-") | st.Contains("49-") | st.Contains("57-") | st.Contains("58-") | DeviceModel == 43)
                     {
@@ -484,7 +484,7 @@ namespace NorvoLor
                             }
                         }
                     }
-                    else if (App.UUIDSpecificLogReadings[0].Model.Contains("41-") || App.UUIDSpecificLogReadings[0].Model.Contains("52-"))
+                    else if (st.Contains("41-") || st.Contains("52-"))
                     {
                         tSeries.Color = OxyColor.FromRgb(29, 113, 0);
                         hSeries.Color = OxyColor.FromRgb(29, 113, 0);
@@ -511,7 +511,7 @@ namespace NorvoLor
                         lowerPlot.Axes[1].Minimum = 0;
 
                     }
-                    else if (App.UUIDSpecificLogReadings[0].Model.Contains("47-"))
+                    else if (st.Contains("47-"))
                     {
                         tSeries.Color = OxyColor.FromRgb(29, 113, 0);
                         hSeries.Color = OxyColor.FromRgb(29, 113, 0);

@@ -264,7 +264,7 @@ namespace NorvoLor
                         weightTareCount++;
                         if (weightTareCount > 1)
                         {
-                            weightTare = weightL + weightR + weightL2 + weightR2;
+                            weightTare = weightL + weightR;
                             weightTareNow = false;
                             weightTareCount = 0;
                         }

@@ -575,7 +575,7 @@ AbsoluteMaximum = DateTimeAxis.ToDouble(DateTime.Now.ToLocalTime()),
         public async Task ConnectToNorvoLor()
         {
             // Warns about model 41 on firmware 2.76. Choosing "More Information" opens the page
-            // and returns without connecting.
+            // and returns without connecting, ending this sync request.
             if (CurrentReading.Model.Contains("41") && CurrentReading.FWVersion == 2.76 )
             {
                 if (await UserDialogs.Instance.ConfirmAsync("Please update this device after syncing.\n\n" +
@@ -587,6 +587,7 @@ AbsoluteMaximum = DateTimeAxis.ToDouble(DateTime.Now.ToLocalTime()),
                                                             , "Firmware Update Message", "More Information", "OK"))
                 {
                     Device.OpenUri(new System.Uri("https://www.vendor.example/pages/t2-version-2-77-firmware-update"));
+                    SyncRequestsUnderway = 0;
                     return;
                 }
             }
@@ -759,7 +760,7 @@ else if (CurrentReading.Model.Contains("49") || CurrentReading.Model.Contains("5
                         Unix_Time = d.timestamp,
                         Excel_Time = d.timestamp / 86400.0 + 25569.0,
                         TimeStamp = TimeConverters.ConvertUnix2DateTime(d.timestamp).ToLocalTime().ToString("MM/dd/yy HH:mm:ss"),
-                        DownloadTimeStamp = TimeConverters.ConvertDateTime2Unix(DateTime.Now),
+                        DownloadTimeStamp = TimeConverters.ConvertDateTime2Unix(DateTime.Now.ToUniversalTime()),
                         Battery = (int)Convert.ToDouble(d.battery_charge),
                         Temperature = Convert.ToDouble(d.temperature),
                         Humidity = (int)Convert.ToDouble(d.humidity),

@@ -335,77 +335,86 @@ namespace NorvoLor
                     if (App.ImportUnderway == false)
                     {
                         App.ImportUnderway = true;
-                        // The choice is made by name only: any name containing ".csv" or ".CSV"
-                        // goes to the CSV importer, and everything else is treated as a gzip
-                        // database backup.
-                        if (App._incomingFile.Name.Contains(".csv") || App._incomingFile.Name.Contains(".CSV"))
+                        try
                         {
-                            await Navigation.PushAsync(new ImportCsvPage(), true);
-                        }
-                        else // not csv
-                        {
-                            var platform = Xamarin.Forms.DependencyService.Get<IPlatform>();
-                            var filePath = platform.DatabasePath;
-                            FileInfo fileToCompress = new FileInfo(filePath);
-
-                            System.Diagnostics.Debug.WriteLine("DB time:" + fileToCompress.CreationTime.ToString() + " Size:" + fileToCompress.Length.ToString(), this.ToString());
-                            // Code for reading the data
-                            IFolder folder;
-                            try
+                            // The choice is made by name only: any name containing ".csv" or ".CSV"
+                            // goes to the CSV importer, and everything else is treated as a gzip
+                            // database backup.
+                            if (App._incomingFile.Name.Contains(".csv") || App._incomingFile.Name.Contains(".CSV"))
                             {
-                                folder = await FileSystem.Current.LocalStorage.CreateFolderAsync("NorvoLorDataDump", CreationCollisionOption.OpenIfExists);
+                                await Navigation.PushAsync(new ImportCsvPage(), true);
                             }
-                            catch
+                            else // not csv
                             {
-                                folder = await FileSystem.Current.LocalStorage.CreateFolderAsync("NorvoLorDataDump", CreationCollisionOption.OpenIfExists);
-                            }
-                            Console.WriteLine("Doing it");
-                            FileInfo filePath2 = new FileInfo(App._incomingFile.ImportFilePath);
+                                var platform = Xamarin.Forms.DependencyService.Get<IPlatform>();
+                                var filePath = platform.DatabasePath;
+                                FileInfo fileToCompress = new FileInfo(filePath);
 
-
-                            // The file is only created to obtain the folder path. The decompressed
-                            // database is written next to it under the name Brood.db3.
-                            IFile file = await folder.CreateFileAsync("NorvoLorTansactionLog.zip", CreationCollisionOption.ReplaceExisting);
-                            FileInfo NewFileAndPath = new FileInfo(file.Path);
-                            string newFileToDecompress;
-                            newFileToDecompress = Path.Combine(NewFileAndPath.DirectoryName, "Brood.db3");
-                            // Create the decompressed file. 
-                            using (FileStream inFile = filePath2.OpenRead())
-                            {
-                                using (FileStream outFile = File.Create(newFileToDecompress))
+                                // A fresh install may have no database file yet.
+                                System.Diagnostics.Debug.WriteLine("DB time:" + fileToCompress.CreationTime.ToString() + " Size:" + (fileToCompress.Exists ? fileToCompress.Length : 0).ToString(), this.ToString());
+                                // Code for reading the data
+                                IFolder folder;
+                                try
                                 {
-                                    // The input is decompressed as a single gzip stream, not a zip
-                                    // archive. A file that is not gzip will throw here.
-                                    using (GZipStream Decompress = new GZipStream(inFile, CompressionMode.Decompress))
-                                    {
-                                        Decompress.CopyTo(outFile);
+                                    folder = await FileSystem.Current.LocalStorage.CreateFolderAsync("NorvoLorDataDump", CreationCollisionOption.OpenIfExists);
+                                }
+                                catch
+                                {
+                                    folder = await FileSystem.Current.LocalStorage.CreateFolderAsync("NorvoLorDataDump", CreationCollisionOption.OpenIfExists);
+                                }
+                                Console.WriteLine("Doing it");
+                                FileInfo filePath2 = new FileInfo(App._incomingFile.ImportFilePath);
 
-                                        Console.WriteLine("Decompressed: {0}", filePath2.Name);
+
+                                // The file is only created to obtain the folder path. The decompressed
+                                // database is written next to it under the name Brood.db3.
+                                IFile file = await folder.CreateFileAsync("NorvoLorTansactionLog.zip", CreationCollisionOption.ReplaceExisting);
+                                FileInfo NewFileAndPath = new FileInfo(file.Path);
+                                string newFileToDecompress;
+                                newFileToDecompress = Path.Combine(NewFileAndPath.DirectoryName, "Brood.db3");
+                                // Create the decompressed file. 
+                                using (FileStream inFile = filePath2.OpenRead())
+                                {
+                                    using (FileStream outFile = File.Create(newFileToDecompress))
+                                    {
+                                        // The input is decompressed as a single gzip stream, not a zip
+                                        // archive. A file that is not gzip will throw here.
+                                        using (GZipStream Decompress = new GZipStream(inFile, CompressionMode.Decompress))
+                                        {
+                                            Decompress.CopyTo(outFile);
+
+                                            Console.WriteLine("Decompressed: {0}", filePath2.Name);
+                                        }
                                     }
                                 }
-                            }
 
-                            // The cache is cleared before the database file is overwritten, so no
-                            // cached values from the old database outlive it.
-                            await BlobCache.LocalMachine.InvalidateAll();
-                            FileInfo fNew = new FileInfo(newFileToDecompress);
-                            // Overwrites the live database in place. ListNeedsUpdating makes the
-                            // next timer tick reload the list from it.
-                            fNew.CopyTo(platform.DatabasePath, true);
-                            App.DatabaseWasReplaced = true;
-                            App.ListNeedsUpdating = true;
-                            System.Console.WriteLine("We did it!");
+                                // The cache is cleared before the database file is overwritten, so no
+                                // cached values from the old database outlive it.
+                                await BlobCache.LocalMachine.InvalidateAll();
+                                FileInfo fNew = new FileInfo(newFileToDecompress);
+                                // Overwrites the live database in place. ListNeedsUpdating makes the
+                                // next timer tick reload the list from it.
+                                fNew.CopyTo(platform.DatabasePath, true);
+                                App.DatabaseWasReplaced = true;
+                                App.ListNeedsUpdating = true;
+                                System.Console.WriteLine("We did it!");
 
-                            //Delete the original zip file
-                            foreach (FileInfo f in filePath2.Directory.GetFiles())
-                            {
-                                System.Console.WriteLine(f.Name);
-                                f.Delete();
-                                System.Console.WriteLine("file deleted");
+                                //Delete the original zip file
+                                foreach (FileInfo f in filePath2.Directory.GetFiles())
+                                {
+                                    System.Console.WriteLine(f.Name);
+                                    f.Delete();
+                                    System.Console.WriteLine("file deleted");
+                                }
                             }
                         }
-                        // This is reached only when no exception was thrown, so a failure during
-                        // import leaves ImportUnderway set to true.
+                        catch (Exception e)
+                        {
+                            // A file that can't be imported is reported, and a later file is still
+                            // taken in.
+                            Console.WriteLine(e);
+                            DialogService.ShowError("The file could not be imported");
+                        }
                         App.ImportUnderway = false;
                     }
                 });
@@ -664,7 +673,7 @@ namespace NorvoLor
 
                     // We also need to update these variables that we don't get from the device for display on screen.
                     // Check to see if this hive is already known, and lets get some parameters from it.
-                    if (App.MostRecentNorvoLorReadings.Exists(index => index.Address.Contains(reading.Address)) == true)
+                    if (App.MostRecentNorvoLorReadings.Exists(index => index.Address == reading.Address) == true)
                     {
                         {
                             //found

@@ -107,9 +107,9 @@ namespace NorvoLor
                 // Every row counts as a sample, including rows whose fields fail to parse later.
                 foreach (var line in lines)
                 {
-                    // Each row needs at least as many fields as the header has columns, otherwise
-                    // indexing line[i] throws.
-                    for (int i = 0; i < header.Count; i++)
+                    // A row shorter than the header is read as far as its fields go; readCSVdata
+                    // reports it.
+                    for (int i = 0; i < header.Count && i < line.Count; i++)
                     {
                         // The header match is a substring test, so any column whose name contains
                         // UUID is used, and the last non-empty value found in the file wins.
@@ -311,7 +311,9 @@ namespace NorvoLor
                     }
                     catch
                     {
+                        currentRecordNumber++;
                         MessageUser += "\nError importing record # " + currentRecordNumber.ToString() + "\n";
+                        f1 = f2 = f3 = f4 = f5 = f6 = f7 = f8 = f9 = f10 = f11 = f12 = false;
                     }
                 }
                 MessageUser += "\nCSV Import complete\n";
@@ -429,7 +431,12 @@ namespace NorvoLor
                 }
 
                 // The new device record is seeded from the last reading, which after the sort is
-                // the newest one. Last() throws if no row was imported.
+                // the newest one, so at least one row must have been imported.
+                if (NorvoLorLog.Count == 0)
+                {
+                    await UserDialogs.Instance.AlertAsync("No record of this CSV file could be imported.", "Error");
+                    return;
+                }
                 NorvoLorReading readingA = new NorvoLorReading();
                 readingA.Address = localUUID;
                 readingA.RSSI = -100;
@@ -462,9 +469,8 @@ namespace NorvoLor
                 //save the most current reading to the database
                 await _dataService.SaveReading(readingA);
             }
-            // Execute does not wait for the save to finish, so the status message below is set as
-            // soon as the save has started.
-            SaveLogReadingCmd.Execute(NorvoLorLog);
+            // The status message is set once the save has finished.
+            await SaveLogData(NorvoLorLog);
 
             MessageUser = "Import complete";
         }
@@ -531,7 +537,7 @@ namespace NorvoLor
         {
             await _dataService.DeleteSomeLogData2(localUUID);
 
-            SaveLogReadingCmd.Execute(NorvoLorLog);
+            await SaveLogData(NorvoLorLog);
 
             MessageUser = "Import complete";
         }

@@ -81,13 +81,14 @@ namespace NorvoLor
             public async Task DeleteSomeLogData(NorvoLorReading DeviceToDelete)
             {
     
+                IProgressDialog dlg = null;
                 try
                 {
                     var readingsToDelete = new List<NorvoLorLogReading>();
 
                     if (!_isInitialized || App.DatabaseWasReplaced)
                         await InitializeDataStore();
-                    var dlg = UserDialogs.Instance.Progress("Updating database.\nThis may take several minutes for large datasets.", null, null, true, null);
+                    dlg = UserDialogs.Instance.Progress("Updating database.\nThis may take several minutes for large datasets.", null, null, true, null);
 
                     System.Diagnostics.Debug.WriteLine("DeleteSomeData");
 
@@ -119,12 +120,14 @@ namespace NorvoLor
             }
                 catch (Exception e)
                 {
+                    dlg?.Dispose();
                 }
             }
 
             public async Task DeleteSomeLogData2(string DeviceToDelete)
             {
 
+                IProgressDialog dlg = null;
                 try
                 {
                     var readingsToDelete = new List<NorvoLorLogReading>();
@@ -132,7 +135,7 @@ namespace NorvoLor
                     if (!_isInitialized || App.DatabaseWasReplaced)
                         await InitializeDataStore();
 
-                    var dlg = UserDialogs.Instance.Progress("Updating database.\nThis may take several minutes for large datasets.", null, null, true, null);
+                    dlg = UserDialogs.Instance.Progress("Updating database.\nThis may take several minutes for large datasets.", null, null, true, null);
 
                     System.Diagnostics.Debug.WriteLine("DeleteSomeData");
 
@@ -158,6 +161,7 @@ namespace NorvoLor
             }
                 catch (Exception e)
                 {
+                    dlg?.Dispose();
                 }
         }
 
@@ -165,6 +169,7 @@ namespace NorvoLor
         public async Task DeleteSomeLogDataAndSomeDevice(NorvoLorReading DeviceToDelete)
             {
 
+                IProgressDialog dlg = null;
                 try
                 {
                     List<NorvoLorLogReading> readingsToDelete = new List<NorvoLorLogReading>();
@@ -172,7 +177,7 @@ namespace NorvoLor
                     if (!_isInitialized || App.DatabaseWasReplaced)
                         await InitializeDataStore();
 
-                    var dlg = UserDialogs.Instance.Progress("Updating database.\nThis may take several minutes for large datasets.", null, null, true, null);
+                    dlg = UserDialogs.Instance.Progress("Updating database.\nThis may take several minutes for large datasets.", null, null, true, null);
                     System.Diagnostics.Debug.WriteLine("DeleteSomeData");
 
                     System.Console.WriteLine("DeleteSomeData");
@@ -239,6 +244,7 @@ namespace NorvoLor
             }
                 catch (Exception e)
                 {
+                    dlg?.Dispose();
                 }
             }
 
@@ -246,6 +252,7 @@ namespace NorvoLor
         public async Task DeleteSomeLogDataAndSomeDevice2(string Address)
         {
 
+            IProgressDialog dlg = null;
             try
             {
                 var readingsToDelete = new List<NorvoLorLogReading>();
@@ -253,7 +260,7 @@ namespace NorvoLor
                 if (!_isInitialized || App.DatabaseWasReplaced)
                     await InitializeDataStore();
 
-                var dlg = UserDialogs.Instance.Progress("Updating database.\nThis may take several minutes for large datasets.", null, null, true, null);
+                dlg = UserDialogs.Instance.Progress("Updating database.\nThis may take several minutes for large datasets.", null, null, true, null);
 
                 System.Diagnostics.Debug.WriteLine("DeleteSomeData");
 
@@ -302,14 +309,13 @@ namespace NorvoLor
             }
             catch (Exception e)
                 {
+                    dlg?.Dispose();
                 }
             }
             public async Task InitializeDataStore()
             {
-                // The flags are set before the awaits below. A call that arrives while tables are
-                // still being created skips re-initialisation but may then use the new connection
-                // early.
-                _isInitialized = true;
+                // The store counts as initialised only once both tables exist, so a call that
+                // arrives while they are still being created initialises it too.
                 App.DatabaseWasReplaced = false;
 
                 var dataPlatform = DependencyService.Get<IPlatform>();
@@ -326,6 +332,7 @@ namespace NorvoLor
               .ConfigureAwait(false);
                 await _sqliteConn.CreateTableAsync<NorvoLorLogReading>()
               .ConfigureAwait(false);
+                _isInitialized = true;
             }
 
             public async Task SaveLogReading(NorvoLorLogReading reading)

@@ -26,13 +26,13 @@ namespace NorvoLor
                 var weightDisplay = ScaledWeightDisplay.ToString("0.0");
 
                 // cellular connected T2
-                if (Model.Substring(0, 2).Contains("46"))
+                if (Model != null && Model.Substring(0, 2).Contains("46"))
                 {
                     // Wifi and cellular models show their link type instead of readings, whatever
                     // the unit setting.
                     return "WIFI";
                 }
-                if (Model.Substring(0, 2).Contains("44") || Model.Substring(0, 2).Contains("50"))
+                if (Model != null && (Model.Substring(0, 2).Contains("44") || Model.Substring(0, 2).Contains("50")))
                 {
                     return "CELL";
                 }
@@ -393,7 +393,7 @@ namespace NorvoLor
                 else
                 {
                     //allows cellular T2s to show their current status
-                    if (Model.Substring(0, 2).Contains("44") || Model.Substring(0, 2).Contains("50"))
+                    if (Model != null && (Model.Substring(0, 2).Contains("44") || Model.Substring(0, 2).Contains("50")))
                     {
                         return $"{Address}" ?? "";   //this is the pat 2 - used for name or used for mac address when name is not know, if both are there use Lower priority
                     }
@@ -425,7 +425,7 @@ namespace NorvoLor
                 var value = Temperature;
 
                 // This is where the RealTime pank resides on T2s
-                if(!(Address.Contains("(52:")) && (Model.Substring(0, 2).Contains("49")))  
+                if(!(Address.Contains("(52:")) && Model != null && (Model.Substring(0, 2).Contains("49")))  
                 {
                     value = RealTimeTemperature;
                 }
@@ -469,7 +469,7 @@ namespace NorvoLor
                 var value = ScaledWeight;
 
                 // This is where the RealTime pank resides on T2s
-                if (!(Address.Contains("(52:")) && (Model.Substring(0, 2).Contains("49")))
+                if (!(Address.Contains("(52:")) && Model != null && (Model.Substring(0, 2).Contains("49")))
                 {
                     value = RealTimeWeight;
                 }

@@ -42,6 +42,8 @@ namespace NorvoLor
             using (MemoryStream ms = new MemoryStream())
             {
                 resizedImage.Compress(Android.Graphics.Bitmap.CompressFormat.Jpeg, quality, ms);
+                originalImage.Recycle();
+                resizedImage.Recycle();
                 return ms.ToArray();
             }
         }

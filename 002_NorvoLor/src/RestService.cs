@@ -271,19 +271,19 @@ namespace NorvoLor
                                     int dd2 = Fixed_Notes.Substring(dd + 1).IndexOf('~') + dd;
                                     ConvertValue = Fixed_Notes.Substring(dd + 1, dd2 - dd - 3);
                                     Notesstart = dd2 - 2;
-                                    sb.AppendLine("          \"" + ConvertKey + "\":\"" + ConvertValue + "\",");
+                                    sb.AppendLine("          " + JsonConvert.ToString(ConvertKey) + ":" + JsonConvert.ToString(ConvertValue) + ",");
                                 }
                                 else
                                 {
                                     ConvertValue = Fixed_Notes.Substring(dd + 1);
-                                    sb.AppendLine("          \"" + ConvertKey + "\":\"" + ConvertValue + "\"");
+                                    sb.AppendLine("          " + JsonConvert.ToString(ConvertKey) + ":" + JsonConvert.ToString(ConvertValue));
                                 }
                             }
                         }
                         else
                         {
                             ConvertKey = "general";
-                            sb.AppendLine("          \"" + ConvertKey + "\":\"" + item.Notes + "\"");
+                            sb.AppendLine("          " + JsonConvert.ToString(ConvertKey) + ":" + JsonConvert.ToString(item.Notes));
                         }
 
                         sb.AppendLine("       }");
@@ -323,7 +323,7 @@ namespace NorvoLor
                         sb.AppendLine("     \"model\":\"" + item.Model + "\",");
                         sb.AppendLine("     \"vendor\":\"NorvoLor\",");
                         sb.AppendLine("     \"Sample\":\"" + item.Sample.ToString("00") + "\",");
-                        sb.AppendLine("     \"internal_device_log_string\":\"" + item.Notes + "\"");
+                        sb.AppendLine("     \"internal_device_log_string\":" + JsonConvert.ToString(item.Notes));
                         sb.Append("  }");
                     }
                 }
@@ -741,7 +741,7 @@ namespace NorvoLor
 
 			Response = "Could not POST to MyNorvoLor.com";
 
-			Uri uri = new Uri(string.Format(apiAddress + "device?uuid=" + Uri.EscapeDataString(Device ?? ""), string.Empty));
+			Uri uri = new Uri(string.Format(apiAddress + "devices?uuid=" + Uri.EscapeDataString(Device ?? ""), string.Empty));
 
 			try
 			{
@@ -825,8 +825,8 @@ namespace NorvoLor
 			Response = "Could not POST to MyNorvoLor.com";
 			Uri uri = new Uri(string.Format(apiAddress + "devices/notes", string.Empty));
 			sb.AppendLine("{");
-			sb.AppendLine("  \"username\" : \"" + UserName + "\",");
-			sb.AppendLine("  \"device_id\": \"" + DeviceID + "\",");
+			sb.AppendLine("  \"username\" : " + JsonConvert.ToString(UserName) + ",");
+			sb.AppendLine("  \"device_id\": " + JsonConvert.ToString(DeviceID) + ",");
 			sb.AppendLine("  \"notes\" : [ {");
 			sb.AppendLine("    \"timestamp\" : \"" + NoteTimestamp.ToString() + "\",");
 			sb.AppendLine("     \"notes\": {");
@@ -846,14 +846,19 @@ namespace NorvoLor
 						int dd2 = Fixed_Notes.Substring(dd + 1).IndexOf('~') + dd;
 						ConvertValue = Fixed_Notes.Substring(dd + 1, dd2 - dd - 3);
 						Notesstart = dd2 - 2;
-						sb.AppendLine("          \"" + ConvertKey + "\":\"" + ConvertValue + "\",");
+						sb.AppendLine("          " + JsonConvert.ToString(ConvertKey) + ":" + JsonConvert.ToString(ConvertValue) + ",");
 					}
 					else
 					{
 						ConvertValue = Fixed_Notes.Substring(dd + 1);
-						sb.AppendLine("          \"" + ConvertKey + "\":\"" + ConvertValue + "\"");
+						sb.AppendLine("          " + JsonConvert.ToString(ConvertKey) + ":" + JsonConvert.ToString(ConvertValue));
 					}
 				}
+			}
+			else
+			{
+				ConvertKey = "general";
+				sb.AppendLine("          " + JsonConvert.ToString(ConvertKey) + ":" + JsonConvert.ToString(Note));
 			}
 			sb.AppendLine("    }");
 			sb.AppendLine("  } ]");

@@ -115,10 +115,10 @@ namespace NorvoLor
 
 		public WhackAMiteViewModel()
         {
-			// Ticks every 400 ms; Elapsed runs on a thread-pool thread, so the property changes
-			// raised in placeMites do not come from the UI thread.
+			// Ticks every 400 ms; Elapsed runs on a thread-pool thread, so each tick is handed to
+			// the UI thread, where the bound properties change and the taps run too.
 			_MiteTimer = new Timer(400);
-			_MiteTimer.Elapsed += TimerElapsed;
+			_MiteTimer.Elapsed += (sender, e) => Device.BeginInvokeOnMainThread(() => TimerElapsed(sender, e));
 			_MiteTimer.Start();
 			double ww = Convert.ToDouble(App.ScreenHeight / App.ScreenDensity);
 			double ss = Convert.ToDouble(App.ScreenWidth / App.ScreenDensity);
@@ -634,8 +634,8 @@ namespace NorvoLor
 			AudioPlayer.Play();
 			if (miteNumber == 1)
 			{
-				// Row 20 is outside 1 to 8, so the next placeMites call hides this mite until its
-				// turn comes round again.
+				// Row 20 is outside 1 to 8, so placeMites below hides this mite until its turn
+				// comes round again.
 				RM1 = 20;
 			}
 			if (miteNumber == 2)
@@ -652,6 +652,7 @@ namespace NorvoLor
 			}
 			Killed++;
 			Live -= 1;
+			placeMites(RM1, CM1, RM2, CM2, RM3, CM3, RM4, CM4);
 
 		}
 
@@ -705,8 +706,8 @@ namespace NorvoLor
 				rowMax = 8;
 			}
 
-			// Random.Next excludes the upper bound, so col is 1 to 7 and column 8 is never chosen.
-			col = random.Next(1, 8);
+			// Random.Next excludes the upper bound, so col is 1 to 8.
+			col = random.Next(1, 9);
 			// While difficulty is 0, on the first tick, rowMax is 8 only for mite 1; for the other
 			// mites Next(0, 0) returns 0 and the mite is hidden.
 			row = random.Next(0, rowMax);

@@ -33,9 +33,9 @@ namespace NorvoLor
 				emailBuilder.BodyAsHtml("<h1>" + body + "</h1>");
 				emailBuilder.Subject(regarding);
 				emailBuilder.To(Settings.DefaultEmail);
-				// The second argument is passed as the attachment content type, while
-				// emailFilename sets the name on disk.
-				emailBuilder.WithAttachment(dumpPath, "csv");
+				// The second argument is the attachment's content type, while emailFilename sets
+				// the name on disk.
+				emailBuilder.WithAttachment(dumpPath, "text/csv");
 				emailMessenger.SendEmail(emailBuilder.Build());
             }
             else

@@ -41,7 +41,7 @@ namespace OnlineService
             api.MapPut("devices", async (HttpRequest r) => { var f = await r.ReadFormAsync(); return s.Run(() => s.Reassign(f["device_uuid"], f["hive_uuid"])); });
             api.MapDelete("apiaries", (HttpRequest r) => s.Run(() => s.Delete("apiaries", r.Query["uuid"])));
             api.MapDelete("hives", (HttpRequest r) => s.Run(() => s.Delete("hives", r.Query["uuid"])));
-            api.MapDelete("device", (HttpRequest r) => s.Run(() => s.Delete("devices", r.Query["uuid"])));
+            api.MapDelete("devices", (HttpRequest r) => s.Run(() => s.Delete("devices", r.Query["uuid"])));
             api.MapGet("device_inputs", (HttpRequest r) => s.Run(() => s.Inputs(r.Query)));
             api.MapPost("devices/notes", async (HttpRequest r) => { string body = await new StreamReader(r.Body).ReadToEndAsync(); return s.Run(() => s.Notes(body)); });
             api.MapPost("logs/mobile_app_diagnostic", async (HttpRequest r) => { var f = await r.ReadFormAsync(); return s.Run(() => s.Log(f)); });

@@ -17,6 +17,9 @@ namespace Android.Graphics
         public static Bitmap CreateScaledBitmap(Bitmap src, int dstWidth, int dstHeight, bool filter)
             => new Bitmap(src.bitmap.Resize(new SKImageInfo(dstWidth, dstHeight), filter ? new SKSamplingOptions(SKFilterMode.Linear) : SKSamplingOptions.Default));
 
+        /// <summary>Frees the pixels; the bitmap can't be used afterwards.</summary>
+        public void Recycle() => bitmap.Dispose();
+
         public bool Compress(CompressFormat format, int quality, Stream stream)
         {
             using (SKData data = bitmap.Encode(SKEncodedImageFormat.Jpeg, quality))

@@ -181,6 +181,36 @@ namespace NorvoLor.Tests
         }
 
         [Fact]
+        public void SyncAfterChoosingMoreInformationOnTheFirmwareMessageConnects()
+        {
+            var sensor = Added("D4:36:39:51:41:09", 41, "2.76", new[] { new[] { 28.5, 50.0 }, new[] { 30.0, 55.0 } });
+            int shown = 0;
+            var row = Heard(Launch(text => text.StartsWith("Firmware Update Message") && shown++ == 0 ? "More Information" : ""), sensor)[0];
+            var viewModel = Graph(row, out var page);
+            viewModel.syncNorvoLorCommand.Execute(null);
+            Assert.True(MainThread.RunUntil(() => shown == 1, TimeSpan.FromSeconds(10)));
+
+            viewModel.syncNorvoLorCommand.Execute(null);
+            Assert.True(MainThread.RunUntil(() => viewModel.MessageUser.StartsWith("Sample time set to"), TimeSpan.FromSeconds(45)), viewModel.MessageUser);
+            page.SendDisappearing();
+        }
+
+        /// <summary>A stored device whose address holds the sensor's, as a model-52 display address does.</summary>
+        [Fact]
+        public async Task SensorIsListedBesideAStoredAddressThatContainsIt()
+        {
+            string own = TestApp.NewHome();
+            App.DatabaseWasReplaced = true;
+            await DependencyService.Get<IDataService>().SaveReading(new NorvoLorReading { Address = "0A:0B:0C (1E:42:07)", Model = "52-2v05", ReadDate = DateTime.Now });
+            App.MostRecentBroodToothDevices.Clear();
+            var list = TestApp.Launch(own, asked, text => "");
+            Settings.Cloud2 = "Never";
+            Assert.True(MainThread.RunUntil(() => App.MostRecentNorvoLorReadings.Any(r => r.Address == "0A:0B:0C (1E:42:07)"), TimeSpan.FromSeconds(10)));
+            App.MostRecentBroodToothDevices.Clear();
+            Heard(list, SimulatedSensors.All[0]);
+        }
+
+        [Fact]
         public void SyncAfterClearingTheMemoryEndsAndKeepsTheGraph()
         {
             var sensor = Added("D4:36:39:4B:42:03", 42, "2.31", Enumerable.Range(0, 7000).Select(i => new[] { 33 + i % 10 * 0.2, 55 }).ToArray());

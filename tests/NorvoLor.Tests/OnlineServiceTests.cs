@@ -1,11 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reactive;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using OxyPlot.Series;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using StandIns;
 using Xamarin.Forms;
 using Xunit;
@@ -92,12 +96,19 @@ namespace NorvoLor.Tests
 
         /// <summary>
         /// A Bluetooth sync of a sample sensor on a fresh install, then the cloud sync it leads to: the
-        /// credentials are asked first, the account is created with them and the log uploaded; the
-        /// graph page's Cloud button then logs in with them and finds nothing missing.
+        /// credentials are asked first, the account is created with them and the log uploaded once;
+        /// the graph page's Cloud button then logs in with them and finds nothing missing, and after
+        /// a hive note is added it uploads the note, quotes and all.
         /// </summary>
         [Fact]
         public void CloudSyncAfterBluetoothSyncCreatesTheAccountUploadsAndThenFindsNothingMissing()
         {
+            int uploads = 0;
+            using var watch = ((DiagnosticListener)server.Services.GetService(typeof(DiagnosticListener))).Subscribe(Observer.Create<KeyValuePair<string, object>>(e =>
+            {
+                if (e.Key == "Microsoft.AspNetCore.Hosting.HttpRequestIn.Start" && e.Value is HttpContext c && c.Request.Method == "POST" && c.Request.Path == "/api_v2/devices" && !c.Request.HasFormContentType)
+                    Interlocked.Increment(ref uploads);
+            }));
             string[] yes = { "We will now sync with the cloud", "Do you want to fill in data missing", "Creating a new MyNorvoLor.com account", "Ready to upload" };
             var viewModel = Graph(Launch("", "", text => yes.Any(text.Contains) ? "1" : text.Contains("MyNorvoLor.com credentials") ? "new@example.com" : text == "password:" ? "pollen" : ""), "1E:42:07");
 
@@ -105,6 +116,7 @@ namespace NorvoLor.Tests
             Assert.True(MainThread.RunUntil(() => Asked("The device was synchronized to MyNorvoLor.com") || Asked("Error"), TimeSpan.FromSeconds(60)), Dialogs());
             Assert.True(Asked("new user does exist") && Asked("The device was synchronized to MyNorvoLor.com"), Dialogs());
             Assert.Equal("pollen", Settings.BioPassword);
+            Assert.Equal(1, uploads);
             string uploaded = Regex.Match(Dialogs(), @"Ready to upload (\d+) samples").Groups[1].Value;
 
             lock (asked)
@@ -112,6 +124,19 @@ namespace NorvoLor.Tests
             viewModel.syncNorvoLorCommand3.Execute(null);
             Assert.True(MainThread.RunUntil(() => Asked("No new samples to transfer"), TimeSpan.FromSeconds(20)), Dialogs());
             Assert.True(Asked($"Data before sync:{uploaded} records"), Dialogs());
+
+            // A note two days back, so no uploaded reading of the same sample stands for it.
+            App.defaultTagDateTime = DateTime.Now.AddDays(-2);
+            var tag = new TagPage();
+            ((TagViewModel)tag.BindingContext).TagText = "Queen \"Bella\" seen \\ marked";
+            tag.SendAppearing();
+            tag.SendDisappearing();
+            Assert.True(MainThread.RunUntil(() => DependencyService.Get<IDataService>().GetAllLogReadingsUUID("1E:42:07").Result.Any(r => r.RecordType == "Note"), TimeSpan.FromSeconds(10)));
+            lock (asked)
+                asked.Clear();
+            viewModel.syncNorvoLorCommand3.Execute(null);
+            Assert.True(MainThread.RunUntil(() => Asked("The device was synchronized to MyNorvoLor.com") || Asked("Error"), TimeSpan.FromSeconds(20)), Dialogs());
+            Assert.True(Asked("Ready to upload 1 samples") && Asked("The device was synchronized to MyNorvoLor.com"), Dialogs());
         }
 
         /// <summary>
@@ -153,6 +178,14 @@ namespace NorvoLor.Tests
             Assert.Contains("Orchard", await bio.GetBIOApiaryAsync("keeper@example.com"));
             await bio.DeleteBioApiary("keeper@example.com", "honey", "5d0c3a6e-0002-4c1a-9a55-000000000001");
             Assert.DoesNotContain("Orchard", await bio.GetBIOApiaryAsync("keeper@example.com"));
+        }
+
+        [Fact]
+        public async Task NoteWithQuotesIsPostedToTheDevice()
+        {
+            Environment.SetEnvironmentVariable("NORVOLOR_API", server.Urls.First() + "/api_v2/");
+            var bio = new BIOItemManager(new RestService());
+            Assert.Contains("\"code\":\"200\"", await bio.PostNoteEntryAsync("keeper@example.com", "A1:B2:C3", 1714560000, "Queen:_\"Bella\" seen"));
         }
 
         [Fact]

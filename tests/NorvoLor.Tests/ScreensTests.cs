@@ -86,6 +86,22 @@ namespace NorvoLor.Tests
         }
 
         [Fact]
+        public void WhackAMiteMovesItsMitesOnTheUiThread()
+        {
+            var page = new Views.WhackAMitePage();
+            var changedOn = new List<bool>();
+            ((System.ComponentModel.INotifyPropertyChanged)page.BindingContext).PropertyChanged += (s, e) => { lock (changedOn) changedOn.Add(MainThread.IsMainThread); };
+            page.SendAppearing();
+            MainThread.RunUntil(() => false, TimeSpan.FromSeconds(2));
+            page.SendDisappearing();
+            lock (changedOn)
+            {
+                Assert.NotEmpty(changedOn);
+                Assert.All(changedOn, Assert.True);
+            }
+        }
+
+        [Fact]
         public async Task HiveListCellRenamesAndDeletesTheStoredDevice()
         {
             await StoreSensor();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -38,25 +39,82 @@ namespace NorvoLor.Tests
             Environment.SetEnvironmentVariable("HOME", previousHome);
         }
 
+        /// <summary>
+        /// A CSV with no Model column and a short last row; its device, added through the import
+        /// page, is listed without a model.
+        /// </summary>
         [Fact]
-        public void SharedCsvIsReadByTheImportPage()
+        public void SharedCsvIsReadByTheImportPageAndItsDeviceListed()
         {
             string csv = Path.Combine(home, "hive log.csv");
-            File.WriteAllText(csv, "UUID,Sample,Temperature\n1E:42:07,1,20.5\n1E:42:07,2,21.0\n");
+            File.WriteAllText(csv, "UUID,Sample,Temperature,Unix_Time\n1E:42:07,1,70.5,1714560000\n1E:42:07,2,71.0,1714563600\n1E:42:07,3\n");
+            Terminal.Ask = text => Task.FromResult(text.StartsWith("Add data") ? "Import" : text.StartsWith("Add device") ? "Add device" : "");
 
             Launcher.Launch(new[] { "--share", csv });
 
             Assert.True(MainThread.RunUntil(() => Launcher.OnScreen() is ImportCsvPage, TimeSpan.FromSeconds(10)));
             var model = (ImportCsvViewModel)Launcher.OnScreen().BindingContext;
             Assert.Equal("UUID: 1E:42:07", model.MessageUUID);
-            Assert.Equal("Number of samples: 2", model.MessageSamples);
+            Assert.Equal("Number of samples: 3", model.MessageSamples);
+
+            model.addCSVCommand.Execute(null);
+            Assert.True(MainThread.RunUntil(() => model.MessageUser == "Import complete", TimeSpan.FromSeconds(10)), model.MessageUser);
+            Launcher.Back();
+            var list = (HiveListViewModel)Launcher.OnScreen().BindingContext;
+            Assert.True(MainThread.RunUntil(() => list.Readings.ToArray().Any(r => r.Address == "1E:42:07"), TimeSpan.FromSeconds(10)));
+            var row = list.Readings.ToArray().Single(r => r.Address == "1E:42:07");
+            Assert.Null(row.Model);
+            Assert.Equal("71°", row.CurrentConditions);
+            row.HiveName = "North";
+            Assert.Equal("", row.DisplayUUIDName);
         }
 
         [Fact]
-        public async Task SharedBackupReplacesTheOpenDatabase()
+        public void CsvWithoutAnyReadableRecordAddsNoDevice()
+        {
+            string csv = Path.Combine(home, "hive log.csv");
+            File.WriteAllText(csv, "UUID,Sample,Temperature\n1E:42:07,one,70.5\n");
+            var asked = new List<string>();
+            Terminal.Ask = text => { asked.Add(text); return Task.FromResult(text.StartsWith("Add data") ? "Import" : text.StartsWith("Add device") ? "Add device" : ""); };
+
+            Launcher.Launch(new[] { "--share", csv });
+            Assert.True(MainThread.RunUntil(() => Launcher.OnScreen() is ImportCsvPage, TimeSpan.FromSeconds(10)));
+            ((ImportCsvViewModel)Launcher.OnScreen().BindingContext).addCSVCommand.Execute(null);
+
+            Assert.True(MainThread.RunUntil(() => asked.Any(a => a.StartsWith("Error")), TimeSpan.FromSeconds(10)), string.Join("\n--\n", asked));
+            Assert.Empty(DependencyService.Get<IDataService>().GetLatestReadings().Result);
+        }
+
+        /// <summary>A shared file that is no backup is reported, and the app still takes in the next one.</summary>
+        [Fact]
+        public void FileThatIsNoBackupIsReportedAndTheNextShareIsTakenIn()
+        {
+            var shown = new StringWriter();
+            TextWriter terminal = Terminal.Out;
+            Terminal.Out = shown;
+            try
+            {
+                string notes = Path.Combine(home, "notes.txt");
+                File.WriteAllText(notes, "Queen seen");
+                Launcher.Launch(new[] { "--share", notes });
+                Assert.True(MainThread.RunUntil(() => shown.ToString().Contains("[toast] Error: The file could not be imported"), TimeSpan.FromSeconds(10)), shown.ToString());
+                Launcher.Sleep();
+            }
+            finally
+            {
+                Terminal.Out = terminal;
+            }
+
+            string csv = Path.Combine(home, "hive log.csv");
+            File.WriteAllText(csv, "UUID,Sample,Temperature\n1E:42:07,1,20.5\n");
+            Launcher.Launch(new[] { "--share", csv });
+            Assert.True(MainThread.RunUntil(() => Launcher.OnScreen() is ImportCsvPage, TimeSpan.FromSeconds(10)));
+        }
+
+        /// <summary>A gzip backup from an earlier version of the app, whose readings table has fewer columns.</summary>
+        string Backup()
         {
             string db = Path.Combine(home, "backup.db3");
-            // A backup from an earlier version of the app, whose readings table has fewer columns.
             using (var backup = new SQLite.SQLiteConnection(db, true))
             {
                 backup.Execute("CREATE TABLE NorvoLorReading (ReadingId integer primary key autoincrement not null, Address varchar, Model varchar, HiveName varchar, ReadDate bigint)");
@@ -66,7 +124,13 @@ namespace NorvoLor.Tests
             using (var input = File.OpenRead(db))
             using (var output = new GZipStream(File.Create(gz), CompressionMode.Compress))
                 input.CopyTo(output);
+            return gz;
+        }
 
+        [Fact]
+        public async Task SharedBackupReplacesTheOpenDatabase()
+        {
+            string gz = Backup();
             Launcher.Launch(new string[0]);
             var data = DependencyService.Get<IDataService>();
             Assert.Empty(await data.GetLatestReadings());
@@ -83,6 +147,14 @@ namespace NorvoLor.Tests
             var readings = await data.GetLatestReadings();
             Assert.Contains(readings, r => r.Address == "9F:00:01" && r.HiveName == "Restored");
             Assert.Contains(readings, r => r.Address == "1E:42:07");
+        }
+
+        [Fact]
+        public async Task BackupSharedIntoAFreshInstallIsRestored()
+        {
+            Launcher.Launch(new[] { "--share", Backup() });
+            Assert.True(MainThread.RunUntil(() => !App.ImportUnderway && !App.ListNeedsUpdating, TimeSpan.FromSeconds(10)));
+            Assert.Contains(await DependencyService.Get<IDataService>().GetLatestReadings(), r => r.Address == "9F:00:01" && r.HiveName == "Restored");
         }
     }
 }

@@ -22,6 +22,8 @@ namespace NorvoLor.Tests
             {
                 Launcher.Launch(new string[0]);
                 Assert.IsType<HiveList>(Launcher.OnScreen());
+                // The stand-in screen's 1920 pixels less its 63-pixel status bar and 126-pixel navigation bar.
+                Assert.Equal(1920 - 63 - 126, App.ScreenHeight);
                 string[] sensors = { "1E:42:07", "2B:43:11", "3C:49:25" };
                 Assert.True(MainThread.RunUntil(() => sensors.All(new Screen(Launcher.OnScreen()).Text.Contains), TimeSpan.FromSeconds(40)),
                     new Screen(Launcher.OnScreen()).Text);

@@ -40,9 +40,8 @@ namespace NorvoLor.Droid
 
 			if (resourceId > 0)
 			{
-				// GetDimensionPixelSize already returns pixels, so multiplying by density removes
-				// more than the bar height.
-				App.ScreenHeight -= Resources.GetDimensionPixelSize(resourceId) * App.ScreenDensity;
+				// GetDimensionPixelSize already returns pixels, like HeightPixels.
+				App.ScreenHeight -= Resources.GetDimensionPixelSize(resourceId);
 			}
 
 
@@ -50,7 +49,7 @@ namespace NorvoLor.Droid
 
 			if (resourceId > 0)
 			{
-				App.ScreenHeight -= Resources.GetDimensionPixelSize(resourceId) * App.ScreenDensity;
+				App.ScreenHeight -= Resources.GetDimensionPixelSize(resourceId);
 			}
 
 			// From API 23, location and storage permissions are requested at runtime; code 0 is
@@ -74,7 +73,7 @@ namespace NorvoLor.Droid
 					{
 						Android.Net.Uri incUri = (Android.Net.Uri)this.Intent.GetParcelableExtra(Intent.ExtraStream);
                         ClipData.Item it = this.Intent.ClipData.GetItemAt(0);
-						Stream inputstream = ContentResolver.OpenInputStream(it.Uri);
+						using Stream inputstream = ContentResolver.OpenInputStream(it.Uri);
 						MemoryStream response = new MemoryStream();
 						inputstream.CopyTo(response);
 						string downloadsDirectoryPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments);
@@ -102,6 +101,7 @@ namespace NorvoLor.Droid
 				catch (Exception e)
 				{
 					Console.WriteLine(e);
+					DialogService.ShowError("The shared file could not be read");
 				}
 		
 			}
