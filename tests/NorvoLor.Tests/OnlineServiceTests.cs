@@ -33,6 +33,8 @@ namespace NorvoLor.Tests
         {
             page?.SendDisappearing();
             server.StopAsync().GetAwaiter().GetResult();
+            Environment.SetEnvironmentVariable("TZ", null);
+            TimeZoneInfo.ClearCachedData();
         }
 
         bool Asked(string text) { lock (asked) return asked.Any(a => a.Contains(text)); }
@@ -146,6 +148,9 @@ namespace NorvoLor.Tests
         [Fact]
         public async Task CloudSyncRetrievesTheDevicesCloudInputsOnce()
         {
+            // A phone whose zone is not UTC; Dispose puts the zone back.
+            Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+            TimeZoneInfo.ClearCachedData();
             Launch("", "", text => text.Contains(AppResources.AppResources.SYNC_SEARCH_TITLE) ? AppResources.AppResources.SYNC_SEARCH_CANCEL : text.Contains("We will now sync") ? "1" : "").SendDisappearing();
             var reading = new NorvoLorReading { Address = "A1:B2:C3", Model = "42-2v05", FWVersion = 2.0, ReadDate = DateTime.Now, SamplePeriod = 3600, WeightScaleFactor = 2 };
             await DependencyService.Get<IDataService>().SaveReading(reading);
@@ -161,6 +166,8 @@ namespace NorvoLor.Tests
                 Assert.True(MainThread.RunUntil(() => Asked("Do you want to fill in data missing"), TimeSpan.FromSeconds(20)), Dialogs());
                 var stored = (await DependencyService.Get<IDataService>().GetAllLogReadingsUUID("A1:B2:C3")).Where(r => r.Notes == "retrieved_BIO");
                 Assert.Equal(new[] { 94.1, 94.55, 95.0, 93.65 }, stored.Select(r => r.Temperature));
+                // Stamped with the Unix time of the retrieval.
+                Assert.All(stored, r => Assert.InRange(r.DownloadTimeStamp, DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 300, DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
                 // Readings older than two months are plotted one in four: the newest of the four.
                 Assert.Equal(93.65, ((LineSeries)viewModel.UpperPlot.Series[0]).Points.Single().Y);
             }
