@@ -422,6 +422,12 @@ namespace NorvoLor
 
             if (doesDeviceExist == false)
             {
+                // The new device record is seeded from an imported reading, so there must be one.
+                if (NorvoLorLog.Count == 0)
+                {
+                    await UserDialogs.Instance.AlertAsync("No record of this CSV file could be imported.", "Error");
+                    return;
+                }
                 var result1 = await UserDialogs.Instance.ConfirmAsync("This device is not in your list. Would you like to add it?",
                 "Add device", "Add device", "Cancel");
 
@@ -431,12 +437,7 @@ namespace NorvoLor
                 }
 
                 // The new device record is seeded from the last reading, which after the sort is
-                // the newest one, so at least one row must have been imported.
-                if (NorvoLorLog.Count == 0)
-                {
-                    await UserDialogs.Instance.AlertAsync("No record of this CSV file could be imported.", "Error");
-                    return;
-                }
+                // the newest one.
                 NorvoLorReading readingA = new NorvoLorReading();
                 readingA.Address = localUUID;
                 readingA.RSSI = -100;
