@@ -1160,15 +1160,15 @@ namespace NorvoLor
             string Bio_DestinationHiveUuid = ""; ;
             string Bio_DestinationDeviceUuid = "";
             List<string> ApiaryNames = new List<string>();
-            HiveJason hiveList = new HiveJason();
+            HiveJson hiveList = new HiveJson();
             List<string> HiveNames = new List<string>();
-            ApiaryJason apiaryList = new ApiaryJason();
+            ApiaryJson apiaryList = new ApiaryJson();
             NorvoLorRebuildLogBIO = new System.Collections.Generic.List<NorvoLorLogReading>();
             NorvoLorRebuildLogBRM = new System.Collections.Generic.List<NorvoLorLogReading>();
             NorvoLorRebuildLog1 = new System.Collections.Generic.List<NorvoLorLogReading>();
             NorvoLorRebuildLog2 = new System.Collections.Generic.List<NorvoLorLogReading>();
-            DeviceJason BIODevice = new DeviceJason();
-            DeviceInputsJason BIODeviceInfo = new DeviceInputsJason();
+            DeviceJson BIODevice = new DeviceJson();
+            DeviceInputsJson BIODeviceInfo = new DeviceInputsJson();
 
             bool DeviceIsAssignedToApiary = false;
             bool DeviceIsAssignedToHive = false;
@@ -1331,7 +1331,7 @@ namespace NorvoLor
                 // checked with the stored password.
                 if (parseVariable(temp, "code").Contains("200"))
                 {
-                    _ = (JsonConvert.DeserializeObject<UserJason>(output)).payload.uuid;
+                    _ = (JsonConvert.DeserializeObject<UserJson>(output)).payload.uuid;
 
 
                     output = await App.BIOManager.GetBIOUserAsync(Settings.DefaultEmail, Settings.BioPassword);
@@ -1386,7 +1386,7 @@ namespace NorvoLor
                                     temp = jsonresponse.ToString();
                                     if (parseVariable(temp, "code").Contains("200"))
                                     {
-                                        _ = (JsonConvert.DeserializeObject<UserJason>(output)).payload.uuid;
+                                        _ = (JsonConvert.DeserializeObject<UserJson>(output)).payload.uuid;
 
                                     }
                                     else
@@ -1441,7 +1441,7 @@ namespace NorvoLor
             ApiaryList = await App.BIOManager.GetBIOApiaryAsync(Settings.DefaultEmail);
             if (parseVariable(ApiaryList, "code").Contains("200"))
             {
-                foreach (var usr in (JsonConvert.DeserializeObject<ApiaryJason>(ApiaryList).payload))
+                foreach (var usr in (JsonConvert.DeserializeObject<ApiaryJson>(ApiaryList).payload))
                 {
                     ApiaryNames.Add(usr.name);
                 }
@@ -1454,7 +1454,7 @@ namespace NorvoLor
             string HiveList = await App.BIOManager.GetBIOHiveAsync(Settings.DefaultEmail);
             if (HiveList != null && parseVariable(HiveList, "code").Contains("200"))
             {
-                hiveList = JsonConvert.DeserializeObject<HiveJason>(HiveList);
+                hiveList = JsonConvert.DeserializeObject<HiveJson>(HiveList);
 
                 foreach (var usr in hiveList.payload)
                 {
@@ -1472,7 +1472,7 @@ namespace NorvoLor
 
                 if (parseVariable(ApiaryList, "code").Contains("200"))
                 {
-                    BIODevice = JsonConvert.DeserializeObject<DeviceJason>(ApiaryList);
+                    BIODevice = JsonConvert.DeserializeObject<DeviceJson>(ApiaryList);
 
                     Bio_DestinationDeviceUuid = BIODevice.payload.uuid;
                     if (BIODevice.payload.apiary_uuid != null)
@@ -1539,7 +1539,7 @@ namespace NorvoLor
 
                         if (parseVariable(dataList, "code").Contains("200"))
                         {
-                            BIODevice = JsonConvert.DeserializeObject<DeviceJason>(dataList);
+                            BIODevice = JsonConvert.DeserializeObject<DeviceJson>(dataList);
 
                             Bio_DestinationDeviceUuid = BIODevice.payload.uuid;
 
@@ -1553,7 +1553,7 @@ namespace NorvoLor
                                 string BIODataList = await App.BIOManager.GetBIODeviceDataAsyncParital(Bio_DestinationDeviceUuid, 0, lastBIOUpload,0,10);
                                 if (parseVariable(BIODataList, "code").Contains("200"))
                                 {
-                                    BIODeviceInfo = JsonConvert.DeserializeObject<DeviceInputsJason>(BIODataList);
+                                    BIODeviceInfo = JsonConvert.DeserializeObject<DeviceInputsJson>(BIODataList);
                                     totalRecords = Convert.ToInt32(BIODeviceInfo.payload.total_timestamps);
                                 }
                                 int offset = 0;
@@ -1566,7 +1566,7 @@ namespace NorvoLor
 
                                         if (parseVariable(BIODataList, "code").Contains("200"))
                                         {
-                                            BIODeviceInfo = JsonConvert.DeserializeObject<DeviceInputsJason>(BIODataList);
+                                            BIODeviceInfo = JsonConvert.DeserializeObject<DeviceInputsJson>(BIODataList);
                                             foreach (DeviceInputsData dItem in BIODeviceInfo.payload.device_data)
                                             {
                                                 try
@@ -1815,7 +1815,7 @@ namespace NorvoLor
         #region Json Library
 
 
-        public class UserJason
+        public class UserJson
 {
     public string code { get; set; }
     public string message { get; set; }
@@ -1833,7 +1833,7 @@ public class UserData
 }
 
 // Gets between dates
-public class DeviceInputsJason
+public class DeviceInputsJson
 {
     public string code { get; set; }
     public string message { get; set; }
@@ -1866,7 +1866,7 @@ public class DeviceInputsData
     }
 
 // Get Apiary List
-public class ApiaryJason
+public class ApiaryJson
 {
     public string code { get; set; }
     public string message { get; set; }
@@ -1890,7 +1890,7 @@ public class ApiaryData
 
 }
 // Get Hive List
-public class HiveJason
+public class HiveJson
 {
     public string code { get; set; }
     public string message { get; set; }
@@ -1913,7 +1913,7 @@ public class HiveData
     public string privilege { get; set; }
 }
 // create apiary
-public class CreateApiaryJason
+public class CreateApiaryJson
 {
     public string code { get; set; }
     public string message { get; set; }
@@ -1932,7 +1932,7 @@ public class CreateApiaryData
 
 }
 // Create Hive
-public class CreateHiveJason
+public class CreateHiveJson
 {
     public string code { get; set; }
     public string message { get; set; }
@@ -1951,7 +1951,7 @@ public class CreateHiveData
 
 }
 // create device
-public class CreateDeviceJason
+public class CreateDeviceJson
 {
     public string code { get; set; }
     public string message { get; set; }
@@ -1970,7 +1970,7 @@ public class CreateDeviceData
 }
 
 // ListDevice
-public class DeviceJason
+public class DeviceJson
 {
     public string code { get; set; }
     public string message { get; set; }

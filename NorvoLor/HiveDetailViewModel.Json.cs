@@ -18,7 +18,7 @@ namespace NorvoLor
         /// names match the reply's keys, so renaming one breaks deserialization unless it is mapped
         /// with an attribute.
         /// </summary>
-        public class UserJason
+        public class UserJson
         {
             public string code { get; set; }
             public string message { get; set; }
@@ -38,7 +38,7 @@ namespace NorvoLor
         /// <summary>
         /// Reply for one device's readings; payload holds device details and the list of samples.
         /// </summary>
-        public class DeviceInputsJason
+        public class DeviceInputsJson
         {
             public string code { get; set; }
             public string message { get; set; }
@@ -85,7 +85,7 @@ namespace NorvoLor
         /// <summary>
         /// Apiary list reply: payload is a list, unlike the single-object replies.
         /// </summary>
-        public class ApiaryJason
+        public class ApiaryJson
         {
             public string code { get; set; }
             public string message { get; set; }
@@ -114,7 +114,7 @@ namespace NorvoLor
         /// Hive list reply; each hive carries its apiary's uuid, name and zipcode, so no second
         /// lookup is needed to label it.
         /// </summary>
-        public class HiveJason
+        public class HiveJson
         {
             public string code { get; set; }
             public string message { get; set; }
@@ -139,7 +139,7 @@ namespace NorvoLor
 
         }
 
-        public class CreateApiaryJason
+        public class CreateApiaryJson
         {
             public string code { get; set; }
             public string message { get; set; }
@@ -159,7 +159,7 @@ namespace NorvoLor
             public string privilege { get; set; }
         }
 
-        public class CreateHiveJason
+        public class CreateHiveJson
         {
             public string code { get; set; }
             public string message { get; set; }
@@ -182,7 +182,7 @@ namespace NorvoLor
         /// This reply has no payload property, so any payload in the reply is dropped on
         /// deserialization; CreateDeviceData is not linked to it.
         /// </summary>
-        public class CreateDeviceJason
+        public class CreateDeviceJson
         {
             public string code { get; set; }
             public string message { get; set; }
@@ -204,7 +204,7 @@ namespace NorvoLor
         /// Payload here is one object, so a reply whose payload is a list will fail to deserialize
         /// into this shape.
         /// </summary>
-        public class DeviceJason
+        public class DeviceJson
         {
             public string code { get; set; }
             public string message { get; set; }

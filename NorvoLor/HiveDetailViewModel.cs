@@ -746,12 +746,12 @@ else if (CurrentReading.Model.Contains("49") || CurrentReading.Model.Contains("5
             string deviceJson = await App.BIOManager.GetBIODeviceAsync(address);
             if (parseVariable(deviceJson, "code").Contains("200"))
             {
-                DeviceJason BIODevice = JsonConvert.DeserializeObject<DeviceJason>(deviceJson);
+                DeviceJson BIODevice = JsonConvert.DeserializeObject<DeviceJson>(deviceJson);
                 string inputsJson = await App.BIOManager.GetBIODeviceDataAsync(BIODevice.payload.uuid, 0, int.MaxValue);
                 if (parseVariable(inputsJson, "code").Contains("200"))
                 {
                     var held = (await _dataService.GetAllLogReadingsUUID(_reading.Address)).Select(r => r.Unix_Time).ToList();
-                    var retrieved = JsonConvert.DeserializeObject<DeviceInputsJason>(inputsJson).payload.device_data.Where(d => !held.Contains(d.timestamp)).Select(d => new NorvoLorLogReading
+                    var retrieved = JsonConvert.DeserializeObject<DeviceInputsJson>(inputsJson).payload.device_data.Where(d => !held.Contains(d.timestamp)).Select(d => new NorvoLorLogReading
                     {
                         UUID = _reading.Address,
                         Model = BIODevice.payload.model,

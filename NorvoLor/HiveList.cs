@@ -31,7 +31,7 @@ namespace NorvoLor
 {
         public class HiveList : ContentPage
         {
-            class DeviceJason
+            class DeviceJson
             {
                 public string code { get; set; }
                 public string message { get; set; }
@@ -171,7 +171,7 @@ namespace NorvoLor
                             if (parseVariable(jsonString, "code").Contains("200") == true)  // API get success
                             {
 
-                                DeviceJason BIODevice = JsonConvert.DeserializeObject<DeviceJason>(jsonString);
+                                DeviceJson BIODevice = JsonConvert.DeserializeObject<DeviceJson>(jsonString);
                                 if (await UserDialogs.Instance.ConfirmAsync("We found " + BIODevice.payload.api_id + " in ZIP code " + BIODevice.payload.zipcode + ".\n Press 'Add' to place " + BIODevice.payload.name + " on your list.\n You can retrieve the data by pressing the 'Sync' button on the graphing page.", "Success", "Add", "Cancel") == true)
                                 {
                                     NorvoLorReading newNorvoLorReading = new NorvoLorReading();
@@ -877,7 +877,7 @@ namespace NorvoLor
                     if (parseVariable(jsonString, "code").Contains("200") == true)  // API get success
                     {
 
-                        DeviceJason BIODevice = JsonConvert.DeserializeObject<DeviceJason>(jsonString);
+                        DeviceJson BIODevice = JsonConvert.DeserializeObject<DeviceJson>(jsonString);
                         if (await UserDialogs.Instance.ConfirmAsync("We found " + BIODevice.payload.api_id + " in ZIP code " + BIODevice.payload.zipcode + ".\n Press 'Add' to place " + BIODevice.payload.name + " on your list.\n You can retrieve the data by pressing the 'Sync' button on the graphing page.", "Success", "Add", "Cancel") == true)
                         {
                             NorvoLorReading newNorvoLorReading = new NorvoLorReading();
