@@ -42,7 +42,7 @@
 		/// Paged form of GetBIODeviceDataAsync: Start_Record and Maximum_Record select a window of
 		/// the readings in the same time range.
 		/// </summary>
-		public Task<string> GetBIODeviceDataAsyncParital (string Bio_DestinationDeviceUuid, int Start_Unix_TOD, int End_Unix_TOD, int Start_Record, int Maximum_Record)
+		public Task<string> GetBIODeviceDataAsyncPartial (string Bio_DestinationDeviceUuid, int Start_Unix_TOD, int End_Unix_TOD, int Start_Record, int Maximum_Record)
 		{
 			return restService.GetBIODeviceDataAsyncPartial (Bio_DestinationDeviceUuid, Start_Unix_TOD, End_Unix_TOD, Start_Record, Maximum_Record);
 		}

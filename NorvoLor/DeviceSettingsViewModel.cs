@@ -1550,7 +1550,7 @@ namespace NorvoLor
                                 // This first request, with a page size of 10, only reads
                                 // total_timestamps. All data up to the last upload time is then
                                 // paged in 1000 at a time.
-                                string BIODataList = await App.BIOManager.GetBIODeviceDataAsyncParital(Bio_DestinationDeviceUuid, 0, lastBIOUpload,0,10);
+                                string BIODataList = await App.BIOManager.GetBIODeviceDataAsyncPartial(Bio_DestinationDeviceUuid, 0, lastBIOUpload,0,10);
                                 if (parseVariable(BIODataList, "code").Contains("200"))
                                 {
                                     BIODeviceInfo = JsonConvert.DeserializeObject<DeviceInputsJson>(BIODataList);
@@ -1562,7 +1562,7 @@ namespace NorvoLor
 
                                 do
                                     {
-                                        BIODataList = await App.BIOManager.GetBIODeviceDataAsyncParital(Bio_DestinationDeviceUuid, 0, lastBIOUpload, offset, xferSize);
+                                        BIODataList = await App.BIOManager.GetBIODeviceDataAsyncPartial(Bio_DestinationDeviceUuid, 0, lastBIOUpload, offset, xferSize);
 
                                         if (parseVariable(BIODataList, "code").Contains("200"))
                                         {

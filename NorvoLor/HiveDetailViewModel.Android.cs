@@ -588,7 +588,7 @@ namespace NorvoLor
 
 									// The cloud sync runs on the UI thread because timer callbacks
 									// run on a pool thread.
-									if (Settings.Cloud2 != "Never")
+									if (Settings.Cloud != "Never")
 									Xamarin.Forms.Device.BeginInvokeOnMainThread(SyncWithBIO);
 
 						break;

@@ -498,7 +498,7 @@ AbsoluteMaximum = DateTimeAxis.ToDouble(DateTime.Now.ToLocalTime()),
 		            if (await UserDialogs.Instance.ConfirmAsync(AppResources.AppResources.SYNC_SEARCH_MESSAGE, AppResources.AppResources.SYNC_SEARCH_TITLE, AppResources.AppResources.SYNC_SEARCH_CANCEL , AppResources.AppResources.SYNC_SEARCH_CONFIRM) ) 
                     {
                         SyncRequestsUnderway = 0;
-                        if (Settings.Cloud2 != "Never") { 
+                        if (Settings.Cloud != "Never") { 
                             Device.BeginInvokeOnMainThread(() =>
                             {
                                 SyncWithBIO();
@@ -676,7 +676,7 @@ else if (CurrentReading.Model.Contains("49") || CurrentReading.Model.Contains("5
                 // With the "Ask" setting the user confirms each time. Any other value syncs
                 // without asking, because SyncWithBIO is only called when the setting is not
                 // "Never".
-                if (Settings.Cloud2 == "Ask")
+                if (Settings.Cloud == "Ask")
                 {
                     if (await UserDialogs.Instance.ConfirmAsync("We will now sync with the cloud.", "Sync with mycloud.example", "OK", "Not now"))
                     {

@@ -208,7 +208,7 @@ namespace NorvoLor
                                     newNorvoLorReading.HiveName = "";
                                     // With a weight and temperature coefficient of 0, this always
                                     // gives 0. It is computed the same way as for scanned devices.
-                                    newNorvoLorReading.ScaledWeight = Math.Round(CorrectedWeight_2(Weight, newNorvoLorReading.WeightScaleFactor, newNorvoLorReading.WeightTempComp, newNorvoLorReading.Temperature, 60.0), 2);
+                                    newNorvoLorReading.ScaledWeight = Math.Round(CorrectedWeight(Weight, newNorvoLorReading.WeightScaleFactor, newNorvoLorReading.WeightTempComp, newNorvoLorReading.Temperature, 60.0), 2);
                                     // Added to the currently active queue, just like a Bluetooth
                                     // discovery, so it appears on the next queue swap.
                                     if (App.writeToFoundNorvoLorReadingsQueue1)
@@ -507,7 +507,7 @@ namespace NorvoLor
             /// result is simply ScaleFactor * Weight. For example, Weight 100, ScaleFactor 2,
             /// TempCo 1, CalTemp 60 and Temperature 70 give 2 * 100 * 1 / 1.1 = 181.82.
             /// </summary>
-            public double CorrectedWeight_2(double Weight, double ScaleFactor, double TempCo, double Temperature, double CalTemp)
+            public double CorrectedWeight(double Weight, double ScaleFactor, double TempCo, double Temperature, double CalTemp)
             {
                 // Compensate the raw weight by temperature coefficient
                 Weight = ScaleFactor * (Weight * (1 + ((CalTemp - 60) * TempCo / 100.0)) / (1 + ((Temperature - 60) * TempCo / 100.0)));
@@ -755,7 +755,7 @@ namespace NorvoLor
                         double tempWeight = device.WeightLeft + device.WeightRight;
 
                         reading.Weight = Math.Round(tempWeight, 2);
-                        reading.ScaledWeight = Math.Round(CorrectedWeight_2(tempWeight, reading.WeightScaleFactor, reading.WeightTempComp, reading.Temperature, 60.0), 2);
+                        reading.ScaledWeight = Math.Round(CorrectedWeight(tempWeight, reading.WeightScaleFactor, reading.WeightTempComp, reading.Temperature, 60.0), 2);
                     }
                     // New scan readings always start grey. Colours for matched devices are set
                     // elsewhere.
@@ -906,7 +906,7 @@ namespace NorvoLor
                             double Weight = 0;
                             newNorvoLorReading.Weight = Math.Round(Weight, 2);
                             newNorvoLorReading.HiveName = "";
-                            newNorvoLorReading.ScaledWeight = Math.Round(CorrectedWeight_2(Weight, newNorvoLorReading.WeightScaleFactor, newNorvoLorReading.WeightTempComp, newNorvoLorReading.Temperature, 60.0), 2);
+                            newNorvoLorReading.ScaledWeight = Math.Round(CorrectedWeight(Weight, newNorvoLorReading.WeightScaleFactor, newNorvoLorReading.WeightTempComp, newNorvoLorReading.Temperature, 60.0), 2);
                             if (App.writeToFoundNorvoLorReadingsQueue1)
                                 App.FoundNorvoLorReadingsQueue1.Add(newNorvoLorReading);
                             else

@@ -14,7 +14,7 @@ namespace NorvoLor
         Task DeleteData();
         Task DeleteLogData();
         Task DeleteSomeLogData(NorvoLorReading DeviceToDelete);
-        Task DeleteSomeLogData2(string DeviceToDelete);
+        Task DeleteSomeLogData(string DeviceToDelete);
         Task DeleteSomeLogDataAndSomeDevice(NorvoLorReading DeviceToDelete);
         Task<IEnumerable<NorvoLorLogReading>> GetAllLogReadings();
         Task<IEnumerable<NorvoLorLogReading>> GetAllLogReadingsUUID(string UUID);

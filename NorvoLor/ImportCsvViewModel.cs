@@ -381,13 +381,13 @@ namespace NorvoLor
             }
         }
 
-        Command ReplaceLogData2Cmd
+        Command ReplaceLogDataCmd
         {
             get
             {
                 return new Command(async (obj) =>
                 {
-                    await ReplaceLogData2(localUUID);
+                    await ReplaceLogData(localUUID);
                 });
             }
         }
@@ -519,8 +519,8 @@ namespace NorvoLor
             }
 
             MessageUser = "Deleting " + MessageUUID + " HbH data\n";
-            // The delete and the re-save both run inside ReplaceLogData2, in that order.
-            ReplaceLogData2Cmd.Execute(localUUID);
+            // The delete and the re-save both run inside ReplaceLogData, in that order.
+            ReplaceLogDataCmd.Execute(localUUID);
         }
 
         public async Task SaveLogData(List<NorvoLorLogReading> NorvoLorLog)
@@ -534,9 +534,9 @@ namespace NorvoLor
         /// The delete is awaited before the save starts, so the new readings are not removed
         /// together with the old ones. Only data for this UUID is deleted.
         /// </summary>
-        public async Task ReplaceLogData2(string localUUID)
+        public async Task ReplaceLogData(string localUUID)
         {
-            await _dataService.DeleteSomeLogData2(localUUID);
+            await _dataService.DeleteSomeLogData(localUUID);
 
             await SaveLogData(NorvoLorLog);
 

@@ -124,7 +124,7 @@ namespace NorvoLor
                 }
             }
 
-            public async Task DeleteSomeLogData2(string DeviceToDelete)
+            public async Task DeleteSomeLogData(string DeviceToDelete)
             {
 
                 IProgressDialog dlg = null;
@@ -249,7 +249,7 @@ namespace NorvoLor
             }
 
         //Delete Readings AND Device information.
-        public async Task DeleteSomeLogDataAndSomeDevice2(string Address)
+        public async Task DeleteSomeLogDataAndSomeDevice(string Address)
         {
 
             IProgressDialog dlg = null;

@@ -59,16 +59,15 @@ namespace NorvoLor
         }
 
 
-        private const string CloudKey2 = "cloud_key";
-        private static readonly string CloudDefault2 = "Ask";
+        private const string CloudKey = "cloud_key";
+        private static readonly string CloudDefault = "Ask";
         /// <summary>
-        /// The stored key is "cloud_key" even though the property name carries a 2; keep the key
-        /// when renaming the property.
+        /// The stored key is "cloud_key"; keep the key when renaming the property.
         /// </summary>
-        public static string Cloud2
+        public static string Cloud
         {
-            get => AppSettings.GetValueOrDefault(CloudKey2, CloudDefault2);
-            set => AppSettings.AddOrUpdateValue(CloudKey2, value);
+            get => AppSettings.GetValueOrDefault(CloudKey, CloudDefault);
+            set => AppSettings.AddOrUpdateValue(CloudKey, value);
         }
 
         private const string UpdateFirmwareKey = "update_firmware_key";

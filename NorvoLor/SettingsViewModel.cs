@@ -159,10 +159,10 @@ namespace NorvoLor
             else
                 DisplayHiddenDeviceLabel = "Hidden Devices: Hide";
 
-            // Any Cloud2 value other than Always or Ask shows as Never.
-            if (Settings.Cloud2 == "Always")
+            // Any Cloud value other than Always or Ask shows as Never.
+            if (Settings.Cloud == "Always")
                 CloudLabel = "Update to Cloud: Always";
-            else if (Settings.Cloud2 == "Ask")
+            else if (Settings.Cloud == "Ask")
                 CloudLabel = "Update to Cloud: Ask";
             else
                 CloudLabel = "Update to Cloud: Never";
@@ -255,16 +255,16 @@ namespace NorvoLor
                 // The option text must match the list entries exactly. Any other result that is
                 // not a cancel stores "Ask".
                 if (result == "Never update to the cloud")
-                    Settings.Cloud2 = "Never";
+                    Settings.Cloud = "Never";
                 else if (result == "Always update to the cloud")
-                    Settings.Cloud2 = "Always";
+                    Settings.Cloud = "Always";
                 else
-                    Settings.Cloud2 = "Ask";
+                    Settings.Cloud = "Ask";
             }
             // An unrecognised stored value shows as Ask.
-            if (Settings.Cloud2 == "Never")
+            if (Settings.Cloud == "Never")
                 CloudLabel = "Update to Cloud: Never";
-            else if (Settings.Cloud2 == "Always")
+            else if (Settings.Cloud == "Always")
                 CloudLabel = "Update to Cloud: Always";
             else
                 CloudLabel = "Update to Cloud: Ask";

@@ -60,7 +60,7 @@ namespace NorvoLor.Tests
         {
             App.MostRecentBroodToothDevices.Clear();
             var list = TestApp.Launch(home, asked, answer ?? (text => text.Contains("log note") ? "hive check" : ""));
-            Settings.Cloud2 = "Never";
+            Settings.Cloud = "Never";
             return list;
         }
 
@@ -204,7 +204,7 @@ namespace NorvoLor.Tests
             await DependencyService.Get<IDataService>().SaveReading(new NorvoLorReading { Address = "0A:0B:0C (1E:42:07)", Model = "52-2v05", ReadDate = DateTime.Now });
             App.MostRecentBroodToothDevices.Clear();
             var list = TestApp.Launch(own, asked, text => "");
-            Settings.Cloud2 = "Never";
+            Settings.Cloud = "Never";
             Assert.True(MainThread.RunUntil(() => App.MostRecentNorvoLorReadings.Any(r => r.Address == "0A:0B:0C (1E:42:07)"), TimeSpan.FromSeconds(10)));
             App.MostRecentBroodToothDevices.Clear();
             Heard(list, SimulatedSensors.All[0]);

@@ -45,7 +45,7 @@ namespace NorvoLor.Tests
             App.MostRecentBroodToothDevices.Clear();
             App.DatabaseWasReplaced = true;
             var list = TestApp.Launch(home, asked, answer);
-            Settings.Cloud2 = "Never";
+            Settings.Cloud = "Never";
             bool heard = address.StartsWith("1E");
             Assert.True(MainThread.RunUntil(() => !heard || App.MostRecentBroodToothDevices.Any(d => d.UUID == address), TimeSpan.FromSeconds(30)));
             list.SendDisappearing();

@@ -52,7 +52,7 @@ namespace NorvoLor.Tests
             App.DatabaseWasReplaced = true;
             App.MostRecentBroodToothDevices.Clear();
             var list = TestApp.Launch(home, asked, answer);
-            Settings.Cloud2 = "Ask";
+            Settings.Cloud = "Ask";
             Settings.DefaultEmail = email;
             Settings.BioPassword = password;
             return list;
