@@ -23,31 +23,31 @@ namespace NorvoLor
 		
 			//time_to_search_for_norvolor
 
-			if (BLESequence == 0)//Idle
+			if (BLESequence == SEQ_IDLE)
 			{
                 System.Console.Write("IDLE..\n");
 			}
 
-			if (BLESequence == 2)// while synchronizing the NorvoLor Data
+			if (BLESequence == SEQ_SEARCH_FOR_NORVOLOR)// while synchronizing the NorvoLor Data
 			{
 				switch(StateOfBLE)
 				{
 				
-				case 0://BLE_SCAN_ENABLE
+				case App.BLE_IDLE:
 
 					ImpatienceCounter = 0;
                         App.Scanner.ScanForDevices(true);
 					searchAttempts++;
-					StateOfBLE = 12;//BLE_NORVOLOR_SEARCH
+					StateOfBLE = App.BLE_SEARCHING_FOR_NORVOLOR;
 					break;
 
-				case 11:// BLE_NORVOLOR_DISCONNECTED
+				case App.BLE_NORVOLOR_DISCONNECTED:
 
 						ImpatienceCounter = 0;
 
                         App.Scanner.ScanForDevices(true);
 						searchAttempts++;
-						StateOfBLE = 12;
+						StateOfBLE = App.BLE_SEARCHING_FOR_NORVOLOR;
 						
 
 
@@ -58,7 +58,7 @@ namespace NorvoLor
 
 
 
-				case 12://BLE_NORVOLOR_SEARCH
+				case App.BLE_SEARCHING_FOR_NORVOLOR:
 
 						{
 							ImpatienceCounter++;
@@ -72,7 +72,7 @@ namespace NorvoLor
                             {
                                
                            
-								StateOfBLE = 1;//BLE_NORVOLOR_FOUND
+								StateOfBLE = App.BLE_DEVICE_FOUND;
                                    App.Scanner.StopScan();
 								_BLETimer.Stop();
 								ConnectToNorvoLor();
@@ -100,30 +100,30 @@ namespace NorvoLor
 					if (verboseBLE == true) 						PasteMessageToTop("UNKNOWN_STATE: " + StateOfBLE.ToString() + "\n");				
 					break;	
 				}			
-			}//if (BLESequence == 2)// while synchronizing the NorvoLor Data
+			}//if (BLESequence == SEQ_SEARCH_FOR_NORVOLOR)// while synchronizing the NorvoLor Data
 
 
 
 			//time_to_connect_to_norvolor
 
-			if (BLESequence == 5)// Connect to NorvoLor
+			if (BLESequence == SEQ_CONNECT_TO_NORVOLOR)// Connect to NorvoLor
 			{
 				switch(StateOfBLE)
 				{
 				
-				case 0://BLE_SCAN_ENABLE
+				case App.BLE_IDLE:
 
                         App.Scanner.connectNorvoLorDevice(localDevice, true);
 					connectionAttempts++;
 						androidConnectionAttempts = 0;
 						ImpatienceCounter = 0;
-					StateOfBLE = 2;//BLE_NORVOLOR_CONNECTING
+					StateOfBLE = App.BLE_NORVOLOR_CONNECTING;
 					break;
 
 
 
 
-				case 2://BLE_NORVOLOR_CONNECTING
+				case App.BLE_NORVOLOR_CONNECTING:
 
 						ImpatienceCounter++;
 
@@ -177,7 +177,7 @@ namespace NorvoLor
 
 
 
-				case 3:// BLE_NORVOLOR_CONNECTED
+				case App.BLE_NORVOLOR_CONNECTED:
 				
 						if (PriorStateOf_BLE != StateOfBLE)
 					{
@@ -201,7 +201,7 @@ namespace NorvoLor
 
 
 
-				case 11:// BLE_NORVOLOR_DISCONNECTED
+				case App.BLE_NORVOLOR_DISCONNECTED:
 
 						// Up to five reconnects are tried in place before the sync starts over.
 						if (androidConnectionAttempts < 5)
@@ -210,7 +210,7 @@ namespace NorvoLor
 							PasteMessageToTop("Android try again " + androidConnectionAttempts.ToString() + "\n");
 
                                 App.Scanner.connectNorvoLorDevice(localDevice, true);
-							StateOfBLE = 2; //BLE_NORVOLOR_CONNECTING;
+							StateOfBLE = App.BLE_NORVOLOR_CONNECTING;
 
 							
 						}
@@ -242,16 +242,16 @@ namespace NorvoLor
 					if (verboseBLE == true) 		PasteMessageToTop("UNKNOWN_STATE: " + StateOfBLE.ToString() + "\n");				
 					break;	
 				}			
-			}//if (BLESequence == 5)// Connect to NorvoLor
+			}//if (BLESequence == SEQ_CONNECT_TO_NORVOLOR)// Connect to NorvoLor
 
 
 
-			if (BLESequence == 1)// while synchronizing the NorvoLor Data
+			if (BLESequence == SEQ_READ_NORVOLOR)// while synchronizing the NorvoLor Data
 			{
 				switch(StateOfBLE)
 				{
 				
-				case 4://BLE_NORVOLOR_READY_4_COMMAND
+				case App.BLE_NORVOLOR_READY_4_COMMAND:
 					
 						readAttempts++;
 
@@ -264,7 +264,7 @@ namespace NorvoLor
 
 						if (verboseBLE == true) 						PasteMessageToTop("BLE_NORVOLOR_READY_4_COMMAND\n");
 
-						StateOfBLE = 5;
+						StateOfBLE = App.BLE_NORVOLOR_GETTING_STATUS;
 
 						if (verboseBLE == true) 						PasteMessageToTop("COMMAND readStatus\n\n");
 
@@ -280,7 +280,7 @@ namespace NorvoLor
 
 					break;
 
-				case 5://BLE_NORVOLOR_GETTING_STATUS
+				case App.BLE_NORVOLOR_GETTING_STATUS:
 						
 						if (PriorStateOf_BLE != StateOfBLE)
 					{
@@ -292,7 +292,7 @@ namespace NorvoLor
 						
 					break;
 
-				case 6://BLE_NORVOLOR_HAS_STATUS
+				case App.BLE_NORVOLOR_HAS_STATUS:
 
 						if (PriorStateOf_BLE != StateOfBLE)
 						{
@@ -305,7 +305,7 @@ namespace NorvoLor
 							// others skip straight to the has-calibration state.
 							if ((App.currentlyConnectedNorvoLor.DeviceModel.Substring(0, 2).Contains("43")))
 							{
-								StateOfBLE = 7;// BLE_NORVOLOR_GETTING_CAL;
+								StateOfBLE = App.BLE_NORVOLOR_GETTING_CAL;
 
 								if (verboseBLE == true) PasteMessageToTop("COMMAND readCal\n\n");
 
@@ -313,12 +313,12 @@ namespace NorvoLor
 								
 							}
 							else
-								StateOfBLE = 8;// BLE_NORVOLOR_HAS_CAL
+								StateOfBLE = App.BLE_NORVOLOR_HAS_CAL;
 						
 						}
 						break;
 
-				case 7://BLE_NORVOLOR_GETTING_CAL
+				case App.BLE_NORVOLOR_GETTING_CAL:
 
 						if (PriorStateOf_BLE != StateOfBLE)
 					{
@@ -330,7 +330,7 @@ namespace NorvoLor
 						
 					break;
 
-				case 8://BLE_NORVOLOR_HAS_CAL
+				case App.BLE_NORVOLOR_HAS_CAL:
 						
 						if (PriorStateOf_BLE != StateOfBLE)
 							{
@@ -396,7 +396,7 @@ namespace NorvoLor
 									else
 									{
 										PasteMessageToTop("No new data\n");
-										StateOfBLE = 10;
+										StateOfBLE = App.BLE_NORVOLOR_HAS_LOG;
 										if (App.RequestChangeOfLogPeriod == true)
 										{
 											App.Scanner.setSamplingDuration(App.desiredSettings.SamplePeriod);
@@ -413,7 +413,7 @@ namespace NorvoLor
 							}
 
 
-						StateOfBLE = 9;// BLE_NORVOLOR_GETTING_LOG
+						StateOfBLE = App.BLE_NORVOLOR_GETTING_LOG;
 
 						newDataStart = start;
 
@@ -505,7 +505,7 @@ namespace NorvoLor
 						
 					break;
 
-				case 9://BLE_NORVOLOR_GETTING_LOG
+				case App.BLE_NORVOLOR_GETTING_LOG:
 
 						if (PriorStateOf_BLE != StateOfBLE)
 					{
@@ -518,7 +518,7 @@ namespace NorvoLor
 						
 					break;
 
-				case 10://BLE_NORVOLOR_HAS_LOG
+				case App.BLE_NORVOLOR_HAS_LOG:
 						
 						if (PriorStateOf_BLE != StateOfBLE)
 					{
@@ -534,7 +534,7 @@ namespace NorvoLor
 
 							// Every tick spent in this state repeats the steps below it, since
 							// only the log messages are guarded by the entry check.
-							BLESequence = 0;
+							BLESequence = SEQ_IDLE;
 							_BLETimer.Stop();
 							SyncRequestsUnderway = 0;
 
@@ -581,8 +581,8 @@ namespace NorvoLor
 
 
 
-							StateOfBLE = 11;
-							BLESequence = 0;
+							StateOfBLE = App.BLE_NORVOLOR_DISCONNECTED;
+							BLESequence = SEQ_IDLE;
 							_BLETimer.Stop();
 							
 
@@ -593,13 +593,13 @@ namespace NorvoLor
 
 						break;
 
-				case 11://BLE_NORVOLOR_DISCONNECTED
+				case App.BLE_NORVOLOR_DISCONNECTED:
 
 
 								// A disconnect during download ends the sequence and clears the
 								// pending sync count.
 								PasteMessageToTop("The NorvoLor disconnected.\n");
-								BLESequence = 0;
+								BLESequence = SEQ_IDLE;
 								
 							{
 									MessageUser = "The NorvoLor disconnected before finishing sync.\n";
@@ -620,13 +620,13 @@ namespace NorvoLor
 					}
 					
 					
-			}//if (BLESequence == 1)// while synchronizing the NorvoLor Data
+			}//if (BLESequence == SEQ_READ_NORVOLOR)// while synchronizing the NorvoLor Data
 
 
-			if (BLESequence == 4)// Real Time
+			if (BLESequence == SEQ_SEARCH_FOR_NORVOLOR_REAL_TIME)// Real Time
 			{              
 
-                if (StateOfBLE==12)
+                if (StateOfBLE==App.BLE_SEARCHING_FOR_NORVOLOR)
                 {
                     ImpatienceCounter++;
                     if (PriorStateOf_BLE != StateOfBLE)
@@ -645,20 +645,20 @@ namespace NorvoLor
 
 
 			   else if (verboseBLE == true)						PasteMessageToTop("UNKNOWN_STATE: " + StateOfBLE.ToString() + "\n");		
-			} // if (BLESequence == 4)// Real Time
+			} // if (BLESequence == SEQ_SEARCH_FOR_NORVOLOR_REAL_TIME)// Real Time
 
 
 
 
 
 
-			if (BLESequence == 3)// Real Time Connection Sequence
+			if (BLESequence == SEQ_REAL_TIME)// Real Time Connection Sequence
 			{
 
 				switch(StateOfBLE)
 				{
 
-				case 0://BLE_IDLE
+				case App.BLE_IDLE:
 						
 						if (PriorStateOf_BLE != StateOfBLE)
 					{
@@ -670,7 +670,7 @@ namespace NorvoLor
 						
 					break;
 
-				case 1://BLE_DEVICE_FOUND
+				case App.BLE_DEVICE_FOUND:
 						
 						if (PriorStateOf_BLE != StateOfBLE)
 					{
@@ -682,7 +682,7 @@ namespace NorvoLor
 					}
 						break;
 
-				case 2://BLE_NORVOLOR_CONNECTING
+				case App.BLE_NORVOLOR_CONNECTING:
 					
 						ImpatienceCounter++;
 
@@ -733,7 +733,7 @@ namespace NorvoLor
 
 
 
-				case 3://BLE_NORVOLOR_CONNECTED
+				case App.BLE_NORVOLOR_CONNECTED:
 				
 						if (PriorStateOf_BLE != StateOfBLE)
 					{
@@ -746,11 +746,11 @@ namespace NorvoLor
 							MessageUser = "Connected, starting real time display." ;
 							}
 
-							StateOfBLE = 4;
+							StateOfBLE = App.BLE_NORVOLOR_READY_4_COMMAND;
 					}
 						break;
 
-				case 4://BLE_NORVOLOR_READY_4_COMMAND
+				case App.BLE_NORVOLOR_READY_4_COMMAND:
 						
 						if (PriorStateOf_BLE != StateOfBLE)
 					{
@@ -760,7 +760,7 @@ namespace NorvoLor
 						if (verboseBLE == true) 						PasteMessageToTop("BLE_NORVOLOR_READY_4_COMMAND\n");
 
 
-							StateOfBLE = 5;
+							StateOfBLE = App.BLE_NORVOLOR_GETTING_STATUS;
 
 						if (verboseBLE == true) 						PasteMessageToTop("COMMAND readStatus\n\n");
 
@@ -768,7 +768,7 @@ namespace NorvoLor
 					}
 						break;
 
-				case 5://BLE_NORVOLOR_GETTING_STATUS
+				case App.BLE_NORVOLOR_GETTING_STATUS:
 						
 						if (PriorStateOf_BLE != StateOfBLE)
 					{
@@ -779,7 +779,7 @@ namespace NorvoLor
 					}
 						break;
 
-				case 6://BLE_NORVOLOR_HAS_STATUS
+				case App.BLE_NORVOLOR_HAS_STATUS:
 						
 						if (PriorStateOf_BLE != StateOfBLE)
 						{
@@ -793,7 +793,7 @@ namespace NorvoLor
 
 							if ((App.currentlyConnectedNorvoLor.DeviceModel.Substring(0, 2).Contains("43")))
 							{
-								StateOfBLE = 7;// BLE_NORVOLOR_GETTING_CAL;
+								StateOfBLE = App.BLE_NORVOLOR_GETTING_CAL;
 
 								if (verboseBLE == true) PasteMessageToTop("COMMAND readCal\n\n");
 
@@ -801,12 +801,12 @@ namespace NorvoLor
 								
 							}
 							else
-								StateOfBLE = 8;// BLE_NORVOLOR_HAS_CAL
+								StateOfBLE = App.BLE_NORVOLOR_HAS_CAL;
 						
 						}
 						break;
 
-				case 7://BLE_NORVOLOR_GETTING_CAL
+				case App.BLE_NORVOLOR_GETTING_CAL:
 
 						if (PriorStateOf_BLE != StateOfBLE)
 					{
@@ -817,7 +817,7 @@ namespace NorvoLor
 					}
 						break;
 
-				case 8://BLE_NORVOLOR_HAS_CAL
+				case App.BLE_NORVOLOR_HAS_CAL:
 						
 						if (PriorStateOf_BLE != StateOfBLE)
 					{
@@ -832,7 +832,7 @@ namespace NorvoLor
 						// stay in this state with no further action.
 						if (App.currentlyConnectedNorvoLor.FirmwareVersion>=2 | CurrentReading.Model.Contains("49")| CurrentReading.Model.Contains("52"))
 						{
-							StateOfBLE = 13;			
+							StateOfBLE = App.BLE_REAL_TIME_CONNECTED;
 
 								// Sets a five-second sampling period for the live display.
 								App.Scanner.setSamplingDuration(5);
@@ -855,7 +855,7 @@ namespace NorvoLor
 					}
 						break;
 
-					case 13://BLE_REAL_TIME_CONNECTED
+					case App.BLE_REAL_TIME_CONNECTED:
 
 						if (PriorStateOf_BLE != StateOfBLE)
 						{
@@ -866,7 +866,7 @@ namespace NorvoLor
 						}
 						break;
 
-					case 14://BLE_REAL_TIME_FREEZE
+					case App.BLE_REAL_TIME_FREEZE:
  
 						if (PriorStateOf_BLE != StateOfBLE)
 					{
@@ -884,7 +884,7 @@ namespace NorvoLor
 							// Leaving real time restores the requested period, or else the saved
 							// one. A leftover 5-second period is turned back into one hour, so the
 							// sensor does not keep sampling every 5 seconds.
-							BLESequence = 0;
+							BLESequence = SEQ_IDLE;
 
 							if (App.RequestChangeOfLogPeriod == true)
 							{
@@ -911,7 +911,7 @@ namespace NorvoLor
 						
 						break;
 
-				case 11://BLE_NORVOLOR_DISCONNECTED
+				case App.BLE_NORVOLOR_DISCONNECTED:
 
 						if (PriorStateOf_BLE != StateOfBLE)
 					{
@@ -941,7 +941,7 @@ namespace NorvoLor
 				}// Real Time Connection sequence
 
 
-		}//if (BLESequence == 3)// Real Time Connection sequence
+		}//if (BLESequence == SEQ_REAL_TIME)// Real Time Connection sequence
 
 		}
 

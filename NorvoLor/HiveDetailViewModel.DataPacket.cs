@@ -480,7 +480,7 @@ namespace NorvoLor
                 bool startSample = true;
                 results = "Log Data ";
                 // In BLE sequence 3 the real-time note starts as the record note.
-                if (BLESequence == 3)
+                if (BLESequence == SEQ_REAL_TIME)
                 {
                     Note = RealTimeNote;
                 }

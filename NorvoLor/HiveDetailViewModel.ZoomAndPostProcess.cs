@@ -139,10 +139,10 @@ namespace NorvoLor
                 if (verboseBLE) PasteMessageToTop(reading); 
                 // The state only advances from 5 to 6 when a sync sequence (1 or 3) is running, so
                 // a status packet outside a sync does not disturb the state machine.
-                if (StateOfBLE == 5)
+                if (StateOfBLE == App.BLE_NORVOLOR_GETTING_STATUS)
                 {
-                    if (BLESequence == 1 || BLESequence == 3)
-                    StateOfBLE = 6;
+                    if (BLESequence == SEQ_READ_NORVOLOR || BLESequence == SEQ_REAL_TIME)
+                    StateOfBLE = App.BLE_NORVOLOR_HAS_STATUS;
                 }
                 
             }
@@ -153,13 +153,13 @@ namespace NorvoLor
             if (reading.Contains("DataPacket Cal"))
             {
                 if (verboseBLE) PasteMessageToTop(reading);
-                if (StateOfBLE == 7)
+                if (StateOfBLE == App.BLE_NORVOLOR_GETTING_CAL)
                 {
-                    if (BLESequence == 1 || BLESequence == 3)
-                       StateOfBLE = 8;
+                    if (BLESequence == SEQ_READ_NORVOLOR || BLESequence == SEQ_REAL_TIME)
+                       StateOfBLE = App.BLE_NORVOLOR_HAS_CAL;
                 }
             }
-            if (reading.Contains("#:") && StateOfBLE == 13)
+            if (reading.Contains("#:") && StateOfBLE == App.BLE_REAL_TIME_CONNECTED)
             {
 
                 // For models whose prefix contains "43", a progress line is replaced with a tare
@@ -180,9 +180,9 @@ namespace NorvoLor
             /////////////
             if (reading.Contains("Log Data"))
             {
-				if (BLESequence == 1 || BLESequence == 3)
+				if (BLESequence == SEQ_READ_NORVOLOR || BLESequence == SEQ_REAL_TIME)
 				{
-					StateOfBLE = 9;
+					StateOfBLE = App.BLE_NORVOLOR_GETTING_LOG;
                     xferSoFar++;
                     // The number of records expected per sample depends on the model. The default
                     // is 5 packets per sample, and el becomes the packet count that stands for
@@ -244,10 +244,10 @@ namespace NorvoLor
 
 			if (reading.Contains("End of Log"))
 			{
-				if (BLESequence == 1 || BLESequence == 3)
+				if (BLESequence == SEQ_READ_NORVOLOR || BLESequence == SEQ_REAL_TIME)
 				{
                     if (verboseBLE) PasteMessageToTop("Data retrieval 100% complete");
-                    StateOfBLE = 10;
+                    StateOfBLE = App.BLE_NORVOLOR_HAS_LOG;
                 }
             }
         }

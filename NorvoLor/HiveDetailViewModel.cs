@@ -28,7 +28,7 @@ namespace NorvoLor
         public string AppVersion = App.GlobalAppVersion;
 
         int PriorStateOf_BLE = 0;
-        int StateOfBLE = 11;
+        int StateOfBLE = App.BLE_NORVOLOR_DISCONNECTED;
         int PriorSequenceState = 0;
         const int SEQ_IDLE = 0;
         const int SEQ_READ_NORVOLOR = 1;
@@ -67,7 +67,7 @@ namespace NorvoLor
         int humidity_prior = 0;
         double tstate_prior = 0;
         int logPeriod = 3600;
-        int BLESequence = 0;
+        int BLESequence = SEQ_IDLE;
         System.Timers.Timer _BLETimer;
         int ImpatienceCounter = 0;
         public string AbortMessageString;
@@ -403,15 +403,15 @@ AbsoluteMaximum = DateTimeAxis.ToDouble(DateTime.Now.ToLocalTime()),
             // GoToIdle.
             if(e.Contains("B42_Connecting"))
             {
-                StateOfBLE = 2;
+                StateOfBLE = App.BLE_NORVOLOR_CONNECTING;
             }
             if (e.Contains("B42_Ready"))
             {
-                StateOfBLE = 3;
+                StateOfBLE = App.BLE_NORVOLOR_CONNECTED;
             }
             if (e.Contains("B42_Disconnected"))
             {
-                StateOfBLE = 11;
+                StateOfBLE = App.BLE_NORVOLOR_DISCONNECTED;
             }
 
         }
@@ -438,7 +438,7 @@ AbsoluteMaximum = DateTimeAxis.ToDouble(DateTime.Now.ToLocalTime()),
                 App.Scanner.StopScan();
                 App.Scanner.disconnectNorvoLorDevice();
                 if (SyncRequestsUnderway > 0) SyncRequestsUnderway--;
-                StateOfBLE = 0;
+                StateOfBLE = App.BLE_IDLE;
                 App.MostRecentBroodToothDevices.Clear();
                 MessageUser = "Restarting search process : " + restartSyncRequest.ToString() + "\n";
                 MessageUser += "Looking for NorvoLor " + CurrentReading.Address.ToString() + "\n";
@@ -454,7 +454,7 @@ AbsoluteMaximum = DateTimeAxis.ToDouble(DateTime.Now.ToLocalTime()),
                 App.Scanner.disconnectNorvoLorDevice();
                 if (SyncRequestsUnderway > 0) SyncRequestsUnderway--;
                 BLESequence = SEQ_SEARCH_FOR_NORVOLOR;
-                StateOfBLE = 0;
+                StateOfBLE = App.BLE_IDLE;
                 App.MostRecentBroodToothDevices.Clear();
                 MessageUser = "Restarting search process : " + restartSyncRequest.ToString() + "\n";
                 MessageUser += "Looking for NorvoLor " + CurrentReading.Address.ToString() + "\n";
@@ -463,7 +463,7 @@ AbsoluteMaximum = DateTimeAxis.ToDouble(DateTime.Now.ToLocalTime()),
             {
                 // While a read is in progress (states 3 through 10), a second sync tap returns at
                 // once so the running transfer is not restarted.
-                if ((StateOfBLE == 3) || (StateOfBLE == 4) || (StateOfBLE == 5) || (StateOfBLE == 6) || (StateOfBLE == 7) || (StateOfBLE == 8) || (StateOfBLE == 9) || (StateOfBLE == 10))
+                if ((StateOfBLE == App.BLE_NORVOLOR_CONNECTED) || (StateOfBLE == App.BLE_NORVOLOR_READY_4_COMMAND) || (StateOfBLE == App.BLE_NORVOLOR_GETTING_STATUS) || (StateOfBLE == App.BLE_NORVOLOR_HAS_STATUS) || (StateOfBLE == App.BLE_NORVOLOR_GETTING_CAL) || (StateOfBLE == App.BLE_NORVOLOR_HAS_CAL) || (StateOfBLE == App.BLE_NORVOLOR_GETTING_LOG) || (StateOfBLE == App.BLE_NORVOLOR_HAS_LOG))
                 {
                     return;
                 }
@@ -564,7 +564,7 @@ AbsoluteMaximum = DateTimeAxis.ToDouble(DateTime.Now.ToLocalTime()),
         {
             MessageUser = "Looking for " + CurrentReading.Address.ToString() + "\n";
             BLESequence = SEQ_SEARCH_FOR_NORVOLOR;
-            StateOfBLE = 0;
+            StateOfBLE = App.BLE_IDLE;
             // The device list is cleared before each search, so a device seen in an earlier scan
             // cannot count as found in this one.
             App.MostRecentBroodToothDevices.Clear(); 
@@ -634,7 +634,7 @@ else if (CurrentReading.Model.Contains("49") || CurrentReading.Model.Contains("5
                     }
                 MessageUser = "Connecting to " + CurrentReading.Address.ToString() + "\n";
                 BLESequence = SEQ_CONNECT_TO_NORVOLOR;
-                StateOfBLE = 0;
+                StateOfBLE = App.BLE_IDLE;
 
                 _BLETimer.Start();
         }
@@ -645,7 +645,7 @@ else if (CurrentReading.Model.Contains("49") || CurrentReading.Model.Contains("5
                 BLESequence = SEQ_READ_NORVOLOR;
                 // Reading starts at state 4, past Ready (3), because ReadDataFromNorvoLor is
                 // entered once the device is already connected.
-                StateOfBLE = 4;
+                StateOfBLE = App.BLE_NORVOLOR_READY_4_COMMAND;
                 _BLETimer.Start();
         }
         public async Task GoToIdle(bool GoingToDeviceSettings)
@@ -653,9 +653,9 @@ else if (CurrentReading.Model.Contains("49") || CurrentReading.Model.Contains("5
             // When leaving for device settings while real-time display (state 13) runs, the
             // connection is kept. In every other case the device is disconnected and the sequence
             // goes back to idle.
-            if (StateOfBLE!=13 || !GoingToDeviceSettings)
+            if (StateOfBLE!=App.BLE_REAL_TIME_CONNECTED || !GoingToDeviceSettings)
             {
-                StateOfBLE = 11;
+                StateOfBLE = App.BLE_NORVOLOR_DISCONNECTED;
                 BLESequence = SEQ_IDLE;
                 SyncRequestsUnderway = 0;
                 App.Scanner.disconnectNorvoLorDevice();
@@ -792,12 +792,12 @@ else if (CurrentReading.Model.Contains("49") || CurrentReading.Model.Contains("5
                 {
                     // A second tap while real-time is running (state 13) saves the note to the
                     // reading and sets state 14, which the timer handles as the stop step.
-                    if (StateOfBLE == 13)          // real-time display is running
+                    if (StateOfBLE == App.BLE_REAL_TIME_CONNECTED)          // real-time display is running
                     {
                         MessageUser = "Turning off real-time display";
                         App.currentDeviceBeingReviewed.Note = RealTimeNote;
                         SaveReadingCmd.Execute(App.currentDeviceBeingReviewed);
-                        StateOfBLE = 14;
+                        StateOfBLE = App.BLE_REAL_TIME_FREEZE;
                     }
                     else
                     {
@@ -849,7 +849,7 @@ else if (CurrentReading.Model.Contains("49") || CurrentReading.Model.Contains("5
 								}
 
 
-                                StateOfBLE = 2;
+                                StateOfBLE = App.BLE_NORVOLOR_CONNECTING;
                                 _BLETimer.Start();
 
 								if (verboseBLE)
@@ -868,7 +868,7 @@ else if (CurrentReading.Model.Contains("49") || CurrentReading.Model.Contains("5
 							{
                                 MessageUser = "Looking for " + CurrentReading.Address.ToString() + "\n";
 								BLESequence = SEQ_SEARCH_FOR_NORVOLOR_REAL_TIME;
-								StateOfBLE = 12;
+								StateOfBLE = App.BLE_SEARCHING_FOR_NORVOLOR;
 
 								App.Scanner.ScanForDevices(true);
 								_BLETimer.Start();

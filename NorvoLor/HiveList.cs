@@ -528,7 +528,7 @@ namespace NorvoLor
                 // Setting state 0 here means the scan restarts as soon as the timer runs again
                 // after the page reappears.
                 App.Scanner.StopScan();
-                App.GlobalStateOfBLE = 0;
+                App.GlobalStateOfBLE = App.BLE_IDLE;
                 _uiUpdateTimer.Stop();
             }
             protected override async void OnAppearing()        //override method
@@ -593,7 +593,7 @@ namespace NorvoLor
                         // Stopping the scan and setting state 0 makes the next timer tick clear
                         // both queues and start a fresh scan after the database reload.
                         App.Scanner.StopScan();
-                        App.GlobalStateOfBLE = 0;
+                        App.GlobalStateOfBLE = App.BLE_IDLE;
                         _viewModel.DisplayLatestDatabaseReadingsCommand.Execute(null);
                         MostRecentIncludesDatabase = true;
                         // The Bluetooth-off alert is shown at most once, because BleOffNotified is
@@ -778,14 +778,14 @@ namespace NorvoLor
                 {
                     // 12 marks "scanning". Any other state, such as the 0 set by DisplayData or
                     // OnDisappearing, causes the scan to restart on the next 2-second tick.
-                    if (App.GlobalStateOfBLE != 12)
+                    if (App.GlobalStateOfBLE != App.BLE_SEARCHING_FOR_NORVOLOR)
                     {
                         // Both queues are emptied before scanning restarts, so readings found
                         // before the restart are never processed.
                         App.FoundNorvoLorReadingsQueue1.Clear();  // Reset queues
                         App.FoundNorvoLorReadingsQueue2.Clear();  // Reset queues
                         App.Scanner.ScanForDevices(true);
-                        App.GlobalStateOfBLE = 12;  // reset state to scanning just in case BLE scan was restarted in platform code.
+                        App.GlobalStateOfBLE = App.BLE_SEARCHING_FOR_NORVOLOR;  // reset state to scanning just in case BLE scan was restarted in platform code.
                         // Pushing LastScreenUpdate forward delays the next queue swap by at least
                         // NorvolorInterval seconds after a restart.
                         LastScreenUpdate = System.DateTime.Now;
