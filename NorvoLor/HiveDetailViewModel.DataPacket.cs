@@ -24,7 +24,7 @@ namespace NorvoLor
             int Signal = 0;
             double Temperature =0;
             int Humidity =0;
-            double BLeft = 0.0;
+            double liveTemperature = 0.0;
             double Weight = 0.0;
             double TempWeight = 0.0;
             int Elapsed = 0;
@@ -32,8 +32,8 @@ namespace NorvoLor
             int TS2 = 0;
             int W1 = 0;
             int W2 = 0;
-            int awesome = 0;
-            double temp = 0;
+            int loggedSample = 0;
+            double batteryLevel = 0;
             double humid = 0;
             double weightL = 0;
             double weightR = 0;
@@ -171,8 +171,8 @@ namespace NorvoLor
                     return results;
                 }
                 Elapsed = data[1] + (data[2] << 8);
-                temp = Convert.ToDouble(data[4] + (data[5] << 8));
-                BLeft = Convert.ToDouble(data[6] + (data[7] << 8));
+                batteryLevel = Convert.ToDouble(data[4] + (data[5] << 8));
+                liveTemperature = Convert.ToDouble(data[6] + (data[7] << 8));
                 if (App.currentlyConnectedNorvoLor.DeviceModel.Substring(0, 2).Contains("41"))
                 {
                     Signal = 0;
@@ -197,19 +197,19 @@ namespace NorvoLor
                 {
                     // Hundredths of a degree Celsius with a +50 offset, converted to Fahrenheit.
                     // For example, 7500 → 75.00 − 50 = 25 °C → 77 °F.
-                    BLeft = (((BLeft / 100) - 50) * 9) / 5 + 32;
+                    liveTemperature = (((liveTemperature / 100) - 50) * 9) / 5 + 32;
                 }
                 else if (App.currentlyConnectedNorvoLor.DeviceModel.Substring(0, 2).Contains("41") || App.currentlyConnectedNorvoLor.FirmwareVersion < 2)
                 {
                     // Fraction of 65536 spanning −40..125 °C, then converted to Fahrenheit. For
                     // example, 32768 → 42.5 °C → 108.5 °F.
-                    BLeft = (((BLeft / Math.Pow(2, 16)) * (165) - 40) * 9) / 5 + 32;
+                    liveTemperature = (((liveTemperature / Math.Pow(2, 16)) * (165) - 40) * 9) / 5 + 32;
                 }
                 else
                 {
                     // Linear map of 0..65535 onto −49..266, the same scale as the calibration
                     // temperature.
-                    BLeft = (double)-49.0 + 315 * ((double)BLeft / (Math.Pow(2, 16) - 1));
+                    liveTemperature = -49.0 + 315 * (liveTemperature / (Math.Pow(2, 16) - 1));
                 }
                 weightL = 0;
                 weightR = 0;
@@ -269,20 +269,20 @@ namespace NorvoLor
                             weightTareCount = 0;
                         }
                     }
-                    Weight = CorrectedWeight((weightL + weightR), App.currentDeviceBeingReviewed.WeightScaleFactor, App.currentDeviceBeingReviewed.WeightTempComp, BLeft, 60) ;
-                    TempWeight = CorrectedWeight(((weightL + weightR)-weightTare), App.currentDeviceBeingReviewed.WeightScaleFactor, App.currentDeviceBeingReviewed.WeightTempComp, BLeft, 60) ;
+                    Weight = CorrectedWeight((weightL + weightR), App.currentDeviceBeingReviewed.WeightScaleFactor, App.currentDeviceBeingReviewed.WeightTempComp, liveTemperature, 60) ;
+                    TempWeight = CorrectedWeight(((weightL + weightR)-weightTare), App.currentDeviceBeingReviewed.WeightScaleFactor, App.currentDeviceBeingReviewed.WeightTempComp, liveTemperature, 60) ;
 
             }
                 // Battery percent from raw counts: 23548 → 0 and 26912 → 100. Values outside that
                 // range give results below 0 or above 100.
-                temp = (temp - 23548) * 100 / 3364;
+                batteryLevel = (batteryLevel - 23548) * 100 / 3364;
 
                 System.Text.StringBuilder results1 = new StringBuilder();
                 // The int casts truncate toward zero. Weight is stored only as ScaledWeight, while
                 // Weight is reset to 0.
-                App.currentDeviceBeingReviewed.Battery = (int)temp;
+                App.currentDeviceBeingReviewed.Battery = (int)batteryLevel;
                 App.currentDeviceBeingReviewed.Elapsed = Elapsed;
-                App.currentDeviceBeingReviewed.Temperature = (int)BLeft;
+                App.currentDeviceBeingReviewed.Temperature = (int)liveTemperature;
                 App.currentDeviceBeingReviewed.Humidity = (int)humid;
                 App.currentDeviceBeingReviewed.ScaledWeight = Weight;
                 App.currentDeviceBeingReviewed.Weight = 0;
@@ -294,30 +294,30 @@ namespace NorvoLor
                     // AppendFormat ignores arguments past the highest placeholder used. Each
                     // model's line therefore shows only the fields named in its format string,
                     // even though all eight values are passed.
-                    results1.AppendFormat("#:{0} B:{1} T:{2}", Elapsed.ToString(), temp.ToString("00"), BLeft.ToString("00.00"), humid.ToString("00"), Weight.ToString("000.0"),
+                    results1.AppendFormat("#:{0} B:{1} T:{2}", Elapsed.ToString(), batteryLevel.ToString("00"), liveTemperature.ToString("00.00"), humid.ToString("00"), Weight.ToString("000.0"),
                              percentLeft.ToString("00"), percentRight.ToString("00"), TempWeight.ToString("000.0")); // BL SA47
                 }
                 else if (App.currentDeviceBeingReviewed.Model.Contains("41") || App.currentDeviceBeingReviewed.Model.Contains("52"))
                 {
-                    results1.AppendFormat("#:{0} B:{1} T:{2}", Elapsed.ToString(), temp.ToString("00"), BLeft.ToString("00"), humid.ToString("00"), Weight.ToString("000.0"),
+                    results1.AppendFormat("#:{0} B:{1} T:{2}", Elapsed.ToString(), batteryLevel.ToString("00"), liveTemperature.ToString("00"), humid.ToString("00"), Weight.ToString("000.0"),
                              percentLeft.ToString("00"), percentRight.ToString("00"), TempWeight.ToString("000.0")); // BL SA45 and RLB
                 }
                 else if (App.currentDeviceBeingReviewed.Model.Contains("42") | App.currentDeviceBeingReviewed.Model.Contains("56-"))
                 {
-                    results1.AppendFormat("#:{0} B:{1} T:{2} H:{3}", Elapsed.ToString(), temp.ToString("00"), BLeft.ToString("00"), humid.ToString("00"), Weight.ToString("000.0"),
+                    results1.AppendFormat("#:{0} B:{1} T:{2} H:{3}", Elapsed.ToString(), batteryLevel.ToString("00"), liveTemperature.ToString("00"), humid.ToString("00"), Weight.ToString("000.0"),
                              percentLeft.ToString("00"), percentRight.ToString("00"), TempWeight.ToString("000.0")); // BM42
                 }
                 else if (App.currentDeviceBeingReviewed.Model.Contains("43") | App.currentDeviceBeingReviewed.Model.Contains("57"))
                 {
                     // Placeholders are out of order on purpose: {5}/{6} are the percentages, {4}
                     // is the weight and {7} is the tared weight.
-                    results1.AppendFormat("#:{0} B:{1} T:{2} L/R:{5}/{6}% W:{4} Δ:{7}", Elapsed.ToString(), temp.ToString("00"), BLeft.ToString("00"), humid.ToString("00"), Weight.ToString("000.0"),
+                    results1.AppendFormat("#:{0} B:{1} T:{2} L/R:{5}/{6}% W:{4} Δ:{7}", Elapsed.ToString(), batteryLevel.ToString("00"), liveTemperature.ToString("00"), humid.ToString("00"), Weight.ToString("000.0"),
                              percentLeft.ToString("00"), percentRight.ToString("00"), TempWeight.ToString("000.0")); // BM43
                 }
                 else
                 {
                     // In this default line J2 shows weightL2 ({5}) and J3 shows weightR ({4}).
-                    results1.AppendFormat("#:{0} B:{1} T:{2} J1:{3} J2:{5} J3:{4} J4:{6} ", Elapsed.ToString(), temp.ToString("00"), BLeft.ToString("00"), weightL.ToString("000.0"), weightR.ToString("000.0"),
+                    results1.AppendFormat("#:{0} B:{1} T:{2} J1:{3} J2:{5} J3:{4} J4:{6} ", Elapsed.ToString(), batteryLevel.ToString("00"), liveTemperature.ToString("00"), weightL.ToString("000.0"), weightR.ToString("000.0"),
                              weightL2.ToString("000.0"), weightR2.ToString("000.0"), Weight.ToString("000.0"));
                 }
                 if (consoleOutput)
@@ -336,8 +336,8 @@ namespace NorvoLor
                     return results;
                 }
                 Elapsed = data[1] + (data[2] << 8);
-                temp = Convert.ToDouble(data[4] + (data[5] << 8));
-                BLeft = Convert.ToDouble(data[6] + (data[7] << 8));
+                batteryLevel = Convert.ToDouble(data[4] + (data[5] << 8));
+                liveTemperature = Convert.ToDouble(data[6] + (data[7] << 8));
                 if (App.currentlyConnectedNorvoLor.DeviceModel.Substring(0, 2).Contains("41"))
                 {
                     Signal = 0;
@@ -356,15 +356,15 @@ namespace NorvoLor
                 humid = Convert.ToDouble(Humidity);
                 if (App.currentlyConnectedNorvoLor.DeviceModel.Substring(0, 2).Contains("47") | App.currentlyConnectedNorvoLor.DeviceModel.Substring(0, 2).Contains("49") | App.currentlyConnectedNorvoLor.DeviceModel.Substring(0, 2).Contains("52") | App.currentlyConnectedNorvoLor.DeviceModel.Substring(0, 2).Contains("56") | App.currentlyConnectedNorvoLor.DeviceModel.Substring(0, 2).Contains("57") | App.currentlyConnectedNorvoLor.DeviceModel.Substring(0, 2).Contains("58"))
                 {
-                    BLeft = (((BLeft / 100) - 50) * 9) / 5 + 32;
+                    liveTemperature = (((liveTemperature / 100) - 50) * 9) / 5 + 32;
                 }
                 else if (App.currentlyConnectedNorvoLor.DeviceModel.Substring(0,2).Contains("41") || App.currentlyConnectedNorvoLor.FirmwareVersion < 2)
                 {
-                    BLeft = (((BLeft / Math.Pow(2, 16)) * (165) - 40) * 9) / 5 + 32;
+                    liveTemperature = (((liveTemperature / Math.Pow(2, 16)) * (165) - 40) * 9) / 5 + 32;
                 }
                 else
                 {
-                    BLeft = (double)-49.0 + 315 * ((double)BLeft / (Math.Pow(2, 16) - 1));
+                    liveTemperature = -49.0 + 315 * (liveTemperature / (Math.Pow(2, 16) - 1));
                 }
                 weightL = 0;
                 weightR = 0;
@@ -416,16 +416,16 @@ namespace NorvoLor
                             weightTareCount = 0;
                         }
                     }
-                    Weight = CorrectedWeight(weightL + weightR + weightL2 + weightR2, App.currentDeviceBeingReviewed.WeightScaleFactor, App.currentDeviceBeingReviewed.WeightTempComp, BLeft, 60);
-                    TempWeight = CorrectedWeight((weightL + weightR + weightL2 + weightR2) - weightTare, App.currentDeviceBeingReviewed.WeightScaleFactor, App.currentDeviceBeingReviewed.WeightTempComp, BLeft, 60);
+                    Weight = CorrectedWeight(weightL + weightR + weightL2 + weightR2, App.currentDeviceBeingReviewed.WeightScaleFactor, App.currentDeviceBeingReviewed.WeightTempComp, liveTemperature, 60);
+                    TempWeight = CorrectedWeight((weightL + weightR + weightL2 + weightR2) - weightTare, App.currentDeviceBeingReviewed.WeightScaleFactor, App.currentDeviceBeingReviewed.WeightTempComp, liveTemperature, 60);
                 }
                 // Same battery mapping as the type 3 branch: 23548 → 0 and 26912 → 100.
-                temp = (temp - 23548) * 100 / 3364;
+                batteryLevel = (batteryLevel - 23548) * 100 / 3364;
 
                 System.Text.StringBuilder results1 = new StringBuilder();
-                App.currentDeviceBeingReviewed.Battery = (int)temp;
+                App.currentDeviceBeingReviewed.Battery = (int)batteryLevel;
                 App.currentDeviceBeingReviewed.Elapsed = Elapsed;
-                App.currentDeviceBeingReviewed.Temperature = (int)BLeft;
+                App.currentDeviceBeingReviewed.Temperature = (int)liveTemperature;
                 App.currentDeviceBeingReviewed.Humidity = (int)humid;
                 App.currentDeviceBeingReviewed.ScaledWeight = Weight;
                 App.currentDeviceBeingReviewed.Weight = 0;
@@ -434,27 +434,27 @@ namespace NorvoLor
 
                 if (App.currentDeviceBeingReviewed.Model.Contains("47"))
                 {
-                    results1.AppendFormat("#:{0} B:{1} T:{2}", Elapsed.ToString(), temp.ToString("00"), BLeft.ToString("00.00"), humid.ToString("00"), Weight.ToString("000.0"),
+                    results1.AppendFormat("#:{0} B:{1} T:{2}", Elapsed.ToString(), batteryLevel.ToString("00"), liveTemperature.ToString("00.00"), humid.ToString("00"), Weight.ToString("000.0"),
                              percentLeft.ToString("00"), percentRight.ToString("00"), TempWeight.ToString("000.0")); // BL SA47
                 }
                 else if (App.currentDeviceBeingReviewed.Model.Contains("41") || App.currentDeviceBeingReviewed.Model.Contains("52"))
                 {
-                    results1.AppendFormat("#:{0} B:{1} T:{2}", Elapsed.ToString(), temp.ToString("00"), BLeft.ToString("00"), humid.ToString("00"), Weight.ToString("000.0"),
+                    results1.AppendFormat("#:{0} B:{1} T:{2}", Elapsed.ToString(), batteryLevel.ToString("00"), liveTemperature.ToString("00"), humid.ToString("00"), Weight.ToString("000.0"),
                              percentLeft.ToString("00"), percentRight.ToString("00"), TempWeight.ToString("000.0")); // BL SA45 and RLB
                 }
                 else if (App.currentDeviceBeingReviewed.Model.Contains("42") | App.currentDeviceBeingReviewed.Model.Contains("56-"))
                 {
-                    results1.AppendFormat("#:{0} B:{1} T:{2} H:{3}", Elapsed.ToString(), temp.ToString("00"), BLeft.ToString("00"), humid.ToString("00"), Weight.ToString("000.0"),
+                    results1.AppendFormat("#:{0} B:{1} T:{2} H:{3}", Elapsed.ToString(), batteryLevel.ToString("00"), liveTemperature.ToString("00"), humid.ToString("00"), Weight.ToString("000.0"),
                              percentLeft.ToString("00"), percentRight.ToString("00"), TempWeight.ToString("000.0")); // BM42
                 }
                 else if (App.currentDeviceBeingReviewed.Model.Contains("43") | App.currentDeviceBeingReviewed.Model.Contains("57"))
                 {
-                    results1.AppendFormat("#:{0} B:{1} T:{2} L/R:{5}/{6}% W:{4} Δ:{7}", Elapsed.ToString(), temp.ToString("00"), BLeft.ToString("00"), humid.ToString("00"), Weight.ToString("000.0"),
+                    results1.AppendFormat("#:{0} B:{1} T:{2} L/R:{5}/{6}% W:{4} Δ:{7}", Elapsed.ToString(), batteryLevel.ToString("00"), liveTemperature.ToString("00"), humid.ToString("00"), Weight.ToString("000.0"),
                              percentLeft.ToString("00"), percentRight.ToString("00"), TempWeight.ToString("000.0")); // BM43
                 }
                 else
                 {
-                    results1.AppendFormat("#:{0} B:{1} T:{2} J1:{3} J2:{5} J3:{4} J4:{6} ", Elapsed.ToString(), temp.ToString("00"), BLeft.ToString("00"), weightL.ToString("000.0"), weightR.ToString("000.0"),
+                    results1.AppendFormat("#:{0} B:{1} T:{2} J1:{3} J2:{5} J3:{4} J4:{6} ", Elapsed.ToString(), batteryLevel.ToString("00"), liveTemperature.ToString("00"), weightL.ToString("000.0"), weightR.ToString("000.0"),
                              weightL2.ToString("000.0"), weightR2.ToString("000.0"), Weight.ToString("000.0"));
                 }
                 if (consoleOutput)
@@ -878,10 +878,10 @@ namespace NorvoLor
                         SampleNumber = start + i;
                         ptr = ptr + numData;
                     }
-                    awesome = SampleNumber;
+                    loggedSample = SampleNumber;
                     if (App.currentlyConnectedNorvoLor.DeviceModel.Substring(0, 2) == "41" && App.currentlyConnectedNorvoLor.FirmwareVersion > 2.7 && App.currentlyConnectedNorvoLor.FirmwareVersion < 2.8 && SampleNumber > 0)
                     {                         // these firmware versions number their samples off by one
-                        awesome = SampleNumber - 1;
+                        loggedSample = SampleNumber - 1;
                     }
 
                     // Only data records and control records left flagged as samples are stored. A
@@ -894,7 +894,7 @@ namespace NorvoLor
                         r.Model = App.currentlyConnectedNorvoLor.DeviceModel;
                         r.RecordType = logTypePart;
                         r.secondsDownloaded = secondsDownloaded;
-                        r.Sample = awesome;
+                        r.Sample = loggedSample;
                         r.Signal = Signal;
                         r.Battery = Battery;
                         r.Metric = false;

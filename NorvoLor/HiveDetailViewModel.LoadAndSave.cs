@@ -227,7 +227,7 @@ namespace NorvoLor
         /// <summary>
         /// Has the same one-shot behaviour as sequenceStateChanged, for the BLE state.
         /// </summary>
-        bool StateOfBlEChanged()
+        bool StateOfBLEChanged()
         {
             if (PriorStateOf_BLE != StateOfBLE)
             {

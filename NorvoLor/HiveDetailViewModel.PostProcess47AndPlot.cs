@@ -48,10 +48,10 @@ namespace NorvoLor
 
                 if (NorvoLorLog[i].RecordType.Contains("Time_Stamp"))
                 {
-                    var f = NorvoLorLog[i].Notes.IndexOf(":");
+                    var colon = NorvoLorLog[i].Notes.IndexOf(":");
                     // The value after the first colon must be an integer. Convert.ToInt32 throws
                     // on anything else, and there is no catch here.
-                    lastTimeStamp = Convert.ToInt32(NorvoLorLog[i].Notes.Substring(f + 1));
+                    lastTimeStamp = Convert.ToInt32(NorvoLorLog[i].Notes.Substring(colon + 1));
                     NorvoLorLog[i].Unix_Time = lastTimeStamp;
                     quickPassedStarted = 0;
                 }
@@ -59,24 +59,24 @@ namespace NorvoLor
                 {
                     try
                     {
-                        var e = NorvoLorLog[i].Notes.IndexOf(":");
-                        // e+2 skips the colon and one character after it. The period ends at the
+                        var colon = NorvoLorLog[i].Notes.IndexOf(":");
+                        // colon + 2 skips the colon and one character after it. The period ends at the
                         // next space. A missing space gives IndexOf -1, so Substring throws and
                         // the catch below handles it.
-                        var k = NorvoLorLog[i].Notes.Substring(e + 2);
-                        var l = k.IndexOf(" ");
+                        var periodText = NorvoLorLog[i].Notes.Substring(colon + 2);
+                        var periodEnd = periodText.IndexOf(" ");
                         // Convert.ToInt16 limits the period to 32767 seconds.
-                        LastSamplePeriod = Convert.ToInt16(k.Substring(0, l));
+                        LastSamplePeriod = Convert.ToInt16(periodText.Substring(0, periodEnd));
                         if (i > 1)
                         {
                             NorvoLorLog[i].Unix_Time = NorvoLorLog[i - 1].Unix_Time;
                         }
-                        var g = NorvoLorLog[i].Notes.IndexOf("Time_Stamp:");
-                        // g+12 skips the 11 characters of "Time_Stamp:" plus one more. The value
+                        var stampIndex = NorvoLorLog[i].Notes.IndexOf("Time_Stamp:");
+                        // stampIndex + 12 skips the 11 characters of "Time_Stamp:" plus one more. The value
                         // ends at the next space.
-                        var j = NorvoLorLog[i].Notes.Substring(g + 12);
-                        var h = j.IndexOf(" ");
-                        lastTimeStamp = Convert.ToInt32(j.Substring(0, h));
+                        var stampText = NorvoLorLog[i].Notes.Substring(stampIndex + 12);
+                        var stampEnd = stampText.IndexOf(" ");
+                        lastTimeStamp = Convert.ToInt32(stampText.Substring(0, stampEnd));
                         NorvoLorLog[i].Unix_Time = lastTimeStamp;
                     }
                     catch
@@ -87,8 +87,8 @@ namespace NorvoLor
                 }
                 if (NorvoLorLog[i].RecordType.Contains("Sample_Period"))
                 {
-                    var e = NorvoLorLog[i].Notes.IndexOf(":");
-                    LastSamplePeriod = Convert.ToInt16(NorvoLorLog[i].Notes.Substring(e + 1));
+                    var colon = NorvoLorLog[i].Notes.IndexOf(":");
+                    LastSamplePeriod = Convert.ToInt16(NorvoLorLog[i].Notes.Substring(colon + 1));
                     // The check is i > 1, so the row at index 1 keeps the running clock instead of
                     // copying the row before it.
                     if (i > 1)

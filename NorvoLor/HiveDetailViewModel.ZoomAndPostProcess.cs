@@ -287,41 +287,41 @@ namespace NorvoLor
             {
                 firstGroupSample = false; // this is the top of the first group
                 // we are not top group, drop starting unix date to end of previous unix/overall/etc
-                int NNNNN = App.UUIDSpecificLogReadings.Count - 1;
+                int lastStoredIndex = App.UUIDSpecificLogReadings.Count - 1;
                 // This skips up to ten trailing Note records so the anchor comes from a real
                 // reading. The index only moves while a Note is found, so the loop never walks
                 // past the first non-Note record.
                 for (int i = 0; i < 10; i++)
                 {
-                    if (App.UUIDSpecificLogReadings[NNNNN].RecordType.Contains("Note"))
+                    if (App.UUIDSpecificLogReadings[lastStoredIndex].RecordType.Contains("Note"))
                     {
-                        NNNNN--;
+                        lastStoredIndex--;
                     }
                     
                 }
 
-                Timestamp = App.UUIDSpecificLogReadings[NNNNN].Unix_Time;
+                Timestamp = App.UUIDSpecificLogReadings[lastStoredIndex].Unix_Time;
                 // The entry at index 0 has a count of 0. It is the start of the first segment, so
                 // no per-sample period is derived for the gap before it.
                 TimeStampSpan.Add(new Tuple<int, int, int>(0, Timestamp, 0));
-                recordingPeriod = App.UUIDSpecificLogReadings[NNNNN].loggingPeriod;
+                recordingPeriod = App.UUIDSpecificLogReadings[lastStoredIndex].loggingPeriod;
                 // A first record that is not Logged_Data carries no readings of its own. It takes
                 // the last stored reading's time and values, and its sample number is one past
                 // that reading, so the history stays continuous.
                 if (!NorvoLorLog[0].RecordType.Contains("Logged_Data"))
                 {
-                    NorvoLorLog[0].Unix_Time = App.UUIDSpecificLogReadings[NNNNN].Unix_Time;
-                    NorvoLorLog[0].Sample = App.UUIDSpecificLogReadings[NNNNN].Sample + 1;
-                    NorvoLorLog[0].Battery = App.UUIDSpecificLogReadings[NNNNN].Battery;
-                    NorvoLorLog[0].Temperature = App.UUIDSpecificLogReadings[NNNNN].Temperature;
-                    NorvoLorLog[0].Humidity = App.UUIDSpecificLogReadings[NNNNN].Humidity;
-                    NorvoLorLog[0].Weight = App.UUIDSpecificLogReadings[NNNNN].Weight;
-                    NorvoLorLog[0].WeightL = App.UUIDSpecificLogReadings[NNNNN].WeightL;
-                    NorvoLorLog[0].WeightLRaw = App.UUIDSpecificLogReadings[NNNNN].WeightLRaw;
-                    NorvoLorLog[0].WeightR = App.UUIDSpecificLogReadings[NNNNN].WeightR;
-                    NorvoLorLog[0].WeightRRaw = App.UUIDSpecificLogReadings[NNNNN].WeightRRaw;
-                    NorvoLorLog[0].WeightL2 = App.UUIDSpecificLogReadings[NNNNN].WeightL2;
-                    NorvoLorLog[0].WeightR2 = App.UUIDSpecificLogReadings[NNNNN].WeightR2;
+                    NorvoLorLog[0].Unix_Time = App.UUIDSpecificLogReadings[lastStoredIndex].Unix_Time;
+                    NorvoLorLog[0].Sample = App.UUIDSpecificLogReadings[lastStoredIndex].Sample + 1;
+                    NorvoLorLog[0].Battery = App.UUIDSpecificLogReadings[lastStoredIndex].Battery;
+                    NorvoLorLog[0].Temperature = App.UUIDSpecificLogReadings[lastStoredIndex].Temperature;
+                    NorvoLorLog[0].Humidity = App.UUIDSpecificLogReadings[lastStoredIndex].Humidity;
+                    NorvoLorLog[0].Weight = App.UUIDSpecificLogReadings[lastStoredIndex].Weight;
+                    NorvoLorLog[0].WeightL = App.UUIDSpecificLogReadings[lastStoredIndex].WeightL;
+                    NorvoLorLog[0].WeightLRaw = App.UUIDSpecificLogReadings[lastStoredIndex].WeightLRaw;
+                    NorvoLorLog[0].WeightR = App.UUIDSpecificLogReadings[lastStoredIndex].WeightR;
+                    NorvoLorLog[0].WeightRRaw = App.UUIDSpecificLogReadings[lastStoredIndex].WeightRRaw;
+                    NorvoLorLog[0].WeightL2 = App.UUIDSpecificLogReadings[lastStoredIndex].WeightL2;
+                    NorvoLorLog[0].WeightR2 = App.UUIDSpecificLogReadings[lastStoredIndex].WeightR2;
                 }
             }
             if (consoleOutput) Console.WriteLine("Post Process - Going forward");

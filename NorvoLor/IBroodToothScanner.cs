@@ -24,6 +24,6 @@ namespace NorvoLor
         void setAdvertisingRate(int rate);
         void OTAErase1();
         void turnOffT2();
-        void flashLED();
+        void resetBLE();
     }
 }

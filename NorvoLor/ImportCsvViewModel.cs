@@ -26,17 +26,17 @@ namespace NorvoLor
         private List<NorvoLorLogReading> NorvoLorLog2;
         public int numberOfRecords;
 
-        private bool f1 = false;
-        private bool f2 = false;
-        private bool f3 = false;
-        private bool f4 = false;
-        private bool f5 = false;
-        private bool f6 = false;
-        private bool f7 = false;
-        private bool f8 = false;
-        private bool f9 = false;
-        private bool f10 = false;
-        private bool f11 = false;
+        private bool hasUUID = false;
+        private bool hasModel = false;
+        private bool hasRecordType = false;
+        private bool hasUnixTime = false;
+        private bool hasSample = false;
+        private bool hasBattery = false;
+        private bool hasMetric = false;
+        private bool hasTemperature = false;
+        private bool hasHumidity = false;
+        private bool hasLoggingPeriod = false;
+        private bool hasAppVersion = false;
         private bool f12 = false;
 
 
@@ -167,19 +167,19 @@ namespace NorvoLor
                                 {
                                     case "UUID":
                                         br.UUID = line[i];
-                                        f1 = true;
+                                        hasUUID = true;
                                         // Continue moves to the next column; only the default
                                         // branch leaves the switch with break.
                                         continue;
 
                                     case "Model":
                                         br.Model = line[i].Replace(@"""", "");
-                                        f2 = true;
+                                        hasModel = true;
                                         continue;
 
                                     case "Record_Type":
                                         br.RecordType = line[i].Replace(@"""", "");
-                                        f3 = true;
+                                        hasRecordType = true;
                                         continue;
 
                                     case "DownloadTimeStamp":
@@ -196,29 +196,29 @@ namespace NorvoLor
 
                                     case "Unix_Time":
                                         br.Unix_Time = Convert.ToInt32(line[i]);
-                                        f4 = true;
+                                        hasUnixTime = true;
                                         continue;
 
                                     case "Sample":
                                         br.Sample = Convert.ToInt32(line[i]);
-                                        f5 = true;
+                                        hasSample = true;
                                         continue;
 
                                     case "Battery":
                                         br.Battery = Convert.ToInt32(line[i]);
-                                        f6 = true;
+                                        hasBattery = true;
                                         continue;
 
                                     case "Metric":
                                         // Convert.ToBoolean accepts only text such as "True" or
                                         // "False"; a value like "1" throws and drops the row.
                                         br.Metric = Convert.ToBoolean(line[i]);
-                                        f7 = true;
+                                        hasMetric = true;
                                         continue;
 
                                     case "Temperature":
                                         br.Temperature = Convert.ToDouble(line[i]);
-                                        f8 = true;
+                                        hasTemperature = true;
                                         continue;
 
                                     case "Humidity":
@@ -227,7 +227,7 @@ namespace NorvoLor
                                         // 44.5 becomes 44 and 45.5 becomes 46.
                                         double humidity = Convert.ToDouble(line[i]);
                                         br.Humidity = Convert.ToInt32(humidity);
-                                        f9 = true;
+                                        hasHumidity = true;
                                         continue;
 
                                     case "WeightLRaw":
@@ -260,12 +260,12 @@ namespace NorvoLor
 
                                     case "Logging_Period":
                                         br.loggingPeriod = Convert.ToInt32(line[i]);
-                                        f10 = true;
+                                        hasLoggingPeriod = true;
                                         continue;
 
                                     case "App Ver":
                                         br.ApplicationVersion = line[i].Replace(@"""", ""); ;
-                                        f11 = true;
+                                        hasAppVersion = true;
                                         continue;
 
                                     case "Notes":
@@ -286,7 +286,7 @@ namespace NorvoLor
                         Console.WriteLine("------------- " + currentRecordNumber.ToString());
                         // Only the fields that carry a flag are required; the weight, time stamp
                         // and notes columns are optional.
-                        if (f1 && f2 && f3 && f4 && f5 && f6 && f7 && f8 && f9 && f10 && f11)
+                        if (hasUUID && hasModel && hasRecordType && hasUnixTime && hasSample && hasBattery && hasMetric && hasTemperature && hasHumidity && hasLoggingPeriod && hasAppVersion)
                         {
                             MessageUser += ".";
                         }
@@ -296,24 +296,24 @@ namespace NorvoLor
                         }
                         // The flags are instance fields, so they are cleared after every row to
                         // keep one row's fields from counting for the next.
-                        f1 = false;
-                        f2 = false;
-                        f3 = false;
-                        f4 = false;
-                        f5 = false;
-                        f6 = false;
-                        f7 = false;
-                        f8 = false;
-                        f9 = false;
-                        f10 = false;
-                        f11 = false;
+                        hasUUID = false;
+                        hasModel = false;
+                        hasRecordType = false;
+                        hasUnixTime = false;
+                        hasSample = false;
+                        hasBattery = false;
+                        hasMetric = false;
+                        hasTemperature = false;
+                        hasHumidity = false;
+                        hasLoggingPeriod = false;
+                        hasAppVersion = false;
                         f12 = false;
                     }
                     catch
                     {
                         currentRecordNumber++;
                         MessageUser += "\nError importing record # " + currentRecordNumber.ToString() + "\n";
-                        f1 = f2 = f3 = f4 = f5 = f6 = f7 = f8 = f9 = f10 = f11 = f12 = false;
+                        hasUUID = hasModel = hasRecordType = hasUnixTime = hasSample = hasBattery = hasMetric = hasTemperature = hasHumidity = hasLoggingPeriod = hasAppVersion = f12 = false;
                     }
                 }
                 MessageUser += "\nCSV Import complete\n";

@@ -347,7 +347,7 @@ namespace NorvoLor
                 int unknownDate = 1420070400;  //Jan 1 2015  //this value will be zero for unknown, but it is an error value we want to test against
                 // Days in tenths using int math: 129600 s gives 1296000/86400 = 15, and 15/10.0 =
                 // 1.5 days. Remainders are dropped, not rounded.
-                double syncedInMinutes = ( (ConvertDateTime2Unix(System.DateTime.Now.ToUniversalTime() ) - Retrieved)*10/60/60/24)/10.0;  //this is approximate, but good to 10ths of a day
+                double syncedInDays = ( (ConvertDateTime2Unix(System.DateTime.Now.ToUniversalTime() ) - Retrieved)*10/60/60/24)/10.0;  //this is approximate, but good to 10ths of a day
                 if (string.IsNullOrEmpty(HiveName) || HiveName.Equals(Address))
                 {
                     if (Model == null) return "";   
@@ -383,7 +383,7 @@ namespace NorvoLor
                         {
                             return "";
                         }
-                        else return $"Synced {syncedInMinutes} days ago";     //this shows up in the second line when the device has not been connected
+                        else return $"Synced {syncedInDays} days ago";     //this shows up in the second line when the device has not been connected
                     }
                     else
                     {
@@ -404,7 +404,7 @@ namespace NorvoLor
                         {
                             return "";
                         }
-                        else return $"Synced {syncedInMinutes} days ago";     //this shows up in the second line when the device has not been connected
+                        else return $"Synced {syncedInDays} days ago";     //this shows up in the second line when the device has not been connected
                     }
                     else
                     {

@@ -32,12 +32,12 @@ namespace NorvoLor
                 scale = height / imageHeight;
             }
 
-            // The names are swapped twice, so the bitmap is imageWidth*scale by imageHeight*scale
-            // and keeps its aspect ratio. For example, 4000x3000 with width 1024 gives 1024x768.
-            float sourceWidth = imageHeight * scale;
-            float sourceHeight = imageWidth * scale;
+            // The bitmap keeps its aspect ratio. For example, 4000x3000 with width 1024 gives
+            // 1024x768.
+            float newWidth = imageWidth * scale;
+            float newHeight = imageHeight * scale;
 
-            Android.Graphics.Bitmap resizedImage = Android.Graphics.Bitmap.CreateScaledBitmap(originalImage, (int)sourceHeight, (int)sourceWidth, false);
+            Android.Graphics.Bitmap resizedImage = Android.Graphics.Bitmap.CreateScaledBitmap(originalImage, (int)newWidth, (int)newHeight, false);
 
             using (MemoryStream ms = new MemoryStream())
             {

@@ -346,7 +346,7 @@ namespace NorvoLor
                     // current mode.
                     if (await UserDialogs.Instance.ConfirmAsync("Would you like to reset your Bluetooth connection?\nThis will take about 5 seconds and may improve operation on Android devices.\nIn rare cases, it may work to turn the phone off and back on.", "Reset BLE", "Reset", "Cancel"))
                     {
-                        App.Scanner.flashLED();
+                        App.Scanner.resetBLE();
                     }
                 }
             }
@@ -422,11 +422,11 @@ namespace NorvoLor
             }
         }
 
-        private async Task EmailDataLog()
+        private async Task ResetBluetooth()
         {
             if (await UserDialogs.Instance.ConfirmAsync("Would you like to reset your Bluetooth connection?\nThis will take about 5 seconds and may improve operation on Android devices.\n", "Reset BLE", "Reset", "Cancel"))
             {
-                App.Scanner.flashLED();
+                App.Scanner.resetBLE();
             }
         }
         

@@ -120,10 +120,10 @@ namespace NorvoLor
 			_MiteTimer = new Timer(400);
 			_MiteTimer.Elapsed += (sender, e) => Device.BeginInvokeOnMainThread(() => TimerElapsed(sender, e));
 			_MiteTimer.Start();
-			double ww = Convert.ToDouble(App.ScreenHeight / App.ScreenDensity);
-			double ss = Convert.ToDouble(App.ScreenWidth / App.ScreenDensity);
-			Console.WriteLine("screen? height: " + ww.ToString());
-			Console.WriteLine("screen? width: " + ss.ToString());
+			double screenHeight = Convert.ToDouble(App.ScreenHeight / App.ScreenDensity);
+			double screenWidth = Convert.ToDouble(App.ScreenWidth / App.ScreenDensity);
+			Console.WriteLine("screen? height: " + screenHeight.ToString());
+			Console.WriteLine("screen? width: " + screenWidth.ToString());
 
 		}
 

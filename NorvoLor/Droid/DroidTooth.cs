@@ -95,7 +95,7 @@ namespace NorvoLor.Droid
         /// Resets the phone's Bluetooth (Settings' "Reset Android Bluetooth"): the adapter goes off,
         /// which drops any link and ends the scan, comes on again, and scanning resumes.
         /// </summary>
-        public void flashLED() => Task.Run(async () =>
+        public void resetBLE() => Task.Run(async () =>
         {
             adapter.Disable();
             while (adapter.State != State.Off)
