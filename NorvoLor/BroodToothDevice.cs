@@ -119,11 +119,11 @@ namespace NorvoLor
 		{
 			get
 			{
-				var id0 = AdvertisementData[AdvertisementDataLocation.DeviceModel];
-				var id1 = AdvertisementData[AdvertisementDataLocation.VersionMinor];
-				var id2 = AdvertisementData[AdvertisementDataLocation.VersionMajor];
+				var model = AdvertisementData[AdvertisementDataLocation.DeviceModel];
+				var minor = AdvertisementData[AdvertisementDataLocation.VersionMinor];
+				var major = AdvertisementData[AdvertisementDataLocation.VersionMajor];
 
-				return String.Format(id0.ToString() + "-" + id2.ToString() + "v" + id1.ToString("00"));
+				return String.Format(model.ToString() + "-" + major.ToString() + "v" + minor.ToString("00"));
 
 			}
 		}
@@ -137,12 +137,10 @@ namespace NorvoLor
 			get
 			{
 
-				var id1 = AdvertisementData[AdvertisementDataLocation.VersionMinor];
-				var id2 = Convert.ToDouble(AdvertisementData[AdvertisementDataLocation.VersionMajor]);
+				var minor = AdvertisementData[AdvertisementDataLocation.VersionMinor];
+				var major = Convert.ToDouble(AdvertisementData[AdvertisementDataLocation.VersionMajor]);
 
-				double id3 = id2 + (Convert.ToDouble(id1) / 100);
-
-				return id3;
+				return major + (Convert.ToDouble(minor) / 100);
 			
 			}
 		}
@@ -152,9 +150,7 @@ namespace NorvoLor
 			get
 			{
 
-				var id1 = AdvertisementData[AdvertisementDataLocation.Battery];
-
-				return id1;
+				return AdvertisementData[AdvertisementDataLocation.Battery];
 			}
 		}
 
@@ -167,10 +163,10 @@ namespace NorvoLor
 			{
 
 
-				var id1 = AdvertisementData[AdvertisementDataLocation.Elapsed_1];
-				var id2 = AdvertisementData[AdvertisementDataLocation.Elapsed_2] << 8;
+				var low = AdvertisementData[AdvertisementDataLocation.Elapsed_1];
+				var high = AdvertisementData[AdvertisementDataLocation.Elapsed_2] << 8;
 
-				return id1 + id2;
+				return low + high;
 			}
 		}
 
@@ -193,31 +189,31 @@ namespace NorvoLor
 			get
 			{
 
-				var id1 = AdvertisementData[AdvertisementDataLocation.Temperature_1]
+				var rawTemperature = AdvertisementData[AdvertisementDataLocation.Temperature_1]
 						+ (AdvertisementData[AdvertisementDataLocation.Temperature_2] << 8);
-				var id2 = AdvertisementData[AdvertisementDataLocation.DeviceModel];
+				var model = AdvertisementData[AdvertisementDataLocation.DeviceModel];
 
 
-				if (id2 == 41)
+				if (model == 41)
 				{
-					return Math.Round(TempConverter(id1), 1);
+					return Math.Round(TempConverter(rawTemperature), 1);
 					 
 				}
-				else if (id2 == 47 | id2 == 49 | id2 == 52 | id2 == 56 | id2 == 57 | id2 == 58)
+				else if (model == 47 | model == 49 | model == 52 | model == 56 | model == 57 | model == 58)
 				{
-					return Math.Round(TempConverterBRM47(id1), 1);
+					return Math.Round(TempConverterBRM47(rawTemperature), 1);
 				}
 
-				var id3 = AdvertisementData[AdvertisementDataLocation.VersionMinor];
+				var minor = AdvertisementData[AdvertisementDataLocation.VersionMinor];
 
-				double id4 = System.Convert.ToDouble(AdvertisementData[AdvertisementDataLocation.VersionMajor]) + (System.Convert.ToDouble(id3) / 100);
-				if (id4 < 2.0)
+				double version = System.Convert.ToDouble(AdvertisementData[AdvertisementDataLocation.VersionMajor]) + (System.Convert.ToDouble(minor) / 100);
+				if (version < 2.0)
 				{
-					return Math.Round(TempConverter(id1), 1);
+					return Math.Round(TempConverter(rawTemperature), 1);
 				}
 				else
 				{
-					return Math.Round(TempConverterSenserion(id1), 1);
+					return Math.Round(TempConverterSenserion(rawTemperature), 1);
 				}
 
 			}
@@ -234,13 +230,13 @@ namespace NorvoLor
 			get
 			{
 
-				var id1 = AdvertisementData[AdvertisementDataLocation.RealTimeTemperature_1]
+				var rawTemperature = AdvertisementData[AdvertisementDataLocation.RealTimeTemperature_1]
 						+ (AdvertisementData[AdvertisementDataLocation.RealTimeTemperature_2] << 8);
-				var id2 = AdvertisementData[AdvertisementDataLocation.DeviceModel];
+				var model = AdvertisementData[AdvertisementDataLocation.DeviceModel];
 
-				if (id2 == 49 | id2 == 52 | id2 == 57 | id2 == 58)
+				if (model == 49 | model == 52 | model == 57 | model == 58)
 				{
-					return Math.Round(TempConverterBRM47(id1), 1);
+					return Math.Round(TempConverterBRM47(rawTemperature), 1);
 				}
 				return 0.0;
 			}
@@ -284,11 +280,11 @@ namespace NorvoLor
 
 				double l1;
 
-				var id1 = AdvertisementData[AdvertisementDataLocation.DeviceModel];
+				var model = AdvertisementData[AdvertisementDataLocation.DeviceModel];
 
 				// Weight is a 16-bit little-endian value offset by 32767, in hundredths. For
 				// example a raw 32767+1250 gives 12.5. Other models return 0.
-				if (id1 == 43 | id1 == 49 | id1 == 57 | id1 == 58)
+				if (model == 43 | model == 49 | model == 57 | model == 58)
 				{
 					l1 = ((AdvertisementData[AdvertisementDataLocation.WeightL_3 + 1] << 8)
 						+ AdvertisementData[AdvertisementDataLocation.WeightL_3] - 32767) / 100.0;
@@ -309,9 +305,9 @@ namespace NorvoLor
 			{
 				double r1;
 
-				var id1 = AdvertisementData[AdvertisementDataLocation.DeviceModel];
+				var model = AdvertisementData[AdvertisementDataLocation.DeviceModel];
 
-				if (id1 == 43 | id1 == 49 | id1 == 57 | id1 == 58)
+				if (model == 43 | model == 49 | model == 57 | model == 58)
 				{
 					r1 = ((AdvertisementData[AdvertisementDataLocation.WeightR_3 + 1] << 8)
 						+ AdvertisementData[AdvertisementDataLocation.WeightR_3] - 32767) / 100.0;
@@ -336,9 +332,9 @@ namespace NorvoLor
 			{
 				double l1;
 
-				var id1 = AdvertisementData[AdvertisementDataLocation.DeviceModel];
+				var model = AdvertisementData[AdvertisementDataLocation.DeviceModel];
 
-				if (id1 == 49 |id1 == 58)
+				if (model == 49 |model == 58)
 				{
 					l1 = ((AdvertisementData[AdvertisementDataLocation.WeightL2_3 + 1] << 8)
 						+ AdvertisementData[AdvertisementDataLocation.WeightL2_3] - 32767) / 100.0;
@@ -358,9 +354,9 @@ namespace NorvoLor
 			{
 				double r1;
 
-				var id1 = AdvertisementData[AdvertisementDataLocation.DeviceModel];
+				var model = AdvertisementData[AdvertisementDataLocation.DeviceModel];
 
-				if (id1 == 49 |id1 == 58)
+				if (model == 49 |model == 58)
 				{
 					r1 = ((AdvertisementData[AdvertisementDataLocation.WeightR2_3 + 1] << 8)
 						+ AdvertisementData[AdvertisementDataLocation.WeightR2_3] - 32767) / 100.0;
@@ -381,9 +377,9 @@ namespace NorvoLor
 			{
 				double rwl1;
 
-				var id1 = AdvertisementData[AdvertisementDataLocation.DeviceModel];
+				var model = AdvertisementData[AdvertisementDataLocation.DeviceModel];
 
-				if (id1 == 49 | id1 == 57 | id1 == 58)
+				if (model == 49 | model == 57 | model == 58)
 				{
 					rwl1 = ((AdvertisementData[AdvertisementDataLocation.RealTimeWeight_2 + 1] << 8)
 								+ AdvertisementData[AdvertisementDataLocation.RealTimeWeight_2] - 32767) / 100.0;
@@ -475,53 +471,49 @@ namespace NorvoLor
 			get
 			{
 
-				var id0 = AdvertisementData[AdvertisementDataLocation.CellEpoch_1];
-				var id1 = AdvertisementData[AdvertisementDataLocation.CellEpoch_2] << 8;
-				var id2 = AdvertisementData[AdvertisementDataLocation.CellEpoch_3] << 16;
-				var id3 = AdvertisementData[AdvertisementDataLocation.CellEpoch_4] << 24;
+				var byte0 = AdvertisementData[AdvertisementDataLocation.CellEpoch_1];
+				var byte1 = AdvertisementData[AdvertisementDataLocation.CellEpoch_2] << 8;
+				var byte2 = AdvertisementData[AdvertisementDataLocation.CellEpoch_3] << 16;
+				var byte3 = AdvertisementData[AdvertisementDataLocation.CellEpoch_4] << 24;
 
 
-				return id0 + id1 + id2 + id3;
+				return byte0 + byte1 + byte2 + byte3;
 			}
 		}
 		public int CellNextTransmitTime
 		{
 			get
 			{
-				var id0 = AdvertisementData[AdvertisementDataLocation.CellEpochOfNextSend_1];
-				var id1 = AdvertisementData[AdvertisementDataLocation.CellEpochOfNextSend_2] << 8;
-				var id2 = AdvertisementData[AdvertisementDataLocation.CellEpochOfNextSend_3] << 16;
-				var id3 = AdvertisementData[AdvertisementDataLocation.CellEpochOfNextSend_4] << 24;
+				var byte0 = AdvertisementData[AdvertisementDataLocation.CellEpochOfNextSend_1];
+				var byte1 = AdvertisementData[AdvertisementDataLocation.CellEpochOfNextSend_2] << 8;
+				var byte2 = AdvertisementData[AdvertisementDataLocation.CellEpochOfNextSend_3] << 16;
+				var byte3 = AdvertisementData[AdvertisementDataLocation.CellEpochOfNextSend_4] << 24;
 
-				return id0 + id1 + id2 + id3;
+				return byte0 + byte1 + byte2 + byte3;
 			}
 		}
 		public int CellKnownDevices
 		{
 			get
 			{
-				var id0 = AdvertisementData[AdvertisementDataLocation.CellKnownDevices_1];
-
-				return id0;
+				return AdvertisementData[AdvertisementDataLocation.CellKnownDevices_1];
 			}
 		}
 		public int CellRecordsToTransfer
 		{
 			get
 			{
-				var id0 = AdvertisementData[AdvertisementDataLocation.CellRecordsToTransfer_1];
-				var id1 = AdvertisementData[AdvertisementDataLocation.CellRecordsToTransfer_2] << 8;
+				var byte0 = AdvertisementData[AdvertisementDataLocation.CellRecordsToTransfer_1];
+				var byte1 = AdvertisementData[AdvertisementDataLocation.CellRecordsToTransfer_2] << 8;
 
-				return id0 + id1;
+				return byte0 + byte1;
 			}
 		}
 		public string CellJumpTo
 		{
 			get
 			{
-				var id0 = AdvertisementData[AdvertisementDataLocation.CellJumpTo_1];
-
-				return id0.ToString() ;
+				return AdvertisementData[AdvertisementDataLocation.CellJumpTo_1].ToString();
 			}
 		}
 

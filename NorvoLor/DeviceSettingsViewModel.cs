@@ -344,7 +344,6 @@ namespace NorvoLor
                             rawL1 = _item.WeightLRaw;
                             rawR1 = _item.WeightRRaw;
 
-                            _ = _item.WeightScaleFactor;
 
 
                             allLogOutputString.AppendLine(_item.ApplicationVersion + "," + _item.UUID + ", " + _item.Model + ", " + _item.RecordType + ", " + _item.DownloadTimeStamp.ToString() + "," + _item.TimeStamp + "," + _item.Excel_Time.ToString("0000.0000") + ", " + _item.Unix_Time.ToString() + ", " + _item.loggingPeriod.ToString() + ", " + _item.Sample.ToString() + ", " + _item.Metric.ToString() + ", " + _item.Battery.ToString("00") + ", " + _item.Temperature.ToString("00.000000") + ", " + _item.Humidity.ToString() + ", " + _item.ScaledWeight.ToString("00.000") + ", " + _item.WeightScaleFactor.ToString("00.00") + ", "  + _item.Weight.ToString("00.000") + ", " + _item.WeightL.ToString("00.000") + ", " + _item.WeightLRaw.ToString("00") + ", " + _item.WeightR.ToString("00.000") + ", " + _item.WeightRRaw.ToString("00") + ", \"" + App.currentDeviceBeingReviewed.HiveName + "\", \"" + _item.Notes + "\"," + _leftm.ToString("00") + ", " + _leftb.ToString("00") + ", " + _rightm.ToString("00") + ", " + _rightb.ToString("00"));
@@ -359,7 +358,6 @@ namespace NorvoLor
                         count++;
                         if (_item.Battery < 230 & count >= 1)
                         {
-                            _ = _item.WeightScaleFactor;
                             allLogOutputString.AppendLine(_item.ApplicationVersion + "," + _item.UUID + ", " + _item.Model + ", " + _item.RecordType + ", " + _item.DownloadTimeStamp.ToString() + "," + _item.TimeStamp + "," + _item.Excel_Time.ToString("0000.0000") + ", " + _item.Unix_Time.ToString() + ", " + _item.loggingPeriod.ToString() + ", " + _item.Sample.ToString() + ", " + _item.Metric.ToString() + ", " + _item.Battery.ToString("00") + ", " + _item.Temperature.ToString("00.000000") + ", " + _item.Humidity.ToString() + ", " + _item.ScaledWeight.ToString("00.000") + ", " + _item.WeightScaleFactor.ToString("00.00") + ", " + _item.Weight.ToString("00.000") + ", " + _item.WeightL.ToString("00.000") + ", " + _item.WeightR.ToString("00.000") + ", " + _item.WeightL2.ToString("00.000") + ", " + _item.WeightR2.ToString("00.000") + ", \"" + App.currentDeviceBeingReviewed.HiveName + "\", \"" + _item.Notes + "\"," + _leftm.ToString("00") + ", " + _leftb.ToString("00") + ", " + _rightm.ToString("00") + ", " + _rightb.ToString("00"));
                         }
                     }
@@ -443,7 +441,7 @@ namespace NorvoLor
             cfg.Add("15 minute samples");
             cfg.Add("5 minute samples"); 
             // Power Off is offered only for models containing "41-" with firmware above 2.5.
-            if (App.currentDeviceBeingReviewed.Model.Contains("41-") && App.currentDeviceBeingReviewed.FWVersion > (float) 2.5)
+            if (App.currentDeviceBeingReviewed.Model.Contains("41-") && App.currentDeviceBeingReviewed.FWVersion > 2.5)
             {
                 cfg.Add("Power Off");
             }
@@ -803,7 +801,7 @@ namespace NorvoLor
                     int downLoadUnixTime = (TimeConverters.ConvertDateTime2Unix(downloadTime.ToLocalTime()));
                     // Excel serial day = unix seconds / 86400 + 25569, since 25569 is the serial
                     // of 1970-01-01. Unix time 86400 gives 25570.0.
-                    NorvoLorRebuildLogBRM[_item].Excel_Time = (double)(downLoadUnixTime / 86400.0 + 25569.0);
+                    NorvoLorRebuildLogBRM[_item].Excel_Time = downLoadUnixTime / 86400.0 + 25569.0;
 
                     Console.WriteLine(_item + ", " + NorvoLorRebuildLogBRM[_item].Sample + ", " + lastSample + ", " + NorvoLorRebuildLogBRM[_item].TimeStamp + "," + NorvoLorRebuildLogBRM[_item].Notes);
                     // A sample number lower than the previous timestamp record's means the device
@@ -834,11 +832,10 @@ namespace NorvoLor
                         // sample number.
                         if (NorvoLorRebuildLogBRM[i].DownloadTimeStamp > resetTimestamps[j])
                         {
-                            int temp = NorvoLorRebuildLogBRM[i].Sample;
                             // Each reset time the record was downloaded after adds another 100000,
                             // so samples stay unique across counter restarts. A record downloaded
                             // after both of two resets ends up with sample + 200000.
-                            NorvoLorRebuildLogBRM[i].Sample = temp + 100000;
+                            NorvoLorRebuildLogBRM[i].Sample += 100000;
                         }
                     }
                 }
@@ -875,7 +872,7 @@ namespace NorvoLor
                             DateTime downloadTime;
                             downloadTime = TimeConverters.ConvertUnix2DateTime(NorvoLorRebuildLogBRM[i].Unix_Time).ToLocalTime();
                             int downLoadUnixTime = (TimeConverters.ConvertDateTime2Unix(downloadTime.ToLocalTime()));
-                            NorvoLorRebuildLogBRM[i].Excel_Time = (double)(downLoadUnixTime / 86400.0 + 25569.0);
+                            NorvoLorRebuildLogBRM[i].Excel_Time = downLoadUnixTime / 86400.0 + 25569.0;
                         }
                     }
                     else
@@ -910,7 +907,7 @@ namespace NorvoLor
                                     }
                                 }
                             }
-                            int temp = NorvoLorRebuildLogBRM[i].Unix_Time;
+                            int oldUnixTime = NorvoLorRebuildLogBRM[i].Unix_Time;
                             integerPeriod = Convert.ToInt32(fractionalPeriod);
                             // Times in a section are set from the section's starting timestamp
                             // record plus the rounded running offset. Convert.ToInt32 rounds
@@ -919,9 +916,9 @@ namespace NorvoLor
                             DateTime downloadTime;
                             downloadTime = TimeConverters.ConvertUnix2DateTime(NorvoLorRebuildLogBRM[i].Unix_Time).ToLocalTime();
                             int downLoadUnixTime = (TimeConverters.ConvertDateTime2Unix(downloadTime.ToLocalTime()));
-                            NorvoLorRebuildLogBRM[i].Excel_Time = (double)(downLoadUnixTime / 86400.0 + 25569.0);
+                            NorvoLorRebuildLogBRM[i].Excel_Time = downLoadUnixTime / 86400.0 + 25569.0;
 
-                            Console.WriteLine(NorvoLorRebuildLogBRM[i].Sample + ", " + NorvoLorRebuildLogBRM[i].loggingPeriod + ", " + "Temperature, " + NorvoLorRebuildLogBRM[i].Temperature + ", " + "Old_Timestamp, " + temp + ", " + "New_Timestamp, " + NorvoLorRebuildLogBRM[i].Unix_Time + ", " + "Diff, " + (temp - NorvoLorRebuildLogBRM[i].Unix_Time));
+                            Console.WriteLine(NorvoLorRebuildLogBRM[i].Sample + ", " + NorvoLorRebuildLogBRM[i].loggingPeriod + ", " + "Temperature, " + NorvoLorRebuildLogBRM[i].Temperature + ", " + "Old_Timestamp, " + oldUnixTime + ", " + "New_Timestamp, " + NorvoLorRebuildLogBRM[i].Unix_Time + ", " + "Diff, " + (oldUnixTime - NorvoLorRebuildLogBRM[i].Unix_Time));
                         }
                     }
                     startSection = _item;
@@ -957,14 +954,14 @@ namespace NorvoLor
                             }
                         }
                     }
-                    int temp = NorvoLorRebuildLogBRM[i].Unix_Time;
+                    int oldUnixTime = NorvoLorRebuildLogBRM[i].Unix_Time;
                     integerPeriod = Convert.ToInt32(fractionalPeriod);
                     NorvoLorRebuildLogBRM[i].Unix_Time = lastSection + integerPeriod;
                     DateTime downloadTime;
                     downloadTime = TimeConverters.ConvertUnix2DateTime(NorvoLorRebuildLogBRM[i].Unix_Time).ToLocalTime();
                     int downLoadUnixTime = (TimeConverters.ConvertDateTime2Unix(downloadTime.ToLocalTime()));
-                    NorvoLorRebuildLogBRM[i].Excel_Time = (double)(downLoadUnixTime / 86400.0 + 25569.0);
-                    Console.WriteLine(NorvoLorRebuildLogBRM[i].Sample + ", " + NorvoLorRebuildLogBRM[i].loggingPeriod + ", " + "Temperature, " + NorvoLorRebuildLogBRM[i].Temperature + ", " + "Old_Timestamp, " + temp + ", " + "New_Timestamp, " + NorvoLorRebuildLogBRM[i].Unix_Time + ", " + "Diff, " + (temp - NorvoLorRebuildLogBRM[i].Unix_Time) + " last_section");
+                    NorvoLorRebuildLogBRM[i].Excel_Time = downLoadUnixTime / 86400.0 + 25569.0;
+                    Console.WriteLine(NorvoLorRebuildLogBRM[i].Sample + ", " + NorvoLorRebuildLogBRM[i].loggingPeriod + ", " + "Temperature, " + NorvoLorRebuildLogBRM[i].Temperature + ", " + "Old_Timestamp, " + oldUnixTime + ", " + "New_Timestamp, " + NorvoLorRebuildLogBRM[i].Unix_Time + ", " + "Diff, " + (oldUnixTime - NorvoLorRebuildLogBRM[i].Unix_Time) + " last_section");
                 }
 
                 // remove ridiculous numbers
@@ -1587,7 +1584,7 @@ namespace NorvoLor
                                                     // This Excel time is built straight from the
                                                     // server's timestamp, with no local-time round trip
                                                     // as in the rebuild.
-                                                    _item.Excel_Time = (double)(dItem.timestamp / 86400.0 + 25569.0);
+                                                    _item.Excel_Time = dItem.timestamp / 86400.0 + 25569.0;
                                                     _item.TimeStamp = downloadTime.ToLocalTime().ToString("MM/dd/yy HH:mm:ss");
                                                     _item.DownloadTimeStamp = TimeConverters.ConvertDateTime2Unix(DateTime.Now.ToUniversalTime());
                                                     _item.Signal = 0;
@@ -1630,8 +1627,7 @@ namespace NorvoLor
                                         offset = offset + xferSize;
                                         // Progress is the share of offset to total. Offset 2000 of
                                         // 5000 shows 40.
-                                        int tempPercent = totalRecords > 0 ? offset * 100 / totalRecords : 100;
-                                        dialog.PercentComplete = tempPercent;
+                                        dialog.PercentComplete = totalRecords > 0 ? offset * 100 / totalRecords : 100;
                                     } while (offset < totalRecords);
 
                                     dialog.PercentComplete = 100;

@@ -22,7 +22,7 @@ namespace NorvoLor
         /// Set before pushing a child page so the disappearing and reappearing handlers can tell a
         /// child page visit apart from leaving the graph.
         /// </summary>
-        bool GoingToDeviceSettings = false;
+        bool GoingToChildPage = false;
         readonly HiveDetailViewModel viewModel;
         public GraphPage(NorvoLorReading bmr)
         {
@@ -44,7 +44,7 @@ namespace NorvoLor
             // first so the view model stays registered while that page is shown.
             MessagingCenter.Subscribe<HiveDetailViewModel, string>(this, "Tag", async (hlc, addr) =>
             {
-                GoingToDeviceSettings = true;
+                GoingToChildPage = true;
 
                 await Navigation.PushAsync(new TagPage(), true);
             }, viewModel);
@@ -54,12 +54,12 @@ namespace NorvoLor
         {
             base.OnAppearing();
 
-            if (GoingToDeviceSettings)
+            if (GoingToChildPage)
             {
                 // Redraws on return from a child page, since data or settings may have changed
                 // there.
                 viewModel.PlotData();
-                GoingToDeviceSettings = false;
+                GoingToChildPage = false;
 
             }
 
@@ -70,8 +70,8 @@ namespace NorvoLor
         protected override async void OnDisappearing()
         {
             base.OnDisappearing();
-            viewModel.GoToIdle(GoingToDeviceSettings);
-            if (!GoingToDeviceSettings)
+            viewModel.GoToIdle(GoingToChildPage);
+            if (!GoingToChildPage)
             {
                 // Handlers are dropped only when the page is really left, not when a child page is
                 // pushed on top.
@@ -82,9 +82,7 @@ namespace NorvoLor
 
         async void OnClick(object sender, EventArgs e)
         {
-
-            var tbi = (ToolbarItem)sender;
-            GoingToDeviceSettings = true;
+            GoingToChildPage = true;
             await Navigation.PushAsync(new DeviceSettingsPage(), true);
         }
 

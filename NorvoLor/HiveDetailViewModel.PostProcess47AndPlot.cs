@@ -168,7 +168,8 @@ namespace NorvoLor
                 }
                 // Every row except the last is given the next row's time, and its readings are
                 // copied from the next row, when it is not Logged_Data or is later than that next
-                // row. After line 154, secondUnixTimeInDatabase holds the time of row i+1.
+                // row. Each pass ends by setting secondUnixTimeInDatabase, so it holds the time
+                // of row i+1.
                 if (i<NorvoLorLog.Count-1& (NorvoLorLog[i].Unix_Time> secondUnixTimeInDatabase | !NorvoLorLog[i].RecordType.Contains("Logged_Data")))
                 {
                     NorvoLorLog[i].Unix_Time = secondUnixTimeInDatabase;
@@ -241,9 +242,7 @@ namespace NorvoLor
         private DateTime ConvertUnix2DateTime(int UnixTime)
         {
             // The Kind is Unspecified, and ToLocalTime treats Unspecified as UTC.
-            var dt = new DateTime(1970, 1, 1, 0, 0, 0, 0);
-            dt = dt.AddSeconds(UnixTime).ToLocalTime();
-            return dt;
+            return new DateTime(1970, 1, 1, 0, 0, 0, 0).AddSeconds(UnixTime).ToLocalTime();
 
         }
 
@@ -272,9 +271,7 @@ namespace NorvoLor
             // Readings older than two months are thinned to one in four. Newer readings are all
             // kept. Every non-note row advances PointSkip.
             int PointSkipCount = 3;
-            DateTime dt = DateTime.Now;
-            dt = dt.AddMonths(-2);
-            int Plot2monthsUnix = ConvertDateTime2Unix(dt.ToLocalTime());
+            int Plot2monthsUnix = ConvertDateTime2Unix(DateTime.Now.AddMonths(-2).ToLocalTime());
 
             foreach (var h in App.UUIDSpecificLogReadings)
             {

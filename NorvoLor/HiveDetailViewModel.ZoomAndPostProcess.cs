@@ -663,15 +663,15 @@ namespace NorvoLor
                 }
 
                 DateTime used = ConvertUnix2DateTime(NorvoLorLog[i].Unix_Time).ToLocalTime();
-                int Daysonly = ConvertDateTime2Unix(used);
+                int localUnixTime = ConvertDateTime2Unix(used);
                 // 25569 is the day serial of 1970-01-01 in the spreadsheet date system. The
                 // local-time unix seconds divided by 86400 and added to it give a fractional
                 // spreadsheet date, for example 86400 s gives 25570.0.
-                NorvoLorLog[i].Excel_Time = (double)(Daysonly / 86400.0 + 25569.0);
+                NorvoLorLog[i].Excel_Time = localUnixTime / 86400.0 + 25569.0;
                 NorvoLorLog[i].TimeStamp = used.ToLocalTime().ToString("MM/dd/yy HH:mm:ss");
                 NorvoLorLog[i].DownloadTimeStamp = LastTime;
                 // New records are added to the in-memory history before saving. Because of this,
-                // the clamp at 580 compares later records in this same download against earlier
+                // the clamp above compares later records in this same download against earlier
                 // ones as well as against the stored history.
                 App.UUIDSpecificLogReadings.Add(NorvoLorLog[i]);
                 if (consoleOutput) Console.WriteLine("#:" + NorvoLorLog[i].Sample.ToString() + " SP:" + NorvoLorLog[i].loggingPeriod.ToString() + " TS:" + NorvoLorLog[i].TimeStamp);

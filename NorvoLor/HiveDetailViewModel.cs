@@ -648,12 +648,12 @@ else if (CurrentReading.Model.Contains("49") || CurrentReading.Model.Contains("5
                 StateOfBLE = App.BLE_NORVOLOR_READY_4_COMMAND;
                 _BLETimer.Start();
         }
-        public async Task GoToIdle(bool GoingToDeviceSettings)
+        public async Task GoToIdle(bool GoingToChildPage)
         {
-            // When leaving for device settings while real-time display (state 13) runs, the
+            // When leaving for a child page while real-time display (state 13) runs, the
             // connection is kept. In every other case the device is disconnected and the sequence
             // goes back to idle.
-            if (StateOfBLE!=App.BLE_REAL_TIME_CONNECTED || !GoingToDeviceSettings)
+            if (StateOfBLE!=App.BLE_REAL_TIME_CONNECTED || !GoingToChildPage)
             {
                 StateOfBLE = App.BLE_NORVOLOR_DISCONNECTED;
                 BLESequence = SEQ_IDLE;

@@ -142,14 +142,14 @@ namespace NorvoLor
                 // Add toolbar buttons
 
                 var buttonCImage = new ToolbarItem();
-                buttonCImage.Icon = (FileImageSource)"gear.png";
+                buttonCImage.Icon = "gear.png";
                 buttonCImage.Clicked += async (sender, e) =>
                 {
                     await Navigation.PushAsync(new SettingsPage(), true);
                 };
 
             var plusImage = new ToolbarItem();
-            plusImage.Icon = (FileImageSource)"plus4.png";
+            plusImage.Icon = "plus4.png";
             plusImage.Clicked += async (sender, e) =>
             {
                     
@@ -234,7 +234,7 @@ namespace NorvoLor
                     };
 
                     var WhackImage = new ToolbarItem();
-                    WhackImage.Icon = (FileImageSource)"WhiteMite2.png";
+                    WhackImage.Icon = "WhiteMite2.png";
                     WhackImage.Clicked += async (sender, e) =>
                     {
                         await Navigation.PushAsync(new NorvoLor.Views.WhackAMitePage(), true);
@@ -247,7 +247,7 @@ namespace NorvoLor
                     // add elements to the toolbar
 
                     var questionImage = new ToolbarItem();
-                    questionImage.Icon = (FileImageSource)"question5.png";
+                    questionImage.Icon = "question5.png";
                     questionImage.Clicked += async (sender, e) =>
                     {
                         bool WhatToDo = await UserDialogs.Instance.ConfirmAsync("NorvoLors will be automatically added to this list\n\nTAP ID text to add hive name\n\nTAP hive image to add hive picture\n\nTAP black text to see graph.\n\nPULL DOWN on list, name will turn green when a local NorvoLor is found\n\nLONG PRESS to delete a device\n\nTAP + and you can add somebody else's NorvoLor\n\nPress the VIDEO button below to watch the installation videos.\n\nWe are constantly updating the videos and manuals so check at hivesite.example.\n\nThere is special help for stubborn Android devices.\n\nContact us at support@hivesite.example if you have further questions or suggestions.", "Quick Help", "VIDEOS", "OK");
@@ -270,9 +270,8 @@ namespace NorvoLor
                             System.Console.WriteLine("add " + e.Device.UUID);
                             App.MostRecentBroodToothDevices.Add(e.Device);
                         }
-                        NorvoLor.NorvoLorReading tempReading = new NorvoLorReading();
                         // Add it to the list to display.
-                        tempReading = CreateNewNorvoLorReadingForDisplay(e.Device);
+                        NorvoLorReading tempReading = CreateNewNorvoLorReadingForDisplay(e.Device);
                         if (App.writeToFoundNorvoLorReadingsQueue1)
                         {
                             System.Console.WriteLine("add Q1 " + e.Device.UUID);
@@ -943,9 +942,8 @@ namespace NorvoLor
                     System.Console.WriteLine("add " + e.Device.UUID);
                     App.MostRecentBroodToothDevices.Add(e.Device);
                 }
-                NorvoLor.NorvoLorReading tempReading = new NorvoLorReading();
                 // Add it to the list to display.
-                tempReading = CreateNewNorvoLorReadingForDisplay(e.Device);
+                NorvoLorReading tempReading = CreateNewNorvoLorReadingForDisplay(e.Device);
                 if (App.writeToFoundNorvoLorReadingsQueue1)
                 {
                     System.Console.WriteLine("add Q1 " + e.Device.UUID);

@@ -327,7 +327,7 @@ namespace NorvoLor
             NorvoLorLog2.Clear();
             foreach (var item in sortedItems)
             {
-                NorvoLorLog2.Add(item as NorvoLorLogReading);
+                NorvoLorLog2.Add(item);
             }
 
             NorvoLorLog.Clear();

@@ -84,8 +84,6 @@ namespace NorvoLor
                 IProgressDialog dlg = null;
                 try
                 {
-                    var readingsToDelete = new List<NorvoLorLogReading>();
-
                     if (!_isInitialized || App.DatabaseWasReplaced)
                         await InitializeDataStore();
                     dlg = UserDialogs.Instance.Progress("Updating database.\nThis may take several minutes for large datasets.", null, null, true, null);
@@ -95,10 +93,8 @@ namespace NorvoLor
                     System.Console.WriteLine("DeleteSomeData");
                 // All matching rows are loaded first and then deleted one by one by ReadingId.
                 // This lets the loop report progress after each row.
-                var readings = await _sqliteConn.Table<NorvoLorLogReading>().Where(d => d.UUID == DeviceToDelete.Address).ToListAsync();
+                var readingsToDelete = await _sqliteConn.Table<NorvoLorLogReading>().Where(d => d.UUID == DeviceToDelete.Address).ToListAsync();
 
-
-                readingsToDelete = readings;
                 int i = 0;
                     foreach(var lr in readingsToDelete)
                     {
@@ -130,8 +126,6 @@ namespace NorvoLor
                 IProgressDialog dlg = null;
                 try
                 {
-                    var readingsToDelete = new List<NorvoLorLogReading>();
-
                     if (!_isInitialized || App.DatabaseWasReplaced)
                         await InitializeDataStore();
 
@@ -140,9 +134,7 @@ namespace NorvoLor
                     System.Diagnostics.Debug.WriteLine("DeleteSomeData");
 
                     System.Console.WriteLine("DeleteSomeData");
-                    var readings = await _sqliteConn.Table<NorvoLorLogReading>().Where(d => d.UUID == DeviceToDelete).ToListAsync();
-
-                    readingsToDelete = readings;
+                    var readingsToDelete = await _sqliteConn.Table<NorvoLorLogReading>().Where(d => d.UUID == DeviceToDelete).ToListAsync();
                     int i = 0;
                     foreach (var lr in readingsToDelete)
                     {
@@ -172,8 +164,6 @@ namespace NorvoLor
                 IProgressDialog dlg = null;
                 try
                 {
-                    List<NorvoLorLogReading> readingsToDelete = new List<NorvoLorLogReading>();
-
                     if (!_isInitialized || App.DatabaseWasReplaced)
                         await InitializeDataStore();
 
@@ -181,9 +171,7 @@ namespace NorvoLor
                     System.Diagnostics.Debug.WriteLine("DeleteSomeData");
 
                     System.Console.WriteLine("DeleteSomeData");
-                    var readings = await _sqliteConn.Table<NorvoLorLogReading>().Where(d => d.UUID == DeviceToDelete.Address).ToListAsync();
-
-                    readingsToDelete = readings;
+                    var readingsToDelete = await _sqliteConn.Table<NorvoLorLogReading>().Where(d => d.UUID == DeviceToDelete.Address).ToListAsync();
                     int i = 0;
                     foreach (var lr in readingsToDelete)
                     {
@@ -255,8 +243,6 @@ namespace NorvoLor
             IProgressDialog dlg = null;
             try
             {
-                var readingsToDelete = new List<NorvoLorLogReading>();
-
                 if (!_isInitialized || App.DatabaseWasReplaced)
                     await InitializeDataStore();
 
@@ -265,9 +251,7 @@ namespace NorvoLor
                 System.Diagnostics.Debug.WriteLine("DeleteSomeData");
 
                 System.Console.WriteLine("DeleteSomeData");
-                var readings = await _sqliteConn.Table<NorvoLorLogReading>().Where(d => d.UUID == Address).ToListAsync();
-
-                readingsToDelete = readings;
+                var readingsToDelete = await _sqliteConn.Table<NorvoLorLogReading>().Where(d => d.UUID == Address).ToListAsync();
                 int i = 0;
                 foreach (var lr in readingsToDelete)
                 {
@@ -378,7 +362,6 @@ namespace NorvoLor
                     }
                     catch { }
 
-                NorvoLorReading existingRead = new NorvoLorReading();
 
                     System.Console.WriteLine("before DB write");     
 
@@ -722,10 +705,8 @@ namespace NorvoLor
 
         private DateTime ConvertUnix2DateTime(int UnixTime)
         {
-            System.DateTime dtDateTime = new DateTime(1970, 1, 1, 0, 0, 0, 0, System.DateTimeKind.Utc);
             // The result is converted to the phone's local time zone.
-            dtDateTime = dtDateTime.AddSeconds(UnixTime).ToLocalTime();
-            return dtDateTime;
+            return new DateTime(1970, 1, 1, 0, 0, 0, 0, System.DateTimeKind.Utc).AddSeconds(UnixTime).ToLocalTime();
         }
 
         public async Task Vacuum()

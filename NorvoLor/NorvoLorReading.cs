@@ -118,9 +118,7 @@ namespace NorvoLor
         private System.DateTime ConvertUnix2DateTime(int UnixTime)
         {
             // Unix timestamp is seconds past epoch
-            System.DateTime displayTime = new System.DateTime(1970, 1, 1, 0, 0, 0, 0);
-            displayTime = displayTime.AddSeconds(UnixTime).ToLocalTime() ;
-            return displayTime;
+            return new System.DateTime(1970, 1, 1, 0, 0, 0, 0).AddSeconds(UnixTime).ToLocalTime();
         }
 
 
@@ -550,7 +548,7 @@ namespace NorvoLor
         /// </summary>
         private double ToKG(double weight)
         {
-            return (double)System.Math.Round((weight / 2.2), 2);
+            return System.Math.Round((weight / 2.2), 2);
         }
 
         [PrimaryKey, AutoIncrement]

@@ -36,8 +36,6 @@ namespace NorvoLor
                 if (response.IsSuccessStatusCode)
                 {
                     content = await response.Content.ReadAsStringAsync();
-
-                    var cc = JsonConvert.DeserializeObject(content).ToString();
                 }
             }
             catch (Exception ex)
@@ -61,8 +59,6 @@ namespace NorvoLor
                 if (response.IsSuccessStatusCode)
                 {
                     content = await response.Content.ReadAsStringAsync();
-
-                    var cc = JsonConvert.DeserializeObject(content).ToString();
 
                 }
             }
@@ -95,8 +91,6 @@ namespace NorvoLor
                 {
                     content = await response.Content.ReadAsStringAsync();
 
-                    var cc = JsonConvert.DeserializeObject(content).ToString();
-
                 }
             }
             catch (Exception ex)
@@ -118,8 +112,6 @@ namespace NorvoLor
                 {
                     content = await response.Content.ReadAsStringAsync();
 
-                    var cc = JsonConvert.DeserializeObject(content).ToString();
-
                 }
             }
             catch (Exception ex)
@@ -140,8 +132,6 @@ namespace NorvoLor
                 if (response.IsSuccessStatusCode)
                 {
                     content = await response.Content.ReadAsStringAsync();
-
-                    var cc = JsonConvert.DeserializeObject(content).ToString();
 
                 }
             }
@@ -171,8 +161,6 @@ namespace NorvoLor
                 if (response.IsSuccessStatusCode)
                 {
                     content = await response.Content.ReadAsStringAsync();
-
-                    var cc = JsonConvert.DeserializeObject(content).ToString();
 
                 }
             }
@@ -389,8 +377,6 @@ namespace NorvoLor
 				{
 					content = await response.Content.ReadAsStringAsync();
 
-					var cc = JsonConvert.DeserializeObject(content).ToString();
-
 				}
 			}
 			catch (Exception ex)
@@ -423,8 +409,7 @@ namespace NorvoLor
 
 			Uri uri = new Uri(string.Format(apiAddress + "users", string.Empty));
 
-			List<KeyValuePair<string, string>> pairList = values;
-			HttpContent dataContent = new FormUrlEncodedContent(pairList);
+			HttpContent dataContent = new FormUrlEncodedContent(values);
 			try
 			{
 				HttpResponseMessage response = await client.PostAsync(uri, dataContent);
@@ -470,8 +455,7 @@ namespace NorvoLor
 
 			Uri uri = new Uri(string.Format(apiAddress + "apiaries", string.Empty));
 
-			List<KeyValuePair<string, string>> pairList = values;
-			HttpContent dataContent = new FormUrlEncodedContent(pairList);
+			HttpContent dataContent = new FormUrlEncodedContent(values);
 			try
 			{
 				HttpResponseMessage response = await client.PostAsync(uri, dataContent);
@@ -516,8 +500,7 @@ namespace NorvoLor
 
 			Uri uri = new Uri(string.Format(apiAddress + "hives", string.Empty));
 
-			List<KeyValuePair<string, string>> pairList = values;
-			HttpContent dataContent = new FormUrlEncodedContent(pairList);
+			HttpContent dataContent = new FormUrlEncodedContent(values);
 			try
 			{
 				HttpResponseMessage response = await client.PostAsync(uri, dataContent);
@@ -574,8 +557,7 @@ namespace NorvoLor
 
 			Uri uri = new Uri(string.Format(apiAddress + "devices", string.Empty));
 
-			List<KeyValuePair<string, string>> pairList = values;
-			HttpContent dataContent = new FormUrlEncodedContent(pairList);
+			HttpContent dataContent = new FormUrlEncodedContent(values);
 			try
 			{
 				HttpResponseMessage response2 = await client.PostAsync(uri, dataContent);
@@ -626,8 +608,7 @@ namespace NorvoLor
 
 			Uri uri = new Uri(string.Format(apiAddress + "devices", string.Empty));
 
-			List<KeyValuePair<string, string>> pairList = values;
-			HttpContent dataContent = new FormUrlEncodedContent(pairList);
+			HttpContent dataContent = new FormUrlEncodedContent(values);
 			try
 			{
 				HttpResponseMessage response = await client.PutAsync(uri, dataContent);

@@ -545,8 +545,7 @@ namespace NorvoLor
         private DateTime ConvertUnix2DateTime(int UnixTime)
         {
             DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, 0);
-            DateTime ConvertedTime = epoch.AddSeconds(UnixTime).ToLocalTime();
-            return ConvertedTime;
+            return epoch.AddSeconds(UnixTime).ToLocalTime();
 
         }
 

@@ -34,7 +34,6 @@ namespace NorvoLor
         
         private void EditorCompleted(object sender, EventArgs e)
         {
-            var text = ((Editor)sender).Text;
         }
 
 

@@ -12,19 +12,16 @@ namespace NorvoLor
         {
             // A Local or Unspecified DateTime is subtracted from the UTC epoch without conversion,
             // so the result is offset by the local zone unless the input is already UTC.
-            TimeSpan t = (DotNetTime - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc));
             // Convert.ToInt32 rounds to the nearest whole second and throws OverflowException for
             // times past early 2038 or before late 1901.
-            return Convert.ToInt32(t.TotalSeconds);
+            return Convert.ToInt32((DotNetTime - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds);
         }
 
 		public static DateTime ConvertUnix2DateTime(int UnixTime)
 		{
-			DateTime dtDateTime = new DateTime(1970, 1, 1, 0, 0, 0, 0);
 			// The epoch here has Unspecified kind, which ToLocalTime treats as UTC, so the
 			// returned time is in the device's local zone.
-			dtDateTime = dtDateTime.AddSeconds(UnixTime).ToLocalTime();
-			return dtDateTime;
+			return new DateTime(1970, 1, 1, 0, 0, 0, 0).AddSeconds(UnixTime).ToLocalTime();
 		}
 
 

@@ -68,10 +68,9 @@ namespace NorvoLor.Droid
 				try
 				{
 					// Handles an archive shared through ACTION_SEND, matching the intent filter
-					// above; the first ClipData item is read, not incUri.
+					// above; the first ClipData item is read.
 					if (this.Intent.Action == Intent.ActionSend)
 					{
-						Android.Net.Uri incUri = (Android.Net.Uri)this.Intent.GetParcelableExtra(Intent.ExtraStream);
                         ClipData.Item it = this.Intent.ClipData.GetItemAt(0);
 						using Stream inputstream = ContentResolver.OpenInputStream(it.Uri);
 						MemoryStream response = new MemoryStream();

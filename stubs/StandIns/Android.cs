@@ -94,7 +94,6 @@ namespace Android.Content
         public ClipData ClipData { get; set; }
 
         public Intent PutExtra(string name, Android.Net.Uri value) { extras[name] = value; return this; }
-        public object GetParcelableExtra(string name) => extras.GetValueOrDefault(name);
     }
 
     public class ClipData
