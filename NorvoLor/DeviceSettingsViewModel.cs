@@ -196,7 +196,7 @@ namespace NorvoLor
             if (emailMessenger.CanSendEmail)
             {
 
-                string temp = await HbHDataDump();
+                string dumpPath = await HbHDataDump();
 
                 var emailMessageBuilder = new EmailMessageBuilder();
                 emailMessageBuilder.BodyAsHtml("<h1>NorvoLor Data Dump</h1>");
@@ -246,7 +246,7 @@ namespace NorvoLor
                 System.Text.StringBuilder allLogOutputString = new System.Text.StringBuilder();
                 allLogOutputString.AppendLine("Here is your NorvoLor Hour by Hour data.");
                 emailMessageBuilder.BodyAsHtml(allLogOutputString.ToString());
-                emailMessageBuilder.WithAttachment(temp, "csv");
+                emailMessageBuilder.WithAttachment(dumpPath, "csv");
 
                 emailMessenger.SendEmail(emailMessageBuilder.Build());
             }

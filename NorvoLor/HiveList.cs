@@ -141,9 +141,9 @@ namespace NorvoLor
 
                 // Add toolbar buttons
 
-                var buttonCImage = new ToolbarItem();
-                buttonCImage.Icon = "gear.png";
-                buttonCImage.Clicked += async (sender, e) =>
+                var gearImage = new ToolbarItem();
+                gearImage.Icon = "gear.png";
+                gearImage.Clicked += async (sender, e) =>
                 {
                     await Navigation.PushAsync(new SettingsPage(), true);
                 };
@@ -257,7 +257,7 @@ namespace NorvoLor
 
                     ToolbarItems.Add(WhackImage);
                     ToolbarItems.Add(plusImage);
-                    ToolbarItems.Add(buttonCImage);
+                    ToolbarItems.Add(gearImage);
                     ToolbarItems.Add(questionImage);
 
                     // Now lets deal with found NorvoLors sent by platform specific code
