@@ -40,29 +40,29 @@ namespace NorvoLor.Tests
         }
 
         /// <summary>
-        /// A CSV with no Model column and a short last row; its device, added through the import
-        /// page, is listed without a model.
+        /// A CSV with no Model column and a short last row, for an address no simulated sensor
+        /// broadcasts; its device, added through the import page, is listed without a model.
         /// </summary>
         [Fact]
         public void SharedCsvIsReadByTheImportPageAndItsDeviceListed()
         {
             string csv = Path.Combine(home, "hive log.csv");
-            File.WriteAllText(csv, "UUID,Sample,Temperature,Unix_Time\n1E:42:07,1,70.5,1714560000\n1E:42:07,2,71.0,1714563600\n1E:42:07,3\n");
+            File.WriteAllText(csv, "UUID,Sample,Temperature,Unix_Time\n5D:42:07,1,70.5,1714560000\n5D:42:07,2,71.0,1714563600\n5D:42:07,3\n");
             Terminal.Ask = text => Task.FromResult(text.StartsWith("Add data") ? "Import" : text.StartsWith("Add device") ? "Add device" : "");
 
             Launcher.Launch(new[] { "--share", csv });
 
             Assert.True(MainThread.RunUntil(() => Launcher.OnScreen() is ImportCsvPage, TimeSpan.FromSeconds(10)));
             var model = (ImportCsvViewModel)Launcher.OnScreen().BindingContext;
-            Assert.Equal("UUID: 1E:42:07", model.MessageUUID);
+            Assert.Equal("UUID: 5D:42:07", model.MessageUUID);
             Assert.Equal("Number of samples: 3", model.MessageSamples);
 
             model.addCSVCommand.Execute(null);
             Assert.True(MainThread.RunUntil(() => model.MessageUser == "Import complete", TimeSpan.FromSeconds(10)), model.MessageUser);
             Launcher.Back();
             var list = (HiveListViewModel)Launcher.OnScreen().BindingContext;
-            Assert.True(MainThread.RunUntil(() => list.Readings.ToArray().Any(r => r.Address == "1E:42:07"), TimeSpan.FromSeconds(10)));
-            var row = list.Readings.ToArray().Single(r => r.Address == "1E:42:07");
+            Assert.True(MainThread.RunUntil(() => list.Readings.ToArray().Any(r => r.Address == "5D:42:07"), TimeSpan.FromSeconds(10)));
+            var row = list.Readings.ToArray().Single(r => r.Address == "5D:42:07");
             Assert.Null(row.Model);
             Assert.Equal("71°", row.CurrentConditions);
             row.HiveName = "North";
