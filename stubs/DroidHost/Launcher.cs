@@ -43,7 +43,6 @@ namespace DroidHost
                 string file = Path.GetFullPath(args[share + 1]);
                 var uri = Android.Net.Uri.Parse(new Uri(file).AbsoluteUri + "?_display_name=" + Uri.EscapeDataString(Path.GetFileName(file)));
                 intent = new Intent(Intent.ActionSend) { ClipData = ClipData.NewRawUri(Path.GetFileName(file), uri) };
-                intent.PutExtra(Intent.ExtraStream, uri);
             }
             var activity = (Activity)Activator.CreateInstance(main);
             activity.Intent = intent;

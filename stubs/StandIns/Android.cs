@@ -85,15 +85,10 @@ namespace Android.Content
         public const string ActionSend = "android.intent.action.SEND";
         public const string CategoryBrowsable = "android.intent.category.BROWSABLE";
         public const string CategoryDefault = "android.intent.category.DEFAULT";
-        public const string ExtraStream = "android.intent.extra.STREAM";
-
-        readonly Dictionary<string, object> extras = new Dictionary<string, object>();
 
         public Intent(string action) { Action = action; }
         public string Action { get; set; }
         public ClipData ClipData { get; set; }
-
-        public Intent PutExtra(string name, Android.Net.Uri value) { extras[name] = value; return this; }
     }
 
     public class ClipData
