@@ -65,9 +65,12 @@ namespace NorvoLor.Tests
         public void SyncRunsAgainAfterASyncThatEnded()
         {
             var viewModel = Graph("1E:42:07", text => "");
+            bool linkDown = false;
+            App.Scanner.BLEMessage += (s, e) => linkDown |= e.Contains("B42_Disconnected");
             viewModel.syncNorvoLorCommand.Execute(null);
             Assert.True(MainThread.RunUntil(() => Shown("Transfer Complete!"), TimeSpan.FromSeconds(45)));
-            Assert.True(MainThread.RunUntil(() => viewModel.MessageUser.StartsWith("Sample time set to"), TimeSpan.FromSeconds(10)));
+            // The second tap comes once the first sync has let the sensor go.
+            Assert.True(MainThread.RunUntil(() => viewModel.MessageUser.StartsWith("Sample time set to") && linkDown, TimeSpan.FromSeconds(10)));
             messages.Clear();
 
             viewModel.syncNorvoLorCommand.Execute(null);
