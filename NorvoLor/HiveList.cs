@@ -391,9 +391,12 @@ namespace NorvoLor
                                 // cached values from the old database outlive it.
                                 await BlobCache.LocalMachine.InvalidateAll();
                                 FileInfo fNew = new FileInfo(newFileToDecompress);
-                                // Overwrites the live database in place. ListNeedsUpdating makes the
-                                // next timer tick reload the list from it.
-                                fNew.CopyTo(platform.DatabasePath, true);
+                                // Replaces the live database in one step, and closes the store's
+                                // connection, which still has the old file open, so that none of its
+                                // writes lands on the restored one. ListNeedsUpdating makes the next
+                                // timer tick reload the list from it.
+                                fNew.MoveTo(platform.DatabasePath, true);
+                                await new SQLite.SQLiteAsyncConnection(platform.DatabasePath, true).CloseAsync();
                                 App.DatabaseWasReplaced = true;
                                 App.ListNeedsUpdating = true;
                                 System.Console.WriteLine("We did it!");
