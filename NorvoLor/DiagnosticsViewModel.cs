@@ -45,6 +45,8 @@ namespace NorvoLor
             {
                 _reading.WeightScaleFactor = WeightScaleFactor;
                 _reading.WeightTempComp = WeightTempComp;
+                // Stamped now, so the change is the device's newest reading.
+                _reading.ReadDate = DateTime.Now;
                 await _dataService.SaveReading(_reading);
             }
         }

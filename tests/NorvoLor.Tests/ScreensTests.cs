@@ -146,6 +146,19 @@ namespace NorvoLor.Tests
         }
 
         [Fact]
+        public async Task ScaleCalibrationIsStoredAsTheDeviceNewestReading()
+        {
+            await StoreSensor();
+            App.currentDeviceBeingReviewed = (await data.GetLatestReadings()).Single();
+            // The list saves a newer "Data Refresh" row for the device while its diagnostics are open.
+            await data.SaveReading(new NorvoLorReading { Address = Address, Model = "41-2v10", ReadDate = DateTime.Now, WeightScaleFactor = 2, Note = "Data Refresh" });
+            var diagnostics = new DiagnosticsViewModel();
+            diagnostics.WeightScaleFactor = 1.5;
+            await diagnostics.UpdateCalibration(App.currentDeviceBeingReviewed);
+            Assert.Equal(1.5, (await data.GetLatestReadings()).Single().WeightScaleFactor);
+        }
+
+        [Fact]
         public async Task NoteSavedThroughTagPageJoinsTheDeviceLog()
         {
             await StoreSensor();
